@@ -1,0 +1,10 @@
+namespace Belrivel.Passwords.Vault;
+
+/// <summary>Controlled termination used by the test harness.</summary>
+internal sealed class RekeyCrashForTests : Exception
+{
+    /// <summary>
+    /// Names the step at which the harness stops the run.
+    /// </summary>
+    public string Step { get; }
+}
