@@ -1,6 +1,6 @@
 namespace Belrivel.Core;
 
-public enum NotifyKind { ThreatBlocked, Threat, Warning, Info, Update }
+public enum NotifyKind { ThreatBlocked, Threat, Warning, Info, Update, Critical, Success, Warn = Warning, Notice = Info, Good = Success, Safe = Success }
 
 /// <summary>Publishes a notification. The shell owns how it appears.</summary>
 public static class Notify

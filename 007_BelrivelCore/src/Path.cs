@@ -9,7 +9,7 @@ public static class Shell
     /// <summary>Runs a program, returning its exit code and its output (standard error when standard output is
     /// empty). The timeout stops a wedged child from stranding the caller: the process tree is killed and a
     /// ShellTimeoutException is thrown.</summary>
-    public static async Task<(int Code, string Output)> RunAsync(string file, string args, CancellationToken ct, int timeoutMs = 60000)
+    public static async Task<(int Code, string Output)> RunAsync(string file, string args, CancellationToken ct = default, int timeoutMs = 60000)
     {
         var psi = new ProcessStartInfo(file, args)
         {
@@ -45,7 +45,7 @@ public static class Shell
         Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe");
 
     /// <summary>Runs a PowerShell script via -EncodedCommand and returns its exit code and output.</summary>
-    public static Task<(int Code, string Output)> PowerShellAsync(string script, CancellationToken ct, int timeoutMs = 60000)
+    public static Task<(int Code, string Output)> PowerShellAsync(string script, CancellationToken ct = default, int timeoutMs = 60000)
     {
         // -EncodedCommand expects UTF-16LE base64, which sidesteps quoting the script; the prefix
         // makes the output UTF-8 to match StandardOutputEncoding.

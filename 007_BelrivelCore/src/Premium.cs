@@ -34,6 +34,8 @@ public static class Premium
     public const int DayCost     = 10;
     public const int ReferralPoints = 100;
     public const int SharePoints = 10;
+    /// <summary>What the month that <see cref="Price"/> buys comes to in points.</summary>
+    public const int MonthPoints = 30 * DayCost;
     public const int SenderLifetimeMax = 50;
     public const int NagDays = 5;
 
@@ -275,7 +277,7 @@ public static class Premium
                 if (!first && Balance > 0) Settings.Set(KPaidDay, Today);
             }
             Log.Write(PageId, first ? $"joined: {JoinBonus}-point trial" : $"restored: {Balance} points");
-            Analytics.Event("pc_premium_join", new() { ["first"] = first });
+            Analytics.Event("pc_premium_join", new Dictionary<string, object> { ["first"] = first });
         }
         finally { NetGate.Release(); }
         // The invite code is minted and marked pending outside the gate. The next tick registers
@@ -335,7 +337,7 @@ public static class Premium
             Settings.Set(KWarnedOut, false);
             Notify.Show(NotifyKind.Safe, "Payment received: +" + credited + " points",
                 $"Thank you. Live protection is on for {DaysLeft} more days.", PageId);
-            Analytics.Event("pc_premium_credited", new() { ["points"] = credited });
+            Analytics.Event("pc_premium_credited", new Dictionary<string, object> { ["points"] = credited });
             // Pay today's cost from what was just credited, without waiting for the next tick.
             ChargeToday();
         }
@@ -556,7 +558,7 @@ public static class Premium
         Notify.Show(NotifyKind.Safe,
             fresh == 1 ? "A friend joined with your code" : $"{fresh} friends joined with your code",
             $"+{fresh * ReferralPoints} points. You now have {DaysLeft} days of live protection.", PageId);
-        Analytics.Event("pc_referral_sender", new() { ["friends"] = fresh });
+        Analytics.Event("pc_referral_sender", new Dictionary<string, object> { ["friends"] = fresh });
     }
 
     /// <summary>

@@ -43,3 +43,15 @@ public static class VaultAutofillRegistry
     /// </summary>
     public static void Register(IVaultAutofill autofill) => Current = autofill;
 }
+
+public enum VaultSaveOutcome { Saved, Updated, AlreadyCurrent, Locked, Refused, Failed }
+
+/// <summary>What the vault offers the browser integration: logins for a site, the password of one
+/// of them, saving a login, and a new password.</summary>
+public interface IVaultAutofill
+{
+    IReadOnlyList<VaultLoginRef> LoginsFor(string url);
+    VaultLoginSecret? Secret(string id);
+    VaultSaveResult Save(string url, string username, string password);
+    string Generate(VaultGenerateOptions options);
+}

@@ -89,7 +89,7 @@ public sealed class PremiumPage : UserControl
         var body = T("Live protection is paused: Web Shield list updates, Smart boost, pop-up blocking, the default-browser watch, the daily scan and automatic cleanup. " +
             "Scans you start, the security check and its fixes, Scam Checker and Belrivel Link still work.", "Belrivel.Body");
         body.Margin = new Thickness(0, 4, 0, 10);
-        var share = Btn($"Invite a friend: +{Premium.InviteReward} points each", "Belrivel.SecondaryButton", Share_Click);
+        var share = Btn($"Invite a friend: +{Premium.ReferralPoints} points each", "Belrivel.SecondaryButton", Share_Click);
         var buy = Btn("Buy a month - " + Premium.Price, "Belrivel.PrimaryButton", Buy_Click);
         var row = new WrapPanel { Margin = new Thickness(0, 0, 0, -8) };
         row.Children.Add(buy);
@@ -125,8 +125,8 @@ public sealed class PremiumPage : UserControl
     Border BuildInviteCard()
     {
         // Days are whole-number division of the two constants, so any remainder is dropped.
-        var how = T($"When a friend installs Belrivel PC Security and enters your code, you both get {Premium.InviteReward} points " +
-                    $"({Premium.InviteReward / Premium.PointsPerLiveDay} days). The first share each day adds {Premium.ShareReward} points.", "Belrivel.Muted");
+        var how = T($"When a friend installs Belrivel PC Security and enters your code, you both get {Premium.ReferralPoints} points " +
+                    $"({Premium.ReferralPoints / Premium.DayCost} days). The first share each day adds {Premium.SharePoints} points.", "Belrivel.Muted");
         how.Margin = new Thickness(0, 2, 0, 8);
         _code.SetResourceReference(TextBlock.ForegroundProperty, "Belrivel.Primary");
         _code.Margin = new Thickness(0, 0, 0, 2);
@@ -136,7 +136,7 @@ public sealed class PremiumPage : UserControl
         _shareResult.Margin = new Thickness(0, 6, 0, 0);
         _shareResult.Visibility = Visibility.Collapsed;
         var panel = new StackPanel();
-        panel.Children.Add(T($"Invite a friend: +{Premium.InviteReward} points each", "Belrivel.CardTitle"));
+        panel.Children.Add(T($"Invite a friend: +{Premium.ReferralPoints} points each", "Belrivel.CardTitle"));
         panel.Children.Add(how);
         panel.Children.Add(_code);
         panel.Children.Add(_friends);
@@ -159,7 +159,7 @@ public sealed class PremiumPage : UserControl
         _redeemResult.Visibility = Visibility.Collapsed;
         var panel = new StackPanel();
         panel.Children.Add(T("Have an invite code?", "Belrivel.CardTitle"));
-        panel.Children.Add(T($"Enter the code a friend gave you: {Premium.InviteReward} points for you and for them. One code per PC.", "Belrivel.Muted"));
+        panel.Children.Add(T($"Enter the code a friend gave you: {Premium.ReferralPoints} points for you and for them. One code per PC.", "Belrivel.Muted"));
         panel.Children.Add(row);
         panel.Children.Add(_redeemResult);
         _redeemCard.Child = panel;
@@ -169,8 +169,8 @@ public sealed class PremiumPage : UserControl
 
     Border BuildAboutCard()
     {
-        var about = T($"The first month is free ({Premium.StarterPoints} points). Live protection uses " +
-                      $"{Premium.PointsPerLiveDay} points on each day it runs; {Premium.Price} adds a month " +
+        var about = T($"The first month is free ({Premium.JoinBonus} points). Live protection uses " +
+                      $"{Premium.DayCost} points on each day it runs; {Premium.Price} adds a month " +
                       $"({Premium.MonthPoints} points), paid on torrimex.com, no automatic renewal. " +
                       "Live protection is Web Shield list updates, Smart boost, pop-up blocking, the " +
                       "default-browser watch, the daily scan and Automatic cleanup. Scans you start, the security " +
@@ -255,7 +255,7 @@ public sealed class PremiumPage : UserControl
             _daysLeft.SetResourceReference(TextBlock.ForegroundProperty,
                 paused || days <= 5 ? "Belrivel.Warning" : "Belrivel.Safe");
             var synced = Premium.LastSynced is { } t ? "Last updated " + MainWindow.Ago(t) + "." : "Not updated from torrimex.com yet.";
-            _stateLine.Text = $"{Premium.PointsPerLiveDay} points a day, only on days live protection runs. " + synced;
+            _stateLine.Text = $"{Premium.DayCost} points a day, only on days live protection runs. " + synced;
         }
         // Hidden while paused: the paused card carries its own buy button.
         _buy.IsEnabled = joined;
@@ -290,7 +290,7 @@ public sealed class PremiumPage : UserControl
         var before = Premium.Balance;
         try
         {
-            await Premium.RefreshAsync(_app.Lifetime, manual: true);
+            await Premium.RefreshAsync(_app.Lifetime, force: true);
             // RefreshAsync's result is judged by whether LastSynced moved: a sync time older than
             // one minute, or none, or still not joined, means the server was not reached. A later
             // balance shows the gain, e.g. 120 before and 150 after gives "+30 points".
