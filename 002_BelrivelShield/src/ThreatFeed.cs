@@ -71,7 +71,7 @@ public sealed class ThreatFeed
     /// The feed is fetched at most once per <see cref="MaxAge"/>: <paramref name="force"/> bypasses that and
     /// re-downloads. A version older than the current one keeps the current feed rather than downgrading.
     /// </summary>
-    public static async Task<ThreatFeed?> LoadAsync(CancellationToken ct, bool force = false)
+    public static async Task<ThreatFeed?> LoadAsync(CancellationToken ct = default, bool force = false)
     {
         await Gate.WaitAsync(ct).ConfigureAwait(false);
         try
@@ -258,3 +258,6 @@ public sealed class ThreatFeed
     /// <summary>Re-fetch once the cached copy is this old.</summary>
     public static readonly TimeSpan MaxAge = TimeSpan.FromHours(12);
 }
+
+/// <summary>How the last feed download went; Ok until one has been tried.</summary>
+public enum FeedCheck { Ok, Offline, Unverified, Older }

@@ -26,10 +26,10 @@ internal static class Ui
         return el;
     }
 
-    public static T Gap<T>(this T el, double l, double t, double r, double b)
+    public static T Gap<T>(this T el, double left = 0, double top = 0, double right = 0, double bottom = 0)
         where T : FrameworkElement
     {
-        el.Margin = new Thickness(l, t, r, b);
+        el.Margin = new Thickness(left, top, right, bottom);
         return el;
     }
 

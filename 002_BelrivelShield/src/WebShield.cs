@@ -45,7 +45,7 @@ public static class WebShield
 
     public static void SetAllowed(string domain, bool allowed)
     {
-        var d = HostName.Normalise(domain, allowTld: true);
+        var d = HostName.Normalise(domain, lenient: true);
         if (d is null) return;
         var set = new SortedSet<string>(AllowList, StringComparer.Ordinal);
         if (allowed) set.Add(d); else set.Remove(d);

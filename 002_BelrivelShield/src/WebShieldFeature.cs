@@ -98,7 +98,7 @@ internal sealed class WebShieldSource : IProtectionSource
                 Severity.Exposed, 10)
             {
                 FixLabel = "Turn on",
-                Fix = async c => (await WebShield.ApplyAsync(true, c)).Ok,
+                Fix = async c => (await WebShield.ApplyAsync(true, c)).ok,
                 Advice = "Web Shield blocks about two thousand dangerous sites for every app, using the same list as Belrivel on your phone."
             };
         }

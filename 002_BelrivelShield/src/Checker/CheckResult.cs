@@ -1,5 +1,3 @@
-using Belrivel.Core.Services.Checker;
-
 namespace Belrivel.Shield.Checker;
 
 /// <summary>
@@ -19,3 +17,6 @@ public sealed record CheckResult(
     public string Label    => ScamAnalyzer.Label(Verdict);
     public string Headline => ScamAnalyzer.Headline(Verdict);
 }
+
+/// <summary>Ordered: Safe &lt; Suspicious &lt; Scam (ScamAnalyzer raises verdicts with &lt;).</summary>
+public enum Verdict { Safe, Suspicious, Scam }

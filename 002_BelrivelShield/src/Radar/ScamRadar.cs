@@ -74,7 +74,7 @@ public static class ScamRadar
     /// page and the dashboard card both read what this returns, so they
     /// can never disagree about what alerts exist.
     /// </summary>
-    public static async Task<RadarFeed?> LoadAsync(CancellationToken ct, bool force = false)
+    public static async Task<RadarFeed?> LoadAsync(CancellationToken ct = default, bool force = false)
     {
         try
         {

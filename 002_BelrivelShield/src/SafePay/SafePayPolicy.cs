@@ -5,6 +5,8 @@ using System.Net;
 
 namespace Belrivel.Shield.SafePay;
 
+public enum NavVerdict { Allow, Block, Ask }
+
 /// <summary>The verdict for one navigation request.</summary>
 public sealed record NavDecision(NavVerdict Verdict, string Host, string Reason) {
     /// <summary>True when the page counts as verified.</summary>

@@ -2,6 +2,12 @@ namespace Belrivel.Shield.SafePay;
 
 using Belrivel.Core;
 
+/// <summary>One verified site: its tile name, category key, the page it opens at and the domains it owns.</summary>
+public sealed record SafeSite(string Name, string Category, string StartUrl, string[] Domains)
+{
+    public string Host => new Uri(StartUrl).Host;
+}
+
 /// <summary>
 /// Banks, UPI apps and card issuers, by trusted domain.
 ///
