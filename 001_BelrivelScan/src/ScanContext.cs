@@ -241,10 +241,10 @@ internal static class ScanJournal
 
     /// <summary>Append one entry to the journal (never throws — a journal failure must not abort the work it describes).</summary>
     public static void Record(string title, string detail, string? undoTaskId = null,
-        string[]? undoArgs = null, bool needsAdmin = false)
+        string[]? undoArgs = null, bool isAdmin = false)
     {
         // A null undoArgs is passed on as an empty array.
-        try { SystemChanges.Record(Area, title, detail, undoTaskId, undoArgs ?? Array.Empty<string>(), needsAdmin); }
+        try { SystemChanges.Record(Area, title, detail, undoTaskId, undoArgs ?? Array.Empty<string>(), isAdmin); }
         catch (Exception ex) { Belrivel.Core.Log.Error("scan.journal", ex); }
     }
 

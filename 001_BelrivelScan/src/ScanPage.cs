@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Belrivel.Core;
-using Belrivel.Core.Shell;
 
 namespace Belrivel.Scan;
 
@@ -246,10 +245,10 @@ public sealed class ScanPage : UserControl
 
         AddGroup("critical", "Critical threats", r.Items.Where(i => i.Severity == Severity.Critical).ToList());
         AddGroup("high", "High risk", r.Items.Where(i => i.Severity == Severity.High).ToList());
-        // Warning and Review share one group, and the Info group takes every severity up to Info,
-        // which relies on the enum order. Each finding should land in exactly one group, so a new
-        // Severity value must fit these ranges.
-        AddGroup("review", "To review", r.Items.Where(i => i.Severity is Severity.Review or Severity.Warning).ToList());
+        // Warning, Review and the Medium and Low that ScanResult.Review counts share one group, and
+        // the Info group takes every severity up to Info, which relies on the enum order. Each
+        // finding should land in exactly one group, so a new Severity value must fit these ranges.
+        AddGroup("review", "To review", r.Items.Where(i => i.Severity is Severity.Review or Severity.Warning or Severity.Medium or Severity.Low).ToList());
         AddGroup("info", "Good to know", r.Items.Where(i => i.Severity <= Severity.Info).ToList());
 
         if (r.Critical + r.High > 0) _root.Children.Add(AdvicePanel(r));
@@ -492,7 +491,7 @@ public sealed class ScanPage : UserControl
         {
             Severity.Safe => "Belrivel.Safe",
             Severity.Info => "Belrivel.TextMuted",
-            Severity.Warning or Severity.Review => "Belrivel.Warning",
+            Severity.Warning or Severity.Review or Severity.Medium or Severity.Low => "Belrivel.Warning",
             _ => "Belrivel.Danger",
         });
         var b = new Border { Child = t, Margin = new Thickness(0, 0, small ? 0 : 8, small ? 0 : 4) };
@@ -501,7 +500,7 @@ public sealed class ScanPage : UserControl
         {
             Severity.Safe => "Belrivel.SafeSoft",
             Severity.Info => "Belrivel.SurfaceVariant",
-            Severity.Warning or Severity.Review => "Belrivel.WarningSoft",
+            Severity.Warning or Severity.Review or Severity.Medium or Severity.Low => "Belrivel.WarningSoft",
             _ => "Belrivel.DangerSoft",
         });
         return b;

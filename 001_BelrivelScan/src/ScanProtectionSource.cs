@@ -22,7 +22,7 @@ public sealed class ScanProtectionSource : IProtectionSource
             "Last scan",
             last is null ? "This PC has not been scanned yet."
                          : ScanText.Ago(last.StartedAt) + " · " + ScanText.Summary(last),
-            stale ? Severity.Medium : Severity.Good, weight: 10)
+            stale ? Severity.Medium : Severity.Good, Weight: 10)
         {
             FixLabel = stale ? "Scan now" : null,
             Fix = stale ? _ => { RequestScan(); return Task.FromResult(false); } : null,

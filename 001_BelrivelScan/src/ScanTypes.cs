@@ -64,3 +64,55 @@ public sealed class ScanOptions
     public TimeSpan FileBudget { get; set; } = TimeSpan.FromSeconds(90);
     public int FileLimit { get; set; } = 50_000;
 }
+
+/// <summary>What a finding is about; it decides how Disable, Restore and retention treat it. Saved by name.</summary>
+public enum FindingKind
+{
+    Note,
+    Defender,
+    RunValue,
+    StartupFile,
+    File,
+    ScheduledTask,
+    Proxy,
+    Hosts,
+    Policy,
+    Extension,
+}
+
+/// <summary>The buttons a finding's row offers.</summary>
+[Flags]
+public enum FindingActions
+{
+    None = 0,
+    MarkSafe = 1,
+    Disable = 2,
+    Restore = 4,
+    Delete = 8,
+    OpenLocation = 16,
+    OpenWindowsSecurity = 32,
+    OpenBrowserExtensions = 64,
+    OpenAppsFeatures = 128,
+    OpenNetworkSettings = 256,
+}
+
+/// <summary>Something Belrivel disabled, with what Restore needs to put it back (saved in disabled.json).</summary>
+public sealed class DisabledEntry
+{
+    public string Id { get; set; } = "";
+    public FindingKind Kind { get; set; }
+    public string Title { get; set; } = "";
+    public string Detail { get; set; } = "";
+    public DateTime At { get; set; }
+    public Dictionary<string, string> Data { get; set; } = new();
+}
+
+/// <summary>One step of the scan. ScanEngine runs the checks in turn; each writes into the shared context.</summary>
+public interface IScanCheck
+{
+    /// <summary>Shown under the progress bar while the step runs.</summary>
+    string StepText { get; }
+    /// <summary>The step's share of the overall percentage, relative to the other steps.</summary>
+    double Weight { get; }
+    Task RunAsync(ScanContext ctx);
+}
