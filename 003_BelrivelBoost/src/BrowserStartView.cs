@@ -105,10 +105,10 @@ internal sealed class BrowserStartView : UserControl
                 kind.Width = 150;
                 var valueTb = Ui.Line(e.Url, "Belrivel.Body");
                 valueTb.ToolTip = e.Url + "\n" + e.Where;
-                // Notice is labelled "Policy": a forced value that isn't flagged as bad still gets
-                // a visible mark.
-                var pill = Ui.Chip(e.Severity >= Severity.Risky ? "Risky" : e.Severity == Severity.Caution ? "Unknown"
-                                   : e.Severity == Severity.Notice ? "Policy" : "OK", e.Severity, filled: true);
+                // The labels follow BrowserStartPages.Classify: Suspicious is labelled "Policy", so a
+                // forced value that isn't flagged as bad still gets a visible mark, and Warn "Unknown".
+                var pill = Ui.Chip(e.Severity >= Severity.Risky ? "Risky" : e.Severity == Severity.Warn ? "Unknown"
+                                   : e.Severity == Severity.Suspicious ? "Policy" : "OK", e.Severity, filled: true);
                 pill.ToolTip = e.Verdict;
 
                 var grid = Ui.Columns("auto", "*", "auto");

@@ -23,11 +23,11 @@ internal static class Journal
     public const string AreaPopups = "Notifications";
 
     public static void Record(string area, string title, string detail,
-        string? undoTaskId = null, string[]? undoArgs = null, bool needsAdmin = false)
+        string? undoTaskId = null, string[]? undoArgs = null, bool needsAdmin = false, bool machine = false)
     {
         // Failing to record a change is logged, never thrown, so the change itself is not undone
         // because of a journal error. Missing undo args become an empty array.
-        try { SystemChanges.Record(area, title, detail, undoTaskId, undoArgs ?? [], needsAdmin); }
+        try { SystemChanges.Record(area, title, detail, undoTaskId, undoArgs ?? [], needsAdmin || machine); }
         catch (Exception ex) { Log.Error("boost.journal", ex); }
     }
 

@@ -355,7 +355,7 @@ internal sealed class ProcessesView : UserControl
             + "come back in a few seconds. Your apps keep running."))
             return;
         ShowStatus("Restarting Explorer…", danger: false);
-        await Task.Run(ProcessManager.RestartExplorer);
+        await Toolbox.RestartExplorerAsync();
         // Reported as done without checking the result; the next refresh shows Explorer's current
         // state.
         ShowStatus("Explorer was restarted.", danger: false);

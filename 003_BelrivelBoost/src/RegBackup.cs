@@ -75,7 +75,7 @@ internal static class RegBackup
         try
         {
             var snap = JsonSerializer.Deserialize<RegSnapshot>(bytes, Json);
-            if (snap is null || snap.V != 1) return null;
+            if (snap is null || snap.V != 1 || snap.SubKeys is null) return null;
             if (snap.Hive is not ("HKCU" or "HKLM")) return null;
             if (!ValidPath(snap.KeyPath)) return null;
             // One counter runs through the top-level values and every nested tree, so MaxValues

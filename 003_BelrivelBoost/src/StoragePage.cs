@@ -42,13 +42,13 @@ internal static class StorageUi
     }
 
     /// <summary>
-    /// When error is false the foreground is cleared so the style colour applies again instead of a
+    /// When warn is false the foreground is cleared so the style colour applies again instead of a
     /// leftover danger colour. An empty text hides the block.
     /// </summary>
-    public static void SetStatus(TextBlock t, string text, bool error = false)
+    public static void SetStatus(TextBlock t, string text, bool warn = false)
     {
         t.Text = text;
-        if (error) t.SetResourceReference(TextBlock.ForegroundProperty, "Belrivel.Danger");
+        if (warn) t.SetResourceReference(TextBlock.ForegroundProperty, "Belrivel.Danger");
         else t.ClearValue(TextBlock.ForegroundProperty);
         t.Visibility = string.IsNullOrEmpty(text) ? Visibility.Collapsed : Visibility.Visible;
     }

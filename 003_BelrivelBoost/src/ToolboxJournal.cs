@@ -132,7 +132,7 @@ static class ToolboxJournal
             : k.GetValue(name) is int v && v == value.Value;
 
     /// <summary>Prior state of the Storage Sense policy values; null when a value has a shape undo cannot restore.</summary>
-    internal static string[]? CaptureStorageSense(IEnumerable<string> names)
+    internal static string[]? CaptureStorageSense(params IEnumerable<string> names)
     {
         using var k = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\StorageSense\\Parameters\\StoragePolicy");
         var list = new List<string>();

@@ -39,8 +39,8 @@ internal static class Ui
         return t;
     }
 
-    public static T Margin<T>(T e, double l, double t, double r, double b) where T : FrameworkElement
-    { e.Margin = new Thickness(l, t, r, b); return e; }
+    public static T Margin<T>(T e, double left = 0, double top = 0, double right = 0, double bottom = 0) where T : FrameworkElement
+    { e.Margin = new Thickness(left, top, right, bottom); return e; }
 
     public static Border Card(UIElement child)
     {
@@ -64,8 +64,10 @@ internal static class Ui
         return b;
     }
 
-    /// <summary>A colored pill badge tinted by severity.</summary>
-    public static Border Chip(string text, Severity s, bool small = true)
+    /// <summary>A colored pill badge tinted by severity. Filled draws it solid; padded and compact
+    /// widen or tighten it; collapseWhenEmpty hides it while the text is empty.</summary>
+    public static Border Chip(string text, Severity s, bool small = true, bool filled = false, bool padded = false,
+        bool compact = false, bool collapseWhenEmpty = false)
     {
         var t = new TextBlock
         {
@@ -79,6 +81,14 @@ internal static class Ui
         var b = new Border { Child = t, Margin = new Thickness(0, 0, 6, 0) };
         b.SetResourceReference(FrameworkElement.StyleProperty, "Belrivel.Chip");
         b.SetResourceReference(Border.BackgroundProperty, ThemeManager.SeveritySoftBrushKey(s));
+        if (filled)
+        {
+            b.SetResourceReference(Border.BackgroundProperty, ThemeManager.SeverityBrushKey(s));
+            t.SetResourceReference(TextBlock.ForegroundProperty, "Belrivel.Surface");
+        }
+        if (padded) b.Padding = new Thickness(10, 3, 10, 3);
+        if (compact) { b.Padding = new Thickness(6, 1, 6, 1); t.FontSize = 10.5; }
+        if (collapseWhenEmpty && string.IsNullOrEmpty(text)) b.Visibility = Visibility.Collapsed;
         return b;
     }
 
@@ -135,7 +145,7 @@ internal static class Ui
         return g;
     }
 
-    public static T At<T>(T e, int column) where T : UIElement
+    public static T At<T>(T e, int column = 0) where T : UIElement
     { Grid.SetColumn(e, column); return e; }
 
     public static StackPanel Stack(params UIElement[] children)
@@ -286,12 +296,16 @@ internal static class Ui
     /// The "is this safe" confirm shared by every page.
     /// <paramref name="whatChanges"/> says what will change. <paramref name="undo"/>
     /// says how the change is reversed and is appended when not blank; pass an empty
-    /// string when there is no way back. When <paramref name="needsAdmin"/> is set the
-    /// prompt warns that administrator approval follows.
+    /// string when there is no way back (<paramref name="canUndo"/> is the same text by
+    /// another name). When <paramref name="needsAdmin"/> is set (or heavy, machineWide, after:
+    /// the same warning by other names) the prompt warns that administrator approval follows.
     /// </summary>
     public static bool ConfirmChange(DependencyObject? owner, string title, string whatChanges,
-        string undo, bool needsAdmin)
+        string undo = "", bool needsAdmin = false, bool heavy = false, string? canUndo = null,
+        bool machineWide = false, bool after = false)
     {
+        undo = canUndo ?? undo;
+        needsAdmin |= heavy || machineWide || after;
         // For example, whatChanges "Remove X. " with an empty undo and needsAdmin set gives
         // "Remove X.\n\nWindows will ask for administrator approval next.\n\nContinue?".
         var text = whatChanges.TrimEnd();
@@ -430,14 +444,14 @@ internal static class Ui
     /// direction, bubble to the page.
     /// </summary>
     public static System.Windows.Controls.ListBox VirtualList(System.Collections.IEnumerable items,
-        Func<object, System.Windows.FrameworkElement> rowFactory, double maxHeight = 460)
+        Func<object, System.Windows.FrameworkElement> rowFactory, double maxHeight = 460, double? height = null)
     {
         // The list itself takes no focus, and neither do its items (set in the container style
         // below). Rows are still built by RowPresenter through the item template.
         var lb = new System.Windows.Controls.ListBox
         {
             ItemsSource = items,
-            MaxHeight = maxHeight,
+            MaxHeight = height ?? maxHeight,
             BorderThickness = new Thickness(0),
             Background = Brushes.Transparent,
             HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch,

@@ -1,0 +1,68 @@
+using System.Text;
+using Belrivel.Boost;
+using Belrivel.Core;
+
+namespace Belrivel.Tests.Boost;
+
+public class BoostRuleTests
+{
+    private static RegSnapshot Sample() => new()
+    {
+        Hive = "HKCU",
+        KeyPath = @"Software\Policies\Google\Chrome",
+        Values = [RegBackup.Sz("HomepageLocation", "https://example.test"), RegBackup.Dword("HomepageIsNewTabPage", 0),
+                  new RegValue("RestoreOnStartupURLs", 7, Encoding.Unicode.GetBytes("a\0b\0\0"))],
+        SubKeys = [new RegTree { Name = "RestoreOnStartupURLs", Values = [RegBackup.Sz("1", "https://x.test", expand: true)],
+                                 SubKeys = [new RegTree { Name = "deep" }] }],
+    };
+
+    [Fact]
+    public void Registry_backup_round_trips_exactly_and_a_damaged_backup_is_refused()
+    {
+        var snap = Sample();
+        var back = RegBackup.Decode(RegBackup.Encode(snap));
+        Assert.NotNull(back);
+        Assert.True(RegBackup.SameContent(snap, back));
+        Assert.Equal(7u, back.Values[2].Type);
+        Assert.Equal(snap.Values[2].Data, back.Values[2].Data);
+        Assert.False(back.IsEmpty);
+        Assert.True(new RegSnapshot { Hive = "HKCU", KeyPath = "x" }.IsEmpty);
+        var changed = Sample();
+        changed.Values[1] = RegBackup.Dword("HomepageIsNewTabPage", 1);
+        Assert.False(RegBackup.SameContent(snap, changed));
+
+        var json = Encoding.UTF8.GetString(RegBackup.Encode(snap));
+        string[] damaged =
+        [
+            json[..(json.Length / 2)],                                     // cut short
+            json.Replace("\"HKCU\"", "\"HKCR\""),                          // another hive
+            json.Replace(@"Google\\Chrome", @"Google\\..\\Chrome"),        // steps out of the key
+            json.Replace("\"V\":1", "\"V\":2"),                            // another version
+            json.Replace("\"Type\":7", "\"Type\":12"),                     // no such registry type
+            json.Replace("\"Name\":\"deep\"", "\"Name\":\"a\\\\b\""),      // a sub-key name with a separator
+            json.Replace("\"SubKeys\":[{", "\"SubKeys\":null,\"X\":[{"),   // sub-key list missing
+        ];
+        foreach (var d in damaged)
+        {
+            Assert.NotEqual(json, d);
+            Assert.Null(RegBackup.Decode(Encoding.UTF8.GetBytes(d)));
+        }
+        Assert.Null(RegBackup.Decode([]));
+    }
+
+    [Fact]
+    public async Task Health_check_counts_issues_from_attention_up_and_keeps_the_security_group_last()
+    {
+        var rep = new HealthReport();
+        foreach (var s in new[] { Severity.Good, Severity.Info, Severity.Concern, Severity.Attention, Severity.Warn, default })
+            rep.Groups.Add(new HealthGroup { Severity = s });
+        Assert.Equal(2, rep.Issues);
+
+        using var cts = new CancellationTokenSource();
+        cts.Cancel();
+        var stopped = await HealthCheck.RunAsync(new Progress<string>(), cts.Token);
+        Assert.True(stopped.Cancelled);
+        Assert.Equal("security", Assert.Single(stopped.Groups).Id);
+        Assert.Equal(1, stopped.Issues);
+    }
+}
