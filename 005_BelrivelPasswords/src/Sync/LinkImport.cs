@@ -41,7 +41,7 @@ public static class LinkImport
     }
 
     public static VaultItem ToItem(LinkMessage m) =>
-        m.Kind == LinkKind.Login
+        m.Kind == LinkMessageKind.Login
             ? ToItem(m.Title, m.Username, m.Password, m.Website, m.Ts)
             : throw new ArgumentException("not a login message");
 

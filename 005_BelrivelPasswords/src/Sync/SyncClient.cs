@@ -5,6 +5,9 @@ using Belrivel.Passwords.Link;
 
 namespace Belrivel.Passwords.Sync;
 
+/// <summary>How a sync pass ended.</summary>
+public enum SyncOutcome { Done, Waiting, NotPaired, Removed, VaultUnavailable, Failed }
+
 public sealed record SyncReport(
     SyncOutcome Outcome,
     int Sent = 0,

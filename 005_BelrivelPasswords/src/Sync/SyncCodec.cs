@@ -10,6 +10,10 @@ using Belrivel.Passwords.Vault.Format;
 
 namespace Belrivel.Passwords.Sync;
 
+/// <summary>What a sync blob carries: a login this version reads, a record of a newer version, or
+/// a kind this version does not know.</summary>
+public enum SyncRecordKind { Login, Newer, Unknown }
+
 /// <summary>The decoded result of a sync blob's plaintext.</summary>
 /// <param name="Kind">What the blob carries.</param>
 /// <param name="Item">The credential when <paramref name="Kind"/> is <see cref="SyncRecordKind.Login"/>.</param>

@@ -62,4 +62,36 @@ public sealed record SyncDeviceInfo(string DevId, string Name, string Platform, 
         for (var i = raw.Length; i < padded.Length; i++) padded[i] = 0x20; // fills the slot
         return padded;
     }
+
+    /// <summary>The record back from <see cref="Encode"/>'s bytes (padding included); null when
+    /// it is not a version-1 device record with every field in its type.</summary>
+    public static SyncDeviceInfo? Decode(byte[] plaintext)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(plaintext);
+            var o = doc.RootElement;
+            if (o.ValueKind != JsonValueKind.Object
+                || !o.TryGetProperty("v", out var v) || v.ValueKind != JsonValueKind.Number || v.GetDouble() != 1
+                || !o.TryGetProperty("kind", out var kind) || kind.ValueKind != JsonValueKind.String || kind.GetString() != Kind
+                || !o.TryGetProperty("id", out var id) || id.ValueKind != JsonValueKind.String
+                || !o.TryGetProperty("updated", out var updated) || updated.ValueKind != JsonValueKind.Number
+                || !updated.TryGetInt64(out var at)
+                || !o.TryGetProperty("name", out var name) || name.ValueKind != JsonValueKind.String
+                || !o.TryGetProperty("platform", out var platform) || platform.ValueKind != JsonValueKind.String
+                || !o.TryGetProperty("premium", out var premium)
+                || premium.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
+                return null;
+            var devId = id.GetString()!;
+            // A device id is 22 characters, as SyncState keeps them.
+            if (devId.Length != 22 || !SyncCodec.IsValidId(devId)) return null;
+            var n = name.GetString()!;
+            return new SyncDeviceInfo(devId, n.Length > MaxName ? n[..MaxName] : n, platform.GetString()!,
+                premium.GetBoolean(), at);
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
 }

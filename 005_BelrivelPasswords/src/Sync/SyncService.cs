@@ -132,7 +132,7 @@ public static class SyncService
                         Interlocked.Exchange(ref _changedAt, 0);
                         Interlocked.Exchange(ref _lastAutoAt, now);
                         var report = await client.SyncNowAsync(false, ct);
-                        if (report.Outcome == SyncOutcome.Ok && (report.Received > 0 || report.Sent > 0))
+                        if (report.Outcome == SyncOutcome.Done && (report.Received > 0 || report.Sent > 0))
                             Log.Write("sync", "auto: " + report?.ToString());
                     }
                 }

@@ -230,6 +230,9 @@ public static class SyncDomains
     }
 }
 
+/// <summary>How a confirmed pairing ended on this side.</summary>
+public enum SyncJoinResult { Granted, Joined, Aborted, Expired }
+
 /// <summary>
 /// The pairing ceremony, on either side.
 ///

@@ -27,9 +27,67 @@ internal sealed class ItemDialog : VaultWindow
     /// <summary>True when the user deleted it.</summary>
     public bool DeletedIt { get; private set; }
 
+    /// <summary>
+    /// <paramref name="item"/> null adds a new login, which starts with <paramref name="tags"/>;
+    /// an existing login keeps its own tags.
+    /// </summary>
+    public ItemDialog(VaultItem? item, string[]? tags) : base(item is null ? "Add a login" : "Edit login", true, 520)
+    {
+        _item = item;
+        _tags = item?.Tags ?? (IReadOnlyList<string>?)tags ?? Array.Empty<string>();
+        Body.Children.Add(VUi.Txt(item is null ? "Add a login" : item.DisplayTitle, "Belrivel.CardTitle"));
+
+        _title = VUi.Box("Title");
+        _title.Text = item?.Title ?? "";
+        Body.Children.Add(VUi.Field("Title", _title));
+        _user = VUi.Box("Username");
+        _user.Text = item?.Username ?? "";
+        Body.Children.Add(VUi.Field("Username or e-mail", _user));
+
+        // Both password boxes share one cell; ToggleReveal shows one and collapses the other.
+        _pw = VUi.Pw("Password");
+        _pw.Password = item?.Password ?? "";
+        _pwText = VUi.Box("Password");
+        _pwText.Visibility = Visibility.Collapsed;
+        Grid pwCell = new();
+        pwCell.Children.Add(_pw);
+        pwCell.Children.Add(_pwText);
+        _reveal = VUi.Btn("Reveal", "Belrivel.SecondaryButton", ToggleReveal, "Reveal password");
+        Button generate = VUi.Btn("Generate", "Belrivel.SecondaryButton", Generate, "Generate a strong password");
+        Body.Children.Add(VUi.Field("Password", VUi.Row(pwCell, _reveal, generate)));
+
+        _sites = VUi.Box("Websites", multiline: true);
+        _sites.Text = string.Join(Environment.NewLine, item?.Domains ?? Array.Empty<string>());
+        Body.Children.Add(VUi.Field("Websites (one per line)", _sites));
+        _notes = VUi.Box("Notes", multiline: true);
+        _notes.Text = item?.Notes ?? "";
+        Body.Children.Add(VUi.Field("Notes", _notes));
+
+        _tagChips = new ContentControl { Focusable = false, VerticalAlignment = VerticalAlignment.Center };
+        Button editTags = VUi.Btn("Tags…", "Belrivel.SecondaryButton", EditTags, "Edit the tags of this login");
+        Body.Children.Add(VUi.Field("Tags", VUi.Row(_tagChips, editTags)));
+        DrawTags();
+
+        if (item is { History.Count: > 0 }) Body.Children.Add(HistoryPanel(item.History));
+
+        if (item is not null) AddButton("Delete", "Belrivel.DangerButton", OnDelete);
+        AddButton("Save", "Belrivel.PrimaryButton", OnSave, primary: true);
+        AddButton("Cancel", "Belrivel.SecondaryButton", () => DialogResult = false, cancel: true);
+        Loaded += (_, _) => _title.Focus();
+    }
+
     private string CurrentPassword => _shown ? _pwText.Text : _pw.Password;
 
-    private void DrawTags() => _tagChips.Content = VTags.Chips(_tags, editable: false, max: 20) ?? VUi.Txt("No tags", "Belrivel.Muted");
+    private void EditTags()
+    {
+        IReadOnlyList<string>? tags = VTags.Edit(this, _title.Text.Trim() is { Length: > 0 } t ? t : "this login", _tags);
+        // Null is a cancelled editor; the tags are saved with the login on Save.
+        if (tags is null) return;
+        _tags = tags;
+        DrawTags();
+    }
+
+    private void DrawTags() => _tagChips.Content = (FrameworkElement?)VTags.Chips(_tags, false, 20) ?? VUi.Txt("No tags", "Belrivel.Muted");
 
     private void ToggleReveal()
     {
@@ -47,7 +105,7 @@ internal sealed class ItemDialog : VaultWindow
     private void Generate()
     {
         string g = Belrivel.Passwords.Tools.PasswordGenerator.Generate(
-            new GeneratorOptions(Length: 16, Lower: true, Upper: true, Digits: true, Symbols: true, AvoidAmbiguous: false));
+            new GeneratorOptions(Length: 16, Lower: true, Upper: true, Digits: true, Symbols: true, AvoidLookAlikes: false));
         // Reveal first, because ToggleReveal copies _pw into _pwText and would overwrite the
         // generated value if it ran after.
         if (!_shown) ToggleReveal();
@@ -69,8 +127,8 @@ internal sealed class ItemDialog : VaultWindow
             Button? reveal = null;
             // reveal is declared before assignment so the lambda can change its own button's
             // label; each row keeps its own shown flag.
-            reveal = VUi.Btn("Reveal", "Belrivel.SecondaryButton", act: () => { shown = !shown; value.Text = shown ? h.Password : Mask; reveal!.Content = shown ? "Hide" : "Reveal"; }, automationName: "Reveal earlier password from " + VUi.When(h.Updated));
-            Button copy = VUi.Btn("Copy", "Belrivel.SecondaryButton", act: () => { }, automationName: "Copy earlier password from " + VUi.When(h.Updated));
+            reveal = VUi.Btn("Reveal", "Belrivel.SecondaryButton", () => { shown = !shown; value.Text = shown ? h.Password : Mask; reveal!.Content = shown ? "Hide" : "Reveal"; }, "Reveal earlier password from " + VUi.When(h.Updated));
+            Button copy = VUi.Btn("Copy", "Belrivel.SecondaryButton", () => { }, "Copy earlier password from " + VUi.When(h.Updated));
             // The handler is attached after creation because it needs the copy button itself for
             // the flash message.
             copy.Click += (_, _) => VUi.Flash(copy, SecureClipboard.Copy(h.Password) ? "Copied" : "Copy failed");

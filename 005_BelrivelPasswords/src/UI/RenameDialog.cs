@@ -18,15 +18,15 @@ internal sealed class RenameDialog : VaultWindow {
     public string NewName { get; private set; } = "";
 
     /// <summary>
-    /// sticky: true and 460 are handed on to VaultWindow and mean whatever it makes of them.
+    /// The dialog closes when the Vault locks, and is 460 wide.
     /// </summary>
-    public RenameDialog(string current) : base("Rename", sticky: true, 460) {
+    public RenameDialog(string current) : base("Rename", true, 460) {
         Body.Children.Add(VUi.Txt("Rename", "Belrivel.CardTitle"));
         _name.Text = current;
         _name.MaxLength = MaxName;
         _name.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; OnOk(); } };
         Body.Children.Add(VUi.Field("Name", _name, top: 10));
-        AddButton("Rename", "Belrivel.PrimaryButton", OnOk, def: true);
+        AddButton("Rename", "Belrivel.PrimaryButton", OnOk, primary: true);
         AddButton("Cancel", "Belrivel.SecondaryButton", () => DialogResult = false, cancel: true);
         // Select the part of the name before the last dot, like Explorer's inline rename, so the extension survives
         // typing over the default.

@@ -402,7 +402,7 @@ internal sealed class SyncCard : Border
         // "Syncing…" stays short.
         if (!c.Busy && session.IsLocalMode)
             text += ". Your Vault is kept on this PC only, so its passwords are not synced.";
-        else if (!c.Busy && session.State == VaultState.NoVault)
+        else if (!c.Busy && session.State == VaultState.NotSetUp)
             text += ". Set up the Vault above to start syncing your passwords.";
         else if (!c.Busy && (session.State != VaultState.Unlocked || session.ReadOnly))
             text += ". Changes wait until you unlock the Vault (Belrivel cannot read it while it is locked).";

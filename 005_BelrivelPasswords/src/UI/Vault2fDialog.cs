@@ -71,6 +71,8 @@ internal sealed class Vault2fDialog : VaultWindow
         if (_converting) e.Cancel = true;
     }
 
+    public Vault2fDialog(Flow flow) : this(flow, "", "") { }
+
     public Vault2fDialog(string action, string what) : this(Flow.Confirm, action, what) { }
 
     private Vault2fDialog(Flow flow, string action, string what) : base(TitleOf(flow), true, 540)

@@ -40,7 +40,7 @@ internal sealed class VaultBackupDialog : VaultWindow
 
     private readonly bool _export;
     private readonly string? _source;
-    private readonly PasswordBox _p1 = VUi.Pw(), _p2 = VUi.Pw();
+    private readonly PasswordBox _p1 = VUi.Pw("Passphrase"), _p2 = VUi.Pw("Repeat the passphrase");
     private readonly StackPanel _ask = new();
     private readonly StackPanel _busy = new(), _done = new();
     private readonly TextBlock _progress = VUi.Txt("", "Belrivel.Body");
@@ -48,7 +48,7 @@ internal sealed class VaultBackupDialog : VaultWindow
     private readonly Button _ok, _cancel;
 
     private VaultBackupDialog(bool export, string? source)
-        : base(export ? "Export encrypted backup" : "Import a backup", wide: true)
+        : base(export ? "Export encrypted backup" : "Import a backup", true, 540)
     {
         _export = export;
         _source = source;

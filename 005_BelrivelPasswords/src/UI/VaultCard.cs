@@ -309,7 +309,7 @@ internal sealed class VaultCard : Border
         }
         // Falls back to "your phone" when there is no enrolment or when its device name is null or
         // empty.
-        string device = session.Enrolment is { } e && e.DeviceName is { Length: > 0 } n ? n : "your phone";
+        string device = session.Enrolment is { } e && e.PhoneName is { Length: > 0 } n ? n : "your phone";
         _body.Children.Add(VUi.Txt($"Locked. To open it you need your Belrivel PIN and {device}.", "Belrivel.Body"));
         Button unlockBtn = VUi.IconBtn("\uE785", "Unlock", "Belrivel.PrimaryButton", () => VUi.Unlock(Window.GetWindow(this)), "Unlock the Vault with your PIN and your phone");
         Button forgot = VUi.Btn("Forgot PIN?", "Belrivel.SecondaryButton", () => VUi.RunFlow(this, Vault2fDialog.Flow.ForgotPin));
@@ -478,7 +478,7 @@ internal sealed class VaultCard : Border
                     () => { if (VUi.RunFlow(this, Vault2fDialog.Flow.UsePhone)) ShowStatus("Your Vault now opens with your Belrivel PIN and your phone, and you have a new recovery code.", "Belrivel.Safe"); }, "Protect the Vault with your phone too")
                 : VUi.Btn("Use on this PC only…", "Belrivel.SecondaryButton",
                     () => { if (VUi.RunFlow(this, Vault2fDialog.Flow.MakeLocal)) ShowStatus("Your Vault is now kept on this PC only (not synced), and you have a new recovery code.", "Belrivel.Safe"); }, "Keep the Vault on this PC only, without the phone"));
-        string device = session.Enrolment is { } e && e.DeviceName is { Length: > 0 } n ? n : "your phone";
+        string device = session.Enrolment is { } e && e.PhoneName is { Length: > 0 } n ? n : "your phone";
         _body.Children.Add(VUi.Separator(2, 8));
         _body.Children.Add(VUi.Txt(
             onPc ? "Protected by your Belrivel PIN and this PC (this PC only, not synced with your phone)." +

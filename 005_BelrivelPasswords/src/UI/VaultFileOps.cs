@@ -59,7 +59,7 @@ internal static class VaultFileOps {
         // kind comes back from the store as "too_large".
         var maxAny = new[] { VaultFileKind.Photo, VaultFileKind.Media, VaultFileKind.Document }.Max(store.MaxBytes);
         // Progress hands the percentage updates back to the thread that started the run.
-        var progress = new Progress<string>(show);
+        IProgress<string> progress = new Progress<string>(show);
         // The files are added one at a time. The index feeds the "Encrypting i of n" heading, so i
         // + 1 always counts against the capped total.
         for (var i = 0; i < files.Count; i++) {

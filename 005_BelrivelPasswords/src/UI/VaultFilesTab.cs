@@ -122,7 +122,7 @@ internal sealed class VaultFilesTab : VaultTab
         name.ToolTip = f.Name;
         text.Children.Add(name);
         text.Children.Add(VUi.Txt($"{VaultFileOps.TypeLabel(f)} · {VUi.Size(f.Size)} · added {VUi.Day(f.Added)}", "Belrivel.Muted"));
-        var tags = VTags.Chips(f.Tags, clickable: false, top: 6);
+        var tags = VTags.Chips(f.Tags);
         if (tags != null) text.Children.Add(tags);
 
         var info = new DockPanel();
@@ -209,7 +209,7 @@ internal sealed class VaultFilesTab : VaultTab
     {
         var r = await VaultFileOps.SaveCopyAsync(this, f);
         // A null result produces no status.
-        if (r != null && !IsShutDown) ShowStatus(r.Value.Message, r.Value.Tone);
+        if (r != null && !IsShutDown) ShowStatus(r.Value.Text, r.Value.Brush);
     }
 
     private void Rename(VaultFile f)

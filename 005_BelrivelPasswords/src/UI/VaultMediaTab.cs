@@ -136,7 +136,7 @@ internal sealed class VaultMediaTab : VaultTab
             ((TextBlock)badge.Child).SetResourceReference(TextBlock.FontFamilyProperty, "Belrivel.Icons");
             panel.Children.Add(badge);
         }
-        var chips = VTags.Chips(f.Tags, maxTags: 3);
+        var chips = VTags.Chips(f.Tags, true, 3);
         if (chips is not null) { chips.VerticalAlignment = video ? System.Windows.VerticalAlignment.Top : System.Windows.VerticalAlignment.Bottom; chips.Margin = video ? new Thickness(6, 6, 6, 0) : new Thickness(6, 0, 6, 6); panel.Children.Add(chips); }
         var tile = new Button { Content = panel, Padding = new Thickness(0), Margin = new Thickness(4), Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0),
             ToolTip = f.Name + "\n" + VaultFileOps.TypeLabel(f) + " · " + VUi.Size(f.Size) + " · added " + VUi.Day(f.Added) };
@@ -270,7 +270,7 @@ internal sealed class VaultMediaTab : VaultTab
     private async Task SaveCopyAsync(VaultFile f)
     {
         var r = await VaultFileOps.SaveCopyAsync(this, f);
-        if (r is not null && !IsShutDown) ShowStatus(r.Value.text, r.Value.style);
+        if (r is not null && !IsShutDown) ShowStatus(r.Value.Text, r.Value.Brush);
     }
 
     private void Delete(VaultFile f)

@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using Belrivel.Passwords.Vault;
 using Belrivel.Core;
-using Belrivel.Core.Assistant;
 using Belrivel.Core.Theme;
 using System.Windows.Automation;
 using Microsoft.Win32;
@@ -292,8 +291,8 @@ internal static class VUi
     public static bool Unlock(Window? owner)
     {
         VaultSession s = VaultService.Session;
-        Vault2fDialog.Flow f = !s.IsEnrolled ? Vault2fDialog.Flow.FirstSetup
-            : s.IsLocalMode ? Vault2fDialog.Flow.LocalModeLock
+        Vault2fDialog.Flow f = !s.IsEnrolled ? Vault2fDialog.Flow.Legacy
+            : s.IsLocalMode ? Vault2fDialog.Flow.LocalUnlock
             : Vault2fDialog.Flow.Unlock;
         return VaultWindow.ShowFor(owner, new Vault2fDialog(f)) == true;
     }
@@ -303,7 +302,7 @@ internal static class VUi
     public static Task<bool> SetUpAsync(Window? owner)
     {
         VaultSession s = VaultService.Session;
-        Vault2fDialog.Flow f = s.IsLegacy ? Vault2fDialog.Flow.Upgrade : Vault2fDialog.Flow.Setup;
+        Vault2fDialog.Flow f = s.IsLegacy ? Vault2fDialog.Flow.Upgrade : Vault2fDialog.Flow.SetUp;
         if (f == Vault2fDialog.Flow.Upgrade && !s.ReadOnly && !Unlock(owner)) return Task.FromResult(false);
         bool done = VaultWindow.ShowFor(owner, new Vault2fDialog(f)) == true;
         if (done) Analytics.Event("pw_vault_setup", new Dictionary<string, object> { ["upgrade"] = f == Vault2fDialog.Flow.Upgrade });
@@ -421,12 +420,12 @@ internal class VaultWindow : Window
         Status.Visibility = text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    protected Button AddButton(string text, string style, Action onClick, bool isDefault = false, bool isCancel = false)
+    protected Button AddButton(string text, string style, Action onClick, bool primary = false, bool cancel = false)
     {
         Button b = VUi.Btn(text, style, onClick);
         b.MinWidth = 96;
-        b.IsDefault = isDefault;
-        b.IsCancel = isCancel;
+        b.IsDefault = primary;
+        b.IsCancel = cancel;
         b.Margin = new Thickness(8, 0, 0, 0);
         Bar.Children.Add(b);
         return b;
@@ -469,8 +468,8 @@ internal sealed class PassphraseDialog : VaultWindow
         Body.Children.Add(VUi.Field("Passphrase", _p1, 10));
         if (export) Body.Children.Add(VUi.Field("Repeat the passphrase", _p2, 10));
 
-        AddButton(export ? "Choose where to save" : "Import", "Belrivel.PrimaryButton", OnOk, isDefault: true);
-        AddButton("Cancel", "Belrivel.SecondaryButton", () => DialogResult = false, isCancel: true);
+        AddButton(export ? "Choose where to save" : "Import", "Belrivel.PrimaryButton", OnOk, primary: true);
+        AddButton("Cancel", "Belrivel.SecondaryButton", () => DialogResult = false, cancel: true);
 
         Loaded += (_, _) => _p1.Focus();
     }

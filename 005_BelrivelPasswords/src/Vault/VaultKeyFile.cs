@@ -76,6 +76,58 @@ public sealed record VaultKeyFile(
     /// </summary>
     private static readonly Regex ReasonShape = new(@"^[a-z_]{1,32}$", RegexOptions.CultureInvariant);
 
+    /// <summary>The key file at <paramref name="path"/>, or null when there is none. One that does not
+    /// open for this account or does not parse is <c>key2_unreadable</c>; one that cannot be read
+    /// right now is <c>read</c>.</summary>
+    public static VaultKeyFile? Read(string path)
+    {
+        byte[] json;
+        try { json = Secrets.Unprotect(File.ReadAllBytes(path)); }
+        catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException) { return null; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { throw new VaultException("read", e); }
+        catch (System.Security.Cryptography.CryptographicException e) { throw new VaultException("key2_unreadable", e); }
+        try
+        {
+            var o = JsonNode.Parse(json) as JsonObject ?? throw new FormatException();
+            return SyncRelay.Str(o, "mode") == "local" ? ReadLocal(o) : ReadPhone(o);
+        }
+        catch (Exception e) when (e is System.Text.Json.JsonException or FormatException or InvalidOperationException)
+        {
+            throw new VaultException("key2_unreadable", e);
+        }
+        finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(json); }
+    }
+
+    // A phone file holds all three wraps, or once the phone was removed only PIN + recovery code
+    // and no phone.
+    private static VaultKeyFile ReadPhone(JsonObject o)
+    {
+        if (SyncRelay.Long(o, "v", 0) != 1) throw new FormatException();
+        string vaultId = SyncRelay.Str(o, "vaultId") ?? "";
+        byte[] salt = LinkCrypto.B64uDecode(SyncRelay.Str(o, "pinSalt"));
+        int iter = (int)SyncRelay.Long(o, "iter", 0);
+        byte[] verifier = LinkCrypto.B64uDecode(SyncRelay.Str(o, "pinVerifier"));
+        string phoneDev = SyncRelay.Str(o, "phoneDev") ?? "";
+        string phoneName = SyncRelay.Str(o, "phoneName") ?? "";
+
+        var wraps = new Dictionary<string, string>(StringComparer.Ordinal);
+        if (o["wraps"] is JsonObject w)
+            foreach (string pair in Vault2fCrypto.Pairs) { string? s = SyncRelay.Str(w, pair); if (!string.IsNullOrEmpty(s)) wraps[pair] = s; }
+        bool removed = !wraps.ContainsKey("pin+phone");
+
+        if (vaultId.Length != 22 || salt.Length != 16 || iter < MinIter || iter > MaxIter || verifier.Length != 16 ||
+            !wraps.ContainsKey("pin+rec") || (removed ? wraps.Count != 1 : wraps.Count != 3 || phoneDev.Length != 22) ||
+            phoneName.Length > 64)
+            throw new FormatException();
+
+        string rekeyDue = SyncRelay.Str(o, "rekeyDue") ?? "";
+        if (rekeyDue.Length > 0 && !ReasonShape.IsMatch(rekeyDue)) rekeyDue = "unknown";
+
+        return new VaultKeyFile(vaultId, salt, iter, verifier, phoneDev, phoneName,
+            (int)SyncRelay.Long(o, "fails", 0), SyncRelay.Long(o, "until", 0), wraps)
+        { RekeyDue = rekeyDue }.WithCommon(o);
+    }
+
     // A local file with a short salt, a missing wrap or an unknown binding must not parse.
     private static VaultKeyFile ReadLocal(JsonObject o)
     {

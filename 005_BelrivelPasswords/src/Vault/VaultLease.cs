@@ -75,7 +75,7 @@ public sealed class VaultLease
         // The send time, not the reply time, starts the clock, so a slow reply cannot stretch the
         // local grace past the server TTL.
         lock (_gate) { _leaseId = id; _lastOk = _lastTry = sent; }
-        return new(LeaseStart.Ok);
+        return new(LeaseStart.Acquired);
     }
 
     // Administrative revoke; returns the holder and expiry the server reports.

@@ -36,7 +36,7 @@ public static class VaultService
             new SyncClientVaultGroup(SyncService.Client),
             Environment.MachineName,
             log: m => AppLog.Write("vault", m),
-            onRevoked: reason => { LastLockReason = reason; LockOnUi(); });
+            lockNow: reason => { LastLockReason = reason; LockOnUi(); });
 
     /// <summary>Why the Vault locked itself, if it did.</summary>
     public static string? LastLockReason { get; private set; }
@@ -174,7 +174,7 @@ public static class VaultService
             _ => "Some items in your Vault cannot be opened with its current key (damaged, or changed outside Belrivel), so they cannot move to a new key.",
         },
         "disk_full" when s.LastRekeySpace is { } sp =>
-            $"The drive needs about {FormatSize(sp.Need)} free for a second copy of your Vault while it gets its new key; {FormatSize(sp.Have)} is free. Free some space, then try again.",
+            $"The drive needs about {FormatSize(sp.NeedBytes)} free for a second copy of your Vault while it gets its new key; {FormatSize(sp.FreeBytes)} is free. Free some space, then try again.",
         "disk_full" => Describe(reason) + " Free some space, then try again.",
         "verify" => "Belrivel could not check the new copies it wrote, so it kept the current key.",
         "write" or "read" => "A Vault file is in use by another program, or the disk is full. Try again in a moment.",

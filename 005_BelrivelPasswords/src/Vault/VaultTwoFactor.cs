@@ -172,7 +172,7 @@ public sealed class VaultTwoFactor
     {
         // Only a successful enrolment reply carrying a phone key is accepted, and only for an
         // enrol request.
-        if (reply.Kind != PhoneReplyKind.Ok || reply.KPhone == null || req.Op != "enrol")
+        if (reply.Kind != PhoneReplyKind.Granted || reply.KPhone == null || req.Op != "enrol")
             throw new VaultException("bad_enrolment");
         SecretBytes kp = SecretBytes.Copy(reply.KPhone.Bytes);
         // Values are captured now so that the deferred open does not read req or reply after this
@@ -186,7 +186,7 @@ public sealed class VaultTwoFactor
     /// the gate). Prompt or non-TTY callers must never invoke this — that is F4.</summary>
     public string ReplacePhone(VaultPhoneRequest req, PhoneReply reply)
     {
-        if (reply.Kind != PhoneReplyKind.Ok || reply.KPhone == null || req.Op != "enrol")
+        if (reply.Kind != PhoneReplyKind.Granted || reply.KPhone == null || req.Op != "enrol")
             throw new VaultException("bad_enrolment");
         return _session.ReplacePhone(req.VaultId, reply.KPhone.Bytes, reply.Dev,
             _group.NameOf(reply.Dev));
@@ -211,7 +211,7 @@ public sealed class VaultTwoFactor
     public Task<OpenResult> ConvertToPhoneAsync(SecretBytes kPin, VaultPhoneRequest req,
         PhoneReply reply, CancellationToken ct)
     {
-        if (reply.Kind != PhoneReplyKind.Ok || reply.KPhone == null || req.Op != "enrol")
+        if (reply.Kind != PhoneReplyKind.Granted || reply.KPhone == null || req.Op != "enrol")
             throw new VaultException("bad_enrolment");
         SecretBytes kp = SecretBytes.Copy(reply.KPhone.Bytes);
         SecretBytes pin = SecretBytes.Copy(kPin.Bytes);

@@ -74,7 +74,7 @@ public sealed class UninstallWindow : SetupWindowBase
                 // the network has its own DNS back) before the files disappear.
                 // Whatever could not be undone is carried to the done screen
                 // instead of being lost with the installer window.
-                leftover = (await Shield.WebShield.UndoForUninstallAsync()).Errors;
+                leftover = (await Shield.WebShield.UndoForUninstallAsync()).message;
                 if (leftover.Length > 0) Core.Log.Write("setup", "uninstall: Windows changes left behind - user told: " + leftover.Replace('\n', ' '));
             }
             catch (Exception ex)

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using Belrivel.Core;
 using Belrivel.Core.Theme;
+using ThemeMode = Belrivel.Core.Theme.ThemeMode;
 using Microsoft.Win32;
 
 namespace Belrivel.App.Pages;

@@ -20,6 +20,8 @@ public sealed class NotABackupException : VaultBackupException
 
 public sealed class NewerVersionException : VaultBackupException
 {
+    public NewerVersionException(int version) : base($"This backup was made by a newer version (format {version})") { Version = version; }
+
     public int Version { get; }
 }
 
