@@ -17,12 +17,9 @@ internal sealed class PopupsView : UserControl
         explain.TextWrapping = TextWrapping.Wrap;
         _summary.TextWrapping = TextWrapping.Wrap;
         var on = Ui.Check("Block pop-ups from the ticked apps", PopupGuard.Enabled, v => { PopupGuard.Enabled = v; Render(); }, "Belrivel.Body");
-        var links = Ui.Wrap(
-            Ui.Margin(Ui.Link("Open Windows notification settings", () => Ui.Open("ms-settings:notifications")), right: 16),
-            Ui.Link("Refresh", Render));
         Content = Ui.Stack(
             Ui.Card(Ui.Stack(Ui.Text("Pop-up blocking", "Belrivel.CardTitle"), Ui.Margin(explain, 0, 4, 0, 8), on,
-                Ui.Margin(_summary, 0, 6, 0, 0), Ui.Margin(links, 0, 8, 0, 0))),
+                Ui.Margin(_summary, 0, 6, 0, 0))),
             Ui.Card(_list));
         Loaded += (_, _) => Render();
     }

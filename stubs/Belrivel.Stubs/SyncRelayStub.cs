@@ -21,6 +21,7 @@ public sealed class SyncRelayStub
     private const long BoxTtlS = 15 * 60;
     private const long InviteTtlS = 10 * 60;
     private const int MaxLeaseTtl = 300;
+    private const int MaxMembers = 10;
 
     private sealed class Device
     {
@@ -90,7 +91,7 @@ public sealed class SyncRelayStub
                 var text = Str(body, "body");
                 if (text is null || text.Length > MaxBoxBody) return Err("bad_request");
                 if (!_boxes.TryGetValue(jid, out var box)) _boxes[jid] = box = new Box { Created = Now };
-                if (box.Msgs.Count >= MaxBoxMsgs) return Err("inbox_full");
+                if (box.Msgs.Count >= MaxBoxMsgs) return Err("mbox_full");
                 box.Msgs.Add((++box.Next, text));
                 return Ok(new JsonObject { ["id"] = box.Next });
             case "mbox_poll":
@@ -170,7 +171,8 @@ public sealed class SyncRelayStub
                 var gid = Str(req, "groupId") ?? "";
                 var token = Str(req, "token") ?? "";
                 if (!_invites.TryGetValue(token, out var inv) || inv.Group != gid || !_groups.TryGetValue(gid, out var join))
-                    return Err("bad_invite");
+                    return Err("bad_token");
+                if (dev.Group != gid && join.Members.Count >= MaxMembers) return Err("group_full");
                 _invites.Remove(token);
                 if (dev.Group != gid) { Leave(dev); Enter(dev, join); }
                 return Ok();

@@ -17,6 +17,8 @@ public static class UpiCollectScam
     private static readonly Regex Collect = new(@"\b(collect request|payment request|money request|request(ed)? (for )?(money|payment)|approve (the |this |that )?(request|payment|collect))\b", I);
     // A UPI PIN only ever sends money, so any PIN step "to receive" is the trick itself.
     private static readonly Regex PinToReceive = new(@"\b(enter|put|type|use)\b.{0,25}\bpin\b.{0,40}\b(receive|get|credit|claim|accept)|\b(receive|get|credit|claim|accept)\b.{0,40}\b(enter|put|type|use)\b.{0,25}\bpin\b", I);
+    // "You never need to enter your UPI PIN to receive money" is the bank's own warning, not the trick.
+    private static readonly Regex NegatedPin = new(@"\b(never|no need to|(do not|don'?t|not) (need|have|required) to)\s+(need to\s+)?(enter|put|type|use)\b", I);
     private static readonly Regex QrToReceive = new(@"\bscan\b.{0,30}\bqr\b.{0,40}\b(receive|get|claim|credit)\b", I);
     private static readonly Regex Lure = new(@"\b(cashback|refund|reward|prize|won|winner|lottery|receive|credited|bonus)\b", I);
     private static readonly Regex Mistake = new(@"\b(by mistake|mistakenly|wrongly|accidentally|by error|wrong (number|upi|account|transfer))\b", I);
@@ -27,7 +29,7 @@ public static class UpiCollectScam
     public static UpiSignal? Check(string text)
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
-        if (PinToReceive.IsMatch(text) && (Upi.IsMatch(text) || Collect.IsMatch(text) || Lure.IsMatch(text)))
+        if (PinToReceive.IsMatch(NegatedPin.Replace(text, " ")) && (Upi.IsMatch(text) || Collect.IsMatch(text) || Lure.IsMatch(text)))
             return new(5, "Asks for your UPI PIN to receive money - a UPI PIN only ever sends money", true);
         if (QrToReceive.IsMatch(text))
             return new(5, "Asks you to scan a QR code to receive money - scanning a QR code only ever pays", true);

@@ -34,6 +34,7 @@ internal sealed class SafeBrowserWindow : Window
     private string? _dir;
     private string? _pending;
     private bool _checking;
+    private bool _closed;
 
     public SafeBrowserWindow(SafeSite? site, string url)
     {
@@ -92,6 +93,7 @@ internal sealed class SafeBrowserWindow : Window
         Loaded += async (_, _) => await StartAsync();
         Closed += (_, _) =>
         {
+            _closed = true;
             _remoteCheck.Stop();
             _web.Dispose();
             if (_dir is not null) SafePaySession.DeleteLater(_dir);
@@ -103,6 +105,8 @@ internal sealed class SafeBrowserWindow : Window
     private async Task StartAsync()
     {
         await CheckRemoteAsync();
+        // Closed while the first check ran: no timer or profile folder for a window that is gone.
+        if (_closed) return;
         _remoteCheck.Start();
         try
         {

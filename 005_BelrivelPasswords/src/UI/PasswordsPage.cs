@@ -26,6 +26,8 @@ internal sealed class PasswordsPage : UserControl
     // Key of the last Link draw; the service raises Changed on every poll, and an unchanged key
     // leaves the buttons (and focus) where they are.
     private string _drawnKey = "";
+    // The service keeps its last notice; it is shown during one visit of the page, not on every one after.
+    private static DateTime _noticeSeen;
 
     private readonly TextBox _email = VUi.Box("E-mail address to check");
     private readonly PasswordBox _password = VUi.Pw("Password to check");
@@ -67,6 +69,7 @@ internal sealed class PasswordsPage : UserControl
         LinkService.PageClosed();
         _tick.Stop();
         _password.Clear();
+        if (LinkService.Notice is { } seen) _noticeSeen = seen.At;
     }
 
     /// <summary>Raised on a background thread.</summary>
@@ -126,7 +129,7 @@ internal sealed class PasswordsPage : UserControl
             _ => "Belrivel.TextMuted",
         });
         _link.Children.Add(state);
-        if (LinkService.Notice is { } notice)
+        if (LinkService.Notice is { } notice && notice.At != _noticeSeen)
             _link.Children.Add(VUi.Colored(VUi.Txt(notice.Text, "Belrivel.Body"), "Belrivel.Warning"));
 
         if (logins.Count > 0)
@@ -271,7 +274,6 @@ internal sealed class PasswordsPage : UserControl
             ShowLinkStatus(!changed ? $"\"{item.DisplayTitle}\" is already in your Vault."
                 : updated ? $"Updated \"{item.DisplayTitle}\" in your Vault. Its old password is kept in its password history."
                 : $"Saved \"{item.DisplayTitle}\" in your Vault.", "Belrivel.Safe");
-            Analytics.Event("link_login_saved");
         }
         catch (VaultException e) { ShowLinkStatus(VaultService.Describe(e.Reason)); }
         catch (SyncFormatException) { ShowLinkStatus("Something in this login is too long to save."); }

@@ -123,6 +123,7 @@ internal sealed class VaultFilesTab : VaultTab
         text.Children.Add(name);
         text.Children.Add(VUi.Txt($"{VaultFileOps.TypeLabel(f)} · {VUi.Size(f.Size)} · added {VUi.Day(f.Added)}", "Belrivel.Muted"));
         var tags = VTags.Chips(f.Tags);
+        if (tags != null) tags.Margin = new Thickness(0, 6, 0, 0);
         if (tags != null) text.Children.Add(tags);
 
         var info = new DockPanel();

@@ -35,7 +35,8 @@ public static class DirectSetup
         {
             DirectInstall.StopRunningCopies(TimeSpan.FromSeconds(10));
             bool ok = DirectInstall.ApplyStagedSelf(out var error);
-            if (!ok) Log.Write("update", "staged update not applied: " + error);
+            // Dropped on failure, so the installed copy does not start it again at once.
+            if (!ok) { Log.Write("update", "staged update not applied: " + error); DirectInstall.DiscardStaged(error); }
             DirectInstall.LaunchInstalled(background ? "--background" : "");
             return ok ? 0 : 1;
         }
@@ -52,6 +53,11 @@ public static class DirectSetup
                     if (DirectInstall.LaunchRollback(background)) return 0;
                     break;
             }
+            // A verified update waiting beside this copy takes over at this start; a second start
+            // while Belrivel runs only wakes the running copy.
+            if (DirectInstall.PendingStaged != null && DirectInstall.StagedHashMatches() && !DirectInstall.AnotherInstalledCopyRunning()
+                && DirectInstall.Launch(DirectInstall.StagedExe, background ? ["--background"] : [], "start the update"))
+                return 0;
             return null;
         }
 

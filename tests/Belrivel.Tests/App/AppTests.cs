@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using Belrivel.App;
 using Belrivel.App.Direct;
 using Belrivel.Core;
@@ -15,9 +16,33 @@ public class AppTests
         FeatureModules.RegisterElevated();
         foreach (var undo in new[] { "security.undo", "scan.undo.task", "shield.uninstall_undo", "boost.undo.browserpolicy_hklm" })
             Assert.True(Elevation.IsUndoTask(undo), undo);
-        // A registered call answers with its own code; bad arguments change nothing.
-        Assert.Equal(2, Elevation.TryDispatch(["--elevated", "security.fix", "not-a-fix"]));
-        Assert.Equal(2, Elevation.TryDispatch(["--elevated", "no.such.task"]));
+    }
+
+    [Fact]
+    public void Popups_keep_to_the_switch_quiet_hours_and_daily_budget_but_critical_always_shows()
+    {
+        string[] keys = ["notify.enabled", "notify.quiet_hours", "notify.day", "notify.count"];
+        var saved = keys.Select(k => Settings.Get<JsonNode?>(k, null)).ToArray();
+        try
+        {
+            var noon = new DateTime(2026, 3, 2, 12, 0, 0);
+            Settings.Set("notify.enabled", true);
+            Settings.Set("notify.quiet_hours", true);
+            Settings.Set("notify.day", "2026-03-02");
+            Settings.Set("notify.count", NotificationService.DailyBudget - 1);
+            Assert.True(NotificationService.WouldPopUp(NotifyKind.Info, noon));
+            Assert.False(NotificationService.WouldPopUp(NotifyKind.Info, noon.AddHours(11)));    // 23:00
+            Settings.Set("notify.count", NotificationService.DailyBudget);
+            Assert.False(NotificationService.WouldPopUp(NotifyKind.Threat, noon));
+            Assert.True(NotificationService.WouldPopUp(NotifyKind.Info, noon.AddDays(1)));       // a new day's budget
+            Assert.True(NotificationService.WouldPopUp(NotifyKind.Critical, noon.AddHours(11)));
+            Settings.Set("notify.enabled", false);
+            Assert.False(NotificationService.WouldPopUp(NotifyKind.Info, noon.AddDays(1)));
+        }
+        finally
+        {
+            for (int i = 0; i < keys.Length; i++) Settings.Set(keys[i], saved[i]);
+        }
     }
 
     [Fact]

@@ -51,6 +51,17 @@ public class BoostRuleTests
     }
 
     [Fact]
+    public void Boosts_spare_browsers_and_call_apps_and_automatic_cleanup_needs_no_administrator()
+    {
+        Assert.True(ProtectedApps.IsCallOrBrowser(" Zoom.EXE "));
+        Assert.True(ProtectedApps.IsCallOrBrowser("msedgewebview2"));
+        Assert.False(ProtectedApps.IsCallOrBrowser("Zoom.bat"));
+        Assert.False(ProtectedApps.IsCallOrBrowser("notepad"));
+
+        Assert.Equal(["user_temp", "browser_cache", "thumbnails", "shader_cache"], AutoCleanup.SafeIds);
+    }
+
+    [Fact]
     public async Task Health_check_counts_issues_from_attention_up_and_keeps_the_security_group_last()
     {
         var rep = new HealthReport();

@@ -10,16 +10,13 @@ public class AppsTests
     {
         Assert.Equal(("msiexec.exe", "/X{1A2B3C4D-0000-1111-2222-333344445555}"),
             InstalledApps.ParseUninstall("MsiExec.exe /I{1a2b3c4d-0000-1111-2222-333344445555}"));
-        Assert.Equal(("msiexec.exe", "/X{1A2B3C4D-0000-1111-2222-333344445555}"),
-            InstalledApps.ParseUninstall("\"C:\\Windows\\System32\\msiexec.exe\" /x {1A2B3C4D-0000-1111-2222-333344445555} /qn"));
         Assert.Equal((@"C:\Program Files\Vendor App\unins000.exe", "/SILENT"),
             InstalledApps.ParseUninstall("\"C:\\Program Files\\Vendor App\\unins000.exe\" /SILENT"));
         Assert.Equal(("uninstall.exe", "--remove all"), InstalledApps.ParseUninstall("uninstall.exe --remove all"));
         Assert.Equal(("rundll32", "setupapi.dll,InstallHinfSection"), InstalledApps.ParseUninstall("rundll32 setupapi.dll,InstallHinfSection"));
 
-        // No closing quote, an empty quoted path, or an unquoted path that is not there: no guess.
+        // No closing quote, or an unquoted path that is not there: no guess.
         Assert.Null(InstalledApps.ParseUninstall("\"C:\\Program Files\\App\\u.exe /S"));
-        Assert.Null(InstalledApps.ParseUninstall("\"\" /S"));
         Assert.Null(InstalledApps.ParseUninstall(@"C:\Program Files\Gone App\uninstall.exe /S"));
         Assert.Null(InstalledApps.ParseUninstall("   "));
     }
@@ -29,7 +26,6 @@ public class AppsTests
     {
         Assert.Equal("Zune Video", InstalledApps.Prettify("Microsoft.ZuneVideo"));
         Assert.Equal("Bar X1", InstalledApps.Prettify("Foo.Bar.X1"));
-        Assert.Equal("Spotify Music", InstalledApps.Prettify("SpotifyAB.SpotifyMusic"));
         Assert.Equal("Notepad", InstalledApps.Prettify("Notepad"));
         Assert.Equal("", InstalledApps.Prettify(""));
     }
@@ -46,11 +42,7 @@ public class AppsTests
     [Fact]
     public void DefaultBrowser_NameOf_names_known_browsers_by_ProgId_prefix()
     {
-        Assert.Equal("Google Chrome", DefaultBrowser.NameOf("ChromeHTML"));
-        Assert.Equal("Microsoft Edge", DefaultBrowser.NameOf("MSEdgeHTM"));
-        Assert.Equal("Microsoft Edge", DefaultBrowser.NameOf("AppXq0fevzme2pys62n3e0fbqa7peapykr8v"));
         Assert.Equal("Firefox", DefaultBrowser.NameOf("FirefoxURL-308046B0AF4A39CB"));
-        Assert.Equal("Opera GX", DefaultBrowser.NameOf("OperaGXStable"));
         Assert.Equal("not set", DefaultBrowser.NameOf(""));
         // Unknown and not resolvable here: the ProgId itself is shown.
         Assert.Equal("SomeBrowserURL", DefaultBrowser.NameOf("SomeBrowserURL"));

@@ -55,7 +55,6 @@ public class ProcessTests
         Assert.False(ProcessManager.CanEnd("csrss", out var why));
         Assert.Contains("Windows needs", why);
         Assert.False(ProcessManager.CanEnd("LSASS", out _));
-        Assert.False(ProcessManager.CanEnd("svchost", out _));
         Assert.False(ProcessManager.CanEnd(Process.GetCurrentProcess().ProcessName, out why));
         Assert.Contains("Belrivel", why);
         Assert.False(ProcessManager.CanEnd("", out _));

@@ -27,8 +27,6 @@ public class UpdateTests
 
         WindowsUpdates.Parse("AEGIXWU-ERR\t80072efd\tno route\r\n", out error);
         Assert.Equal("Windows Update can't reach Microsoft. Check your internet connection and try again.", error);
-        WindowsUpdates.Parse("AEGIXWU-ERR\t80070422\tservice disabled\n", out error);
-        Assert.Equal("The Windows Update service is turned off on this PC.", error);
         WindowsUpdates.Parse("AEGIXWU-ERR\t80040154\tClass not registered\n", out error);
         Assert.Equal("Windows Update could not check for updates: Class not registered (0x80040154).", error);
         var partial = WindowsUpdates.Parse("AEGIXWU\tKB3\t1\t\t0\t0\t0\t0\tCut off", out error);

@@ -86,6 +86,14 @@ public class CoreTests
     }
 
     [Fact]
+    public void Admin_store_takes_plain_file_names_only()
+    {
+        Assert.True(AdminBackup.IsSafeName("dns-backup_1.json"));
+        foreach (var bad in new[] { "", "..", "a\\b" })
+            Assert.False(AdminBackup.IsSafeName(bad), bad);
+    }
+
+    [Fact]
     public void Remote_tools_are_found_by_process_name_in_any_case()
     {
         var found = RemoteTools.RunningIn(new HashSet<string>(["explorer", "AnyDesk", "tv_x64"], StringComparer.OrdinalIgnoreCase));

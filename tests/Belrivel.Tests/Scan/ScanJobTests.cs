@@ -26,7 +26,8 @@ public class ScanJobTests
         try
         {
             var progress = new Collect();
-            var options = new ScanOptions { StartDefenderScan = false, ReadDefenderHistory = false, FileBudget = TimeSpan.FromSeconds(2) };
+            // No time for the file sweep: it would walk the machine's own home and temp folders (it has its own test below).
+            var options = new ScanOptions { StartDefenderScan = false, ReadDefenderHistory = false, FileBudget = TimeSpan.Zero };
             var r = await ScanEngine.RunAsync(options, progress, CancellationToken.None);
 
             Assert.False(r.Cancelled);

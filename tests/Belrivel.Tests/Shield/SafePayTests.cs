@@ -71,7 +71,8 @@ public class SafePayTests
         File.WriteAllText(Path.Combine(a, "Cookies"), "x");
         SafePaySession.DeleteLater(a);
         SafePaySession.DeleteLater(b);
-        for (int i = 0; i < 50 && (Directory.Exists(a) || Directory.Exists(b)); i++) await Task.Delay(100);
+        // DeleteLater retries for ~30 s; wait that long at most.
+        for (int i = 0; i < 350 && (Directory.Exists(a) || Directory.Exists(b)); i++) await Task.Delay(100);
         Assert.False(Directory.Exists(a));
         Assert.False(Directory.Exists(b));
     }

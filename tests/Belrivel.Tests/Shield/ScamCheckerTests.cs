@@ -28,6 +28,8 @@ public class ScamCheckerTests
         var mistake = ScamAnalyzer.Check("Hello, I sent 3000 to your number by mistake, please send it back.");
         Assert.Equal(Verdict.Suspicious, mistake.Verdict);
         Assert.Null(UpiCollectScam.Check("Lunch at 1? I will send the photos back tonight."));
+        // The bank's own warning is not the trick it warns about.
+        Assert.Null(UpiCollectScam.Check("Never share your UPI PIN. You do not need to enter your UPI PIN to receive money. - SBI"));
     }
 
     [Fact]

@@ -18,7 +18,7 @@ internal sealed class TestVault : IDisposable
     {
         Dir = Directory.CreateTempSubdirectory("belrivel-vault-").FullName;
         Session = new VaultSession(Dir, new MemoryKeyStore(RandomNumberGenerator.GetBytes(32)),
-            now: () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), attempts: new NoAttempts());
+            now: () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), attempts: new MemoryAttemptMirror());
         Call("OpenEnrolled", _dek.ToArray(), RandomNumberGenerator.GetBytes(32), null);
         Assert.Equal(VaultState.Unlocked, Session.State);
     }
@@ -39,12 +39,5 @@ internal sealed class TestVault : IDisposable
     {
         Session.Lock();
         Directory.Delete(Dir, true);
-    }
-
-    private sealed class NoAttempts : IAttemptMirror
-    {
-        public AttemptState? Get(string vaultId) => null;
-        public void Set(string vaultId, AttemptState s) { }
-        public void Remove(string vaultId) { }
     }
 }
