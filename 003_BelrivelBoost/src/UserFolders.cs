@@ -42,11 +42,12 @@ internal static class UserFolders
     /// </summary>
     public static IReadOnlyList<string> WithoutNested(IEnumerable<string> roots)
     {
-        var all = roots.Select(r => r.TrimEnd('\\')).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        // A drive root keeps its backslash: "C:" would name the current folder on drive C.
+        var all = roots.Select(r => r.Length > 3 ? r.TrimEnd('\\') : r).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         // The match requires o followed by a backslash, so "C:\Users\a" does not swallow its
         // sibling "C:\Users\ab". An exact duplicate was already removed by Distinct.
         return all.Where(r => !all.Any(o => !o.Equals(r, StringComparison.OrdinalIgnoreCase) &&
-                                            r.StartsWith(o + "\\", StringComparison.OrdinalIgnoreCase)))
+                                            r.StartsWith(o.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)))
                   .ToList();
     }
 }

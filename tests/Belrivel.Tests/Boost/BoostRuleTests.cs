@@ -1,6 +1,5 @@
 using System.Text;
 using Belrivel.Boost;
-using Belrivel.Core;
 
 namespace Belrivel.Tests.Boost;
 
@@ -59,21 +58,5 @@ public class BoostRuleTests
         Assert.False(ProtectedApps.IsCallOrBrowser("notepad"));
 
         Assert.Equal(["user_temp", "browser_cache", "thumbnails", "shader_cache"], AutoCleanup.SafeIds);
-    }
-
-    [Fact]
-    public async Task Health_check_counts_issues_from_attention_up_and_keeps_the_security_group_last()
-    {
-        var rep = new HealthReport();
-        foreach (var s in new[] { Severity.Good, Severity.Info, Severity.Concern, Severity.Attention, Severity.Warn, default })
-            rep.Groups.Add(new HealthGroup { Severity = s });
-        Assert.Equal(2, rep.Issues);
-
-        using var cts = new CancellationTokenSource();
-        cts.Cancel();
-        var stopped = await HealthCheck.RunAsync(new Progress<string>(), cts.Token);
-        Assert.True(stopped.Cancelled);
-        Assert.Equal("security", Assert.Single(stopped.Groups).Id);
-        Assert.Equal(1, stopped.Issues);
     }
 }

@@ -1,43 +1,24 @@
+using System.Text.Json.Nodes;
 using Belrivel.Boost;
 using Belrivel.Core;
 
 namespace Belrivel.Tests.Boost;
 
-/// <summary>Jobs that point process-wide settings (TMPDIR, HOME, the change journal) at a temp
-/// folder, so they run alone.</summary>
+/// <summary>Jobs that point process-wide settings (TMPDIR, HOME, the change journal, settings.json) at a
+/// temp folder or change them, so they run alone.</summary>
 [Collection("Boost environment")]
-public class StorageEnvironmentTests
+public class BoostEnvironmentTests
 {
-    [Fact]
-    public async Task Deep_cleanup_estimates_and_cleans_a_category_folder_without_following_links()
+    /// <summary>Runs the body with TMPDIR on an empty root/temp and the change journal in root.</summary>
+    private static async Task InSandbox(Func<string, Task> body)
     {
-        var root = Directory.CreateTempSubdirectory("boost-clean").FullName;
-        var temp = Directory.CreateDirectory(Path.Combine(root, "temp")).FullName;
-        var outside = Directory.CreateDirectory(Path.Combine(root, "outside")).FullName;
-        File.WriteAllBytes(Path.Combine(temp, "a.tmp"), new byte[1000]);
-        Directory.CreateDirectory(Path.Combine(temp, "sub", "deeper"));
-        File.WriteAllBytes(Path.Combine(temp, "sub", "deeper", "b.tmp"), new byte[500]);
-        File.WriteAllBytes(Path.Combine(outside, "keep.txt"), new byte[300]);
-        Directory.CreateSymbolicLink(Path.Combine(temp, "link"), outside);
-
+        var root = Directory.CreateTempSubdirectory("boost-env").FullName;
         var oldTmp = Environment.GetEnvironmentVariable("TMPDIR");
-        Environment.SetEnvironmentVariable("TMPDIR", temp);   // the user_temp category's folder
+        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(root, "temp")).FullName);
         SystemChanges.FilePathOverride = Path.Combine(root, "changes.json");
         SystemChanges.IsElevatedOverride = false;
         SystemChanges.ResetForTests();
-        try
-        {
-            var est = Assert.Single(await CleanupEngine.EstimateAsync(["user_temp"], null, default));
-            Assert.Equal((1500L, 2, true), (est.Bytes, est.Files, est.Available));
-            Assert.Same(est, CleanupEngine.LastEstimates["user_temp"]);
-
-            var r = await CleanupEngine.CleanAsync(["user_temp"], null, default, "Test clean");
-            Assert.Equal((1500L, 2, 0, false), (r.FreedBytes, r.FilesDeleted, r.FilesSkipped, r.Cancelled));
-            Assert.False(Directory.Exists(Path.Combine(temp, "sub")));          // emptied sub-folders go
-            Assert.True(Directory.Exists(temp));                                  // the folder itself stays
-            Assert.True(File.Exists(Path.Combine(outside, "keep.txt")));          // the link is not followed
-            Assert.Contains(SystemChanges.All(), c => c.Area == Journal.AreaCleanup && c.Title == "Test clean");
-        }
+        try { await body(root); }
         finally
         {
             Environment.SetEnvironmentVariable("TMPDIR", oldTmp);
@@ -49,13 +30,35 @@ public class StorageEnvironmentTests
     }
 
     [Fact]
-    public async Task Downloads_are_sorted_into_kind_folders_and_the_move_is_undone()
+    public Task Deep_cleanup_estimates_and_cleans_a_category_folder_without_following_links() => InSandbox(async root =>
+    {
+        var temp = Path.Combine(root, "temp");   // the user_temp category's folder
+        var outside = Directory.CreateDirectory(Path.Combine(root, "outside")).FullName;
+        File.WriteAllBytes(Path.Combine(temp, "a.tmp"), new byte[1000]);
+        Directory.CreateDirectory(Path.Combine(temp, "sub", "deeper"));
+        File.WriteAllBytes(Path.Combine(temp, "sub", "deeper", "b.tmp"), new byte[500]);
+        File.WriteAllBytes(Path.Combine(outside, "keep.txt"), new byte[300]);
+        Directory.CreateSymbolicLink(Path.Combine(temp, "link"), outside);
+
+        var est = Assert.Single(await CleanupEngine.EstimateAsync(["user_temp"], null, default));
+        Assert.Equal((1500L, 2, true), (est.Bytes, est.Files, est.Available));
+        Assert.Same(est, CleanupEngine.LastEstimates["user_temp"]);
+
+        var r = await CleanupEngine.CleanAsync(["user_temp"], null, default, "Test clean");
+        Assert.Equal((1500L, 2, 0, false), (r.FreedBytes, r.FilesDeleted, r.FilesSkipped, r.Cancelled));
+        Assert.False(Directory.Exists(Path.Combine(temp, "sub")));          // emptied sub-folders go
+        Assert.True(Directory.Exists(temp));                                  // the folder itself stays
+        Assert.True(File.Exists(Path.Combine(outside, "keep.txt")));          // the link is not followed
+        Assert.Contains(SystemChanges.All(), c => c.Area == Journal.AreaCleanup && c.Title == "Test clean");
+    });
+
+    [Fact]
+    public Task Downloads_are_sorted_into_kind_folders_and_the_move_is_undone_from_the_journal() => InSandbox(async root =>
     {
         _ = AppPaths.Root;   // fixed before HOME moves
-        var home = Directory.CreateTempSubdirectory("boost-home").FullName;
-        var dl = Directory.CreateDirectory(Path.Combine(home, "Downloads")).FullName;
+        var dl = Directory.CreateDirectory(Path.Combine(root, "home", "Downloads")).FullName;
         var oldHome = Environment.GetEnvironmentVariable("HOME");
-        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("HOME", Path.Combine(root, "home"));
         string? journal = null;
         try
         {
@@ -83,21 +86,75 @@ public class StorageEnvironmentTests
             Assert.True(File.Exists(Path.Combine(dl, "Installers", "setup.exe")));
             Assert.Equal(2, list.CreatedFolders.Count);
 
+            // Filed as the Downloads view files it, undone as Settings > System changes undoes it.
             journal = ToolboxJournal.SaveMoveList(list);
-            Assert.True(ToolboxJournal.UndoDownloadsMoveList([journal!]));
+            Journal.RegisterAll();
+            Journal.Record(Journal.AreaStorage, "Sorted", "", "boost.undo.downloads_move", [journal!]);
+            Journal.Record(Journal.AreaStorage, "Sorted", "", "boost.undo.downloads_move", ["../" + journal]);
+            var rows = SystemChanges.All();
+            Assert.True(await SystemChanges.UndoAsync(rows[0].Id));
             Assert.Equal("report.pdf", File.ReadAllText(Path.Combine(dl, "report.pdf")));
             Assert.True(File.Exists(Path.Combine(dl, "photo.JPG")) && File.Exists(Path.Combine(dl, "setup.exe")));
             Assert.False(Directory.Exists(Path.Combine(dl, "Pictures")));          // created by the run, empty again
             Assert.Equal(["report.pdf"], Directory.GetFiles(Path.Combine(dl, "Documents")).Select(Path.GetFileName));
-            Assert.True(ToolboxJournal.UndoDownloadsMoveList([journal!]));         // a second undo finds them back
-            Assert.False(ToolboxJournal.UndoDownloadsMoveList(["../" + journal]));
+            Assert.False(await SystemChanges.UndoAsync(rows[1].Id));               // a name outside the move lists
         }
         finally
         {
             Environment.SetEnvironmentVariable("HOME", oldHome);
             if (journal != null) File.Delete(Path.Combine(AppPaths.For("boost"), "downloads_moves", journal));
-            Directory.Delete(home, true);
         }
+    });
+
+    [Fact]
+    public Task Health_check_turns_smart_boost_on_from_its_group() => InSandbox(async _ =>
+    {
+        var was = SmartBoost.Enabled;
+        SmartBoost.Enabled = false;
+        try
+        {
+            var rep = await HealthCheck.RunAsync(new Progress<string>(), default);
+            Assert.False(rep.Cancelled);
+            Assert.Equal("security", rep.Groups[^1].Id);
+            var smart = Assert.Single(rep.Groups, g => g.Id == "smart");
+            Assert.Equal("Turn on", smart.ProceedLabel);
+            var issues = rep.Issues;
+            await smart.Proceed!(new Progress<string>(), default);
+            Assert.True(SmartBoost.Enabled);
+            Assert.Equal((Severity.Good, null, issues - 1), (smart.Severity, smart.Proceed, rep.Issues));
+        }
+        finally { SmartBoost.Enabled = was; }
+    });
+
+    [Fact]
+    public Task Temp_files_card_is_good_then_offers_a_clean_over_a_big_temp_folder() => InSandbox(async root =>
+    {
+        var source = new BoostProtectionSource();
+        async Task<ProtectionItem> Card() => Assert.Single(await source.CheckAsync(default), i => i.Id == "boost.temp");
+        File.WriteAllBytes(Path.Combine(root, "temp", "a.tmp"), new byte[1000]);
+        var card = await Card();
+        Assert.Equal((Severity.Good, null), (card.Severity, card.FixLabel));
+
+        using (var big = File.Create(Path.Combine(root, "temp", "big.tmp")))
+            big.SetLength(1L << 30);   // 1 GB, sparse: it takes no disk space
+        card = await Card();
+        Assert.Equal((Severity.Notice, "Clean"), (card.Severity, card.FixLabel));
+        Assert.NotNull(card.Fix);
+    });
+
+    [Fact]
+    public void Pop_up_blocking_keeps_its_switch_in_settings()
+    {
+        // Blocking an app is not run here: SetBlocked asks the guard's WPF timer, which Linux lacks.
+        var was = PopupGuard.Enabled;
+        try
+        {
+            PopupGuard.Enabled = !was;
+            Assert.Equal(!was, PopupGuard.Enabled);
+            var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(AppPaths.Data, "settings.json")))!;
+            Assert.Equal(!was, saved["boost.popups"]!.GetValue<bool>());
+        }
+        finally { PopupGuard.Enabled = was; }
     }
 }
 
@@ -149,6 +206,8 @@ public class StorageJobTests
         Assert.False(LargeFileExclusions.IsExcluded(@"C:\Data\Films2\a.mkv", [@"C:\Data\Films"]));
         Assert.Equal([@"C:\Users\a", @"C:\Users\ab"],
             UserFolders.WithoutNested([@"C:\Users\a\", @"C:\Users\A\Documents", @"C:\Users\ab"]));
+        // "Whole drive C:" keeps its root: "C:" would be the current folder on drive C.
+        Assert.Equal([@"C:\"], UserFolders.WithoutNested([@"C:\", @"C:\Users\a"]));
     }
 
     [Fact]

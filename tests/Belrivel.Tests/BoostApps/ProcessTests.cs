@@ -76,12 +76,31 @@ public class ProcessTests
     }
 
     [Fact]
-    public void EndTask_leaves_a_reused_pid_of_another_name_alone()
+    public void End_task_ends_a_started_app_by_name_and_by_id_and_leaves_a_reused_pid_alone()
     {
-        // The PID is this test process, but the name asked for differs, so nothing is ended.
-        var (ok, message) = ProcessManager.EndTask("someotherapp", [Environment.ProcessId]);
-        Assert.True(ok);
-        Assert.Contains("no longer running", message);
+        Process Start() => Process.Start(OperatingSystem.IsWindows() ? "ping" : "sleep",
+            OperatingSystem.IsWindows() ? "-n 60 127.0.0.1" : "60")!;
+        using Process a = Start(), b = Start();
+        try
+        {
+            // The PID is this test process, but the name asked for differs, so nothing is ended.
+            var (ok, message) = ProcessManager.EndTask("someotherapp", [Environment.ProcessId]);
+            Assert.True(ok);
+            Assert.Contains("no longer running", message);
+
+            // The grouped row ends every PID of the app; a per-process row ends one PID.
+            (ok, message) = ProcessManager.EndTask(a.ProcessName, [a.Id]);
+            Assert.True(ok, message);
+            Assert.True(a.HasExited);
+            (ok, message) = ProcessManager.EndProcessById(b.Id);
+            Assert.True(ok, message);
+            Assert.True(b.HasExited);
+        }
+        finally
+        {
+            foreach (var p in new[] { a, b })
+                if (!p.HasExited) p.Kill();
+        }
         Assert.Equal("1.5 KB/s", ProcessManager.IoText(1536));
         Assert.Equal("0 B/s", ProcessManager.IoText(-3));
     }
