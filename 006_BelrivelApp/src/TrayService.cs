@@ -3,8 +3,8 @@ using Forms = System.Windows.Forms;
 
 namespace Belrivel.App;
 
-/// <summary>The tray icon: open the window, exit, and the desktop pop-ups that the alert rules let
-/// through (NotificationService.Popup).</summary>
+/// <summary>The tray icon: open the window, exit, the desktop pop-ups that the alert rules let
+/// through (NotificationService.Popup), and a tooltip that says while the protection check runs.</summary>
 public sealed class TrayService : IDisposable
 {
     private readonly BelrivelApp _app;
@@ -28,6 +28,7 @@ public sealed class TrayService : IDisposable
         // A click on a pop-up opens the feature it came from.
         _icon.BalloonTipClicked += (_, _) => Open(_icon.Tag as string);
         _app.Notifications.Popup += OnPopup;
+        _app.Protection.CheckingChanged += OnCheckingChanged;
     }
 
     private void Open(string? featureId) => _app.Dispatcher.BeginInvoke(() => _app.ShowMainWindow(featureId));
@@ -40,6 +41,10 @@ public sealed class TrayService : IDisposable
         _icon.ShowBalloonTip(8000, note.Title, note.Body, icon);
     }
 
+    // Raised on the UI thread (ProtectionService.SetChecking).
+    private void OnCheckingChanged(object? sender, EventArgs e) =>
+        _icon.Text = _app.Protection.IsChecking ? "Belrivel PC Security - checking again..." : "Belrivel PC Security";
+
     /// <summary>Shown the first time the window hides to the tray, so the user knows where Belrivel went.</summary>
     public void ShowTrayHint()
     {
@@ -51,6 +56,7 @@ public sealed class TrayService : IDisposable
     public void Dispose()
     {
         _app.Notifications.Popup -= OnPopup;
+        _app.Protection.CheckingChanged -= OnCheckingChanged;
         _icon.Visible = false;
         _icon.Dispose();
     }

@@ -9,8 +9,10 @@ namespace Belrivel.Core;
 /// <summary>The one HTTP client Belrivel shares, and the origin of Belrivel's own services.</summary>
 public static class BelrivelHttp
 {
-    /// <summary>Belrivel's own services origin.</summary>
-    public const string Site = "https://belrivel-services.example";
+    public const string SiteSetting = "services.url";
+
+    /// <summary>Belrivel's own services origin (the setting services.url).</summary>
+    public static string Site => Settings.Get(SiteSetting, "https://belrivel-services.example");
 
     public static HttpClient Client { get; } = Create();
 
@@ -44,7 +46,7 @@ public static class AppInfo
 
 public static class FeedClient
 {
-    public const string FeedBase = BelrivelHttp.Site + "/projects/belrivel/feed/";
+    public static string FeedBase => BelrivelHttp.Site + "/projects/belrivel/feed/";
 
     /// <summary>Fetches a feed file, caching it. A fresh cache wins unless force is set.
     /// Network failure falls back to a stale cache rather than failing.</summary>

@@ -1,5 +1,6 @@
-// Starts the stand-ins for the sync relay, the Link API and the update location (see StubServer) on
-// 127.0.0.1:<port>; with <version> <file> it also serves that file as the newest version.
+// Starts the stand-ins for the sync relay, the Link API, the points ledger and the update location
+// (see StubServer) on 127.0.0.1:<port>; with <version> <file> it also serves that file as the newest
+// version.
 namespace Belrivel.Stubs;
 
 public static class Program
@@ -16,6 +17,7 @@ public static class Program
         Console.WriteLine("sync relay: " + server.SyncUrl);
         Console.WriteLine("link api:   " + server.LinkUrl);
         Console.WriteLine("updates:    " + server.UpdateUrl);
+        Console.WriteLine("ledger:     " + server.SiteUrl + LedgerStub.Path);
         Console.WriteLine("Ctrl+C stops.");
         var done = new ManualResetEventSlim();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; done.Set(); };

@@ -1,6 +1,7 @@
-// Stands in for Belrivel's sync relay (SyncRelay.DefaultUrl, the setting passwords.sync_url) and its
-// Link API (LinkApi.Url): one HttpListener on 127.0.0.1 that answers both single-POST endpoints, and
-// for the update location (UpdateStub, GET /updates/...).
+// Stands in for Belrivel's sync relay (SyncRelay.DefaultUrl, the setting passwords.sync_url), its
+// Link API (LinkApi.Url, the setting passwords.link_url) and its points ledger (LedgerStub, under the
+// setting services.url): one HttpListener on 127.0.0.1 that answers the three single-POST endpoints,
+// and for the update location (UpdateStub, GET /updates/...).
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -18,6 +19,7 @@ public sealed class StubServer : IDisposable
     private readonly SyncRelayStub _relay = new();
     private readonly LinkApiStub _link = new();
     public UpdateStub Updates { get; } = new();
+    public LedgerStub Ledger { get; } = new();
     private Task? _loop;
 
     private StubServer(int port)
@@ -30,6 +32,8 @@ public sealed class StubServer : IDisposable
     public string SyncUrl => $"http://127.0.0.1:{Port}{SyncPath}";
     public string LinkUrl => $"http://127.0.0.1:{Port}{LinkPath}";
     public string UpdateUrl => $"http://127.0.0.1:{Port}{UpdateStub.Path}";
+    /// <summary>The origin for the setting services.url, under which the ledger answers.</summary>
+    public string SiteUrl => $"http://127.0.0.1:{Port}";
 
     public static StubServer Start(int port)
     {
@@ -81,7 +85,7 @@ public sealed class StubServer : IDisposable
         try
         {
             var path = ctx.Request.Url?.AbsolutePath ?? "";
-            if (ctx.Request.HttpMethod != "POST" || path is not (SyncPath or LinkPath))
+            if (ctx.Request.HttpMethod != "POST" || path is not (SyncPath or LinkPath or LedgerStub.Path))
             {
                 status = 404;
                 reply = Err("not_found");
@@ -93,7 +97,7 @@ public sealed class StubServer : IDisposable
                 JsonObject? body = null;
                 try { body = JsonNode.Parse(text) as JsonObject; } catch (System.Text.Json.JsonException) { }
                 if (body is null) { status = 400; reply = Err("bad_request"); }
-                else reply = path == SyncPath ? _relay.Handle(body) : _link.Handle(body);
+                else reply = path == SyncPath ? _relay.Handle(body) : path == LinkPath ? _link.Handle(body) : Ledger.Handle(body);
             }
         }
         catch (Exception e)

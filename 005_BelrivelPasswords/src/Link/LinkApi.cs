@@ -22,7 +22,9 @@ public static class LinkApi
 {
     public const string Path = "/projects/belrivel/link/api";
 
-    public static string Url { get; set; } = "https://service.example/projects/belrivel/link/api";
+    public const string UrlKey = "passwords.link_url";
+
+    public static string Url { get; set; } = Settings.Get(UrlKey, "https://service.example/projects/belrivel/link/api");
 
     /// <summary>The reply object, or a <see cref="LinkApiException"/>. <paramref name="fields"/>
     /// are the named arguments; the action goes in last so one cannot shadow it.</summary>
