@@ -23,7 +23,8 @@ public static class UpiCollectScam
     private static readonly Regex Lure = new(@"\b(cashback|refund|reward|prize|won|winner|lottery|receive|credited|bonus)\b", I);
     private static readonly Regex Mistake = new(@"\b(by mistake|mistakenly|wrongly|accidentally|by error|wrong (number|upi|account|transfer))\b", I);
     private static readonly Regex SendBack = new(@"\b(send|return|refund|transfer|pay)\b.{0,25}\bback\b|\breturn (it|the money|the amount|my money)\b", I);
-    private static readonly Regex Upi = new(@"\b(upi|gpay|google pay|phonepe|paytm|bhim)\b|@[a-z]{2,}\b", I);
+    private static readonly Regex Upi = new(@"\b(upi|gpay|google pay|phonepe|paytm|bhim)\b|@[a-z]{2,}\b(?!\.[a-z])", I);
+    private static readonly Regex Money = new(@"(₹|\brs\.?|\binr)\s?\d|\b\d[\d,]{2,}|\b(money|amount|rupees?|cash|payment|funds?)\b", I);
 
     /// <summary>The strongest UPI collect signal in <paramref name="text"/>, or null when there is none.</summary>
     public static UpiSignal? Check(string text)
@@ -31,12 +32,12 @@ public static class UpiCollectScam
         if (string.IsNullOrWhiteSpace(text)) return null;
         if (PinToReceive.IsMatch(NegatedPin.Replace(text, " ")) && (Upi.IsMatch(text) || Collect.IsMatch(text) || Lure.IsMatch(text)))
             return new(5, "Asks for your UPI PIN to receive money - a UPI PIN only ever sends money", true);
-        if (QrToReceive.IsMatch(text))
+        if (QrToReceive.IsMatch(text) && (Upi.IsMatch(text) || Collect.IsMatch(text) || Lure.IsMatch(text)))
             return new(5, "Asks you to scan a QR code to receive money - scanning a QR code only ever pays", true);
         bool collect = Collect.IsMatch(text);
         if (collect && Lure.IsMatch(text))
             return new(5, "A UPI collect request dressed up as money for you (cashback, refund or prize)", true);
-        if (Mistake.IsMatch(text) && SendBack.IsMatch(text))
+        if (Mistake.IsMatch(text) && SendBack.IsMatch(text) && (collect || Upi.IsMatch(text) || Money.IsMatch(text)))
             return collect || Upi.IsMatch(text)
                 ? new(4, "\"Sent by mistake, send it back\" - the wrong-transfer UPI scam", true)
                 : new(3, "Says money was sent to you by mistake and asks for it back", false);

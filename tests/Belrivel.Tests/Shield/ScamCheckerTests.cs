@@ -30,6 +30,15 @@ public class ScamCheckerTests
         Assert.Null(UpiCollectScam.Check("Lunch at 1? I will send the photos back tonight."));
         // The bank's own warning is not the trick it warns about.
         Assert.Null(UpiCollectScam.Check("Never share your UPI PIN. You do not need to enter your UPI PIN to receive money. - SBI"));
+        // A QR code, an e-mail address or a mistake with no money in sight is no UPI trick.
+        foreach (var harmless in new[] { "Scan the QR code on the box to get the warranty card.",
+                     "I sent the invoice to ravi@gmail.com by mistake, please send it back.",
+                     "I took your umbrella by mistake, will send it back tomorrow." })
+        {
+            var r = ScamAnalyzer.Check(harmless);
+            Assert.DoesNotContain("upi", r.Keys);
+            Assert.NotEqual(Verdict.Scam, r.Verdict);
+        }
     }
 
     [Fact]

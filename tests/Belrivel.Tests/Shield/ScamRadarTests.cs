@@ -17,6 +17,13 @@ public class ScamRadarTests
           {"id":"{{tag}}-x","title":""}]}
         """)!);
 
+    // Reads the settings a test changes; the returned action puts them back as they were.
+    private static Action KeepSettings(params string[] keys)
+    {
+        var saved = keys.Select(k => Settings.Get<JsonNode?>(k, null)).ToArray();
+        return () => { for (int i = 0; i < keys.Length; i++) Settings.Set(keys[i], saved[i]); };
+    }
+
     [Fact]
     public void Feed_parse_keeps_valid_alerts_and_normalises_their_fields()
     {
@@ -38,7 +45,7 @@ public class ScamRadarTests
     {
         var tag = "t" + Guid.NewGuid().ToString("N")[..8];
         var f = Feed(tag);
-        var region = Settings.Get<string?>("radar.region", null);
+        var restore = KeepSettings("radar.region", "radar.read", "radar.saved", "radar.filter_sev_off", "radar.filter_chan_off");
         try
         {
             ScamRadar.Region = "in-mh";
@@ -70,7 +77,7 @@ public class ScamRadarTests
             Assert.False(ScamRadar.ToggleSaved(tag + "-ww"));
             Assert.Empty(ScamRadar.Saved(f));
         }
-        finally { ScamRadar.ResetFilter(); Settings.Set("radar.region", region); }
+        finally { restore(); }
     }
 
     [Fact]
@@ -84,5 +91,44 @@ public class ScamRadarTests
         Assert.Contains("https://torrimex.com/a/share-mh", text);
         Assert.DoesNotContain("Pay now", text);
         Assert.Equal("https://torrimex.com/a", ScamRadar.AlertLink("../evil?x=1"));
+    }
+
+    [Fact]
+    public async Task A_new_high_alert_gives_one_notice_held_while_the_budget_is_spent()
+    {
+        var tag = "n" + Guid.NewGuid().ToString("N")[..8];
+        var day = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd");
+        var cache = Path.Combine(AppPaths.Cache, ScamRadar.FeedFile);
+        var oldCache = File.Exists(cache) ? File.ReadAllBytes(cache) : null;
+        var restore = KeepSettings("radar.region", "radar.notify", "radar.notified_at", "radar.known");
+        var canPopUp = Notify.CanPopUp;
+        var notes = new List<Notify.Note>();
+        EventHandler<Notify.Note> collect = (_, n) => { if (n.FeatureId == "radar") lock (notes) notes.Add(n); };
+        File.WriteAllText(cache, $$"""
+            {"version":1,"alerts":[{"id":"{{tag}}-h","title":"Fake electricity bill","since":"{{day}}","severity":"high","channel":"sms"},
+              {"id":"{{tag}}-l","title":"Fake parcel fee","since":"{{day}}","severity":"low"}]}
+            """);
+        Notify.Raised += collect;
+        try
+        {
+            ScamRadar.Region = ScamRadar.Nationwide;
+            ScamRadar.NotifyEnabled = true;
+            Settings.Set<DateTime?>("radar.notified_at", null);
+            Notify.CanPopUp = _ => false;
+            await ScamRadar.TickAsync(CancellationToken.None);
+            Assert.Empty(notes);
+
+            Notify.CanPopUp = _ => true;
+            await ScamRadar.TickAsync(CancellationToken.None);
+            await ScamRadar.TickAsync(CancellationToken.None);
+            Assert.Equal("New scam: Fake electricity bill", Assert.Single(notes).Title);
+        }
+        finally
+        {
+            Notify.Raised -= collect;
+            Notify.CanPopUp = canPopUp;
+            restore();
+            if (oldCache is null) File.Delete(cache); else File.WriteAllBytes(cache, oldCache);
+        }
     }
 }

@@ -8,9 +8,15 @@ using Belrivel.Shield;
 
 namespace Belrivel.Tests.Shield;
 
+// The uninstall undo edits HostsEditor.HostsPath: on Linux (Environment.SystemDirectory is "") that is
+// drivers/etc/hosts under the working folder, the file Scan's hosts checks read too.
+[Collection("Hosts file")]
 public class WebShieldTests
 {
     private const string Foreign = "# my own entries\r\n127.0.0.1 localhost\r\n10.0.0.5 nas.home\r\n";
+
+    private static byte[] SignWith(RSA rsa, byte[] json) =>
+        Encoding.ASCII.GetBytes(Convert.ToBase64String(rsa.SignData(json, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) + "\n");
 
     [Fact]
     public void Hosts_block_is_written_updated_and_removed_keeping_foreign_lines()
@@ -86,7 +92,7 @@ public class WebShieldTests
         using var rsa = RSA.Create(2048);
         var key = Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo());
         var json = Encoding.UTF8.GetBytes("""{"version":7,"updated":"2026-12-01","domains":[{"d":"Evil.Example.NET.","k":"phishing"},{"d":"*.track.example.com","k":"tracker"},{"d":"bad.example.org"},{"d":"not a host","k":"scam"}]}""");
-        var sig = Encoding.ASCII.GetBytes(Convert.ToBase64String(rsa.SignData(json, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) + "\n");
+        var sig = SignWith(rsa, json);
 
         Assert.True(FeedSignature.Verify(json, sig, key));
         var tampered = (byte[])json.Clone();
@@ -102,6 +108,62 @@ public class WebShieldTests
         Assert.Equal("PHISHING", feed.Lookup("https://login.evil.example.net/x"));
         Assert.Equal("evil.example.net", feed.MatchedEntry("a.b.evil.example.net"));
         Assert.Null(feed.Lookup("example.net"));
+    }
+
+    [Fact]
+    public async Task Threat_feed_load_refuses_a_saved_list_signed_by_another_key()
+    {
+        // Saved under the names LoadAsync keeps its verified copy in, signed by a key that is not the feed's.
+        var path = Path.Combine(AppPaths.Cache, "threat_domains.verified.json");
+        var old = new[] { path, path + ".sig" }.Select(p => File.Exists(p) ? File.ReadAllBytes(p) : null).ToArray();
+        using var rsa = RSA.Create(2048);
+        var json = """{"version":99,"domains":[{"d":"forged.example.net","k":"phishing"}]}"""u8.ToArray();
+        File.WriteAllBytes(path, json);
+        File.WriteAllBytes(path + ".sig", SignWith(rsa, json));
+        try
+        {
+            await ThreatFeed.LoadAsync(CancellationToken.None, force: true);
+            Assert.Null(ThreatFeed.Current?.Lookup("forged.example.net"));
+        }
+        finally
+        {
+            foreach (var (p, bytes) in new[] { path, path + ".sig" }.Zip(old))
+                if (bytes is null) File.Delete(p); else File.WriteAllBytes(p, bytes);
+        }
+    }
+
+    [Fact]
+    public async Task Elevated_calls_are_registered_and_the_uninstall_undo_removes_the_block()
+    {
+        Module.RegisterElevated();
+        // Each handler refuses arguments it does not know (3); an id nobody registered gives 2.
+        foreach (var (id, arg) in new[] { ("shield.hosts", "x"), ("shield.dns", "x"), ("shield.hosts_undo", "on"), ("shield.dns_undo", "safe"), ("shield.uninstall_undo", "x") })
+            Assert.Equal(3, Elevation.TryDispatch(["--elevated", id, arg]));
+
+        // Never the real hosts file: this runs only where the hosts path is relative to the test's folder.
+        Assert.Equal("", Environment.SystemDirectory);
+        var hosts = HostsEditor.HostsPath;
+        var drivers = Path.GetDirectoryName(Path.GetDirectoryName(hosts))!;
+        var restore = new[] { "shield.enabled", "shield.dns" }.Select(k => (k, v: Settings.Get<JsonNode?>(k, null))).ToArray();
+        Directory.CreateDirectory(Path.GetDirectoryName(hosts)!);
+        File.WriteAllText(hosts, Foreign + HostsEditor.BuildSection(["bad.example.net"], DateTime.UtcNow), Encoding.Latin1);
+        try
+        {
+            // No admin prompt can run here: the caller says what is left and how to remove it by hand.
+            var (left, _, message) = await WebShield.UndoForUninstallAsync();
+            Assert.True(left);
+            Assert.Contains(WebShield.ManualHostsReset, message);
+
+            // The exit code also carries the DNS half, which fails here (no ipconfig.exe to flush with).
+            Elevation.TryDispatch(["--elevated", "shield.uninstall_undo"]);
+            Assert.Equal(Foreign, HostsEditor.ReadText(hosts));
+            Assert.False((await WebShield.UndoForUninstallAsync()).hostsLeft);
+        }
+        finally
+        {
+            Directory.Delete(drivers, true);
+            foreach (var (k, v) in restore) Settings.Set(k, v);
+        }
     }
 
     [Fact]
