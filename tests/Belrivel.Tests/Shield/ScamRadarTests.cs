@@ -18,7 +18,7 @@ public class ScamRadarTests
         """)!);
 
     // Reads the settings a test changes; the returned action puts them back as they were.
-    private static Action KeepSettings(params string[] keys)
+    internal static Action KeepSettings(params string[] keys)
     {
         var saved = keys.Select(k => Settings.Get<JsonNode?>(k, null)).ToArray();
         return () => { for (int i = 0; i < keys.Length; i++) Settings.Set(keys[i], saved[i]); };

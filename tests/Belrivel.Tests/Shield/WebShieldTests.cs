@@ -144,7 +144,7 @@ public class WebShieldTests
         Assert.Equal("", Environment.SystemDirectory);
         var hosts = HostsEditor.HostsPath;
         var drivers = Path.GetDirectoryName(Path.GetDirectoryName(hosts))!;
-        var restore = new[] { "shield.enabled", "shield.dns" }.Select(k => (k, v: Settings.Get<JsonNode?>(k, null))).ToArray();
+        var restore = ScamRadarTests.KeepSettings("shield.enabled", "shield.dns");
         Directory.CreateDirectory(Path.GetDirectoryName(hosts)!);
         File.WriteAllText(hosts, Foreign + HostsEditor.BuildSection(["bad.example.net"], DateTime.UtcNow), Encoding.Latin1);
         try
@@ -162,7 +162,7 @@ public class WebShieldTests
         finally
         {
             Directory.Delete(drivers, true);
-            foreach (var (k, v) in restore) Settings.Set(k, v);
+            restore();
         }
     }
 
