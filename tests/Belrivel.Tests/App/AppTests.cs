@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Text.Json.Nodes;
 using Belrivel.App;
 using Belrivel.App.Direct;
 using Belrivel.Core;
@@ -8,6 +7,7 @@ using Belrivel.Stubs;
 
 namespace Belrivel.Tests.App;
 
+[Collection("App")]
 public class AppTests
 {
     [Fact]
@@ -21,53 +21,53 @@ public class AppTests
     [Fact]
     public void Popups_keep_to_the_switch_quiet_hours_and_daily_budget_but_critical_always_shows()
     {
-        string[] keys = ["notify.enabled", "notify.quiet_hours", "notify.day", "notify.count"];
-        var saved = keys.Select(k => Settings.Get<JsonNode?>(k, null)).ToArray();
-        try
-        {
-            var noon = new DateTime(2026, 3, 2, 12, 0, 0);
-            Settings.Set("notify.enabled", true);
-            Settings.Set("notify.quiet_hours", true);
-            Settings.Set("notify.day", "2026-03-02");
-            Settings.Set("notify.count", NotificationService.DailyBudget - 1);
-            Assert.True(NotificationService.WouldPopUp(NotifyKind.Info, noon));
-            Assert.False(NotificationService.WouldPopUp(NotifyKind.Info, noon.AddHours(11)));    // 23:00
-            Settings.Set("notify.count", NotificationService.DailyBudget);
-            Assert.False(NotificationService.WouldPopUp(NotifyKind.Threat, noon));
-            Assert.True(NotificationService.WouldPopUp(NotifyKind.Info, noon.AddDays(1)));       // a new day's budget
-            Assert.True(NotificationService.WouldPopUp(NotifyKind.Critical, noon.AddHours(11)));
-            Settings.Set("notify.enabled", false);
-            Assert.False(NotificationService.WouldPopUp(NotifyKind.Info, noon.AddDays(1)));
-        }
-        finally
-        {
-            for (int i = 0; i < keys.Length; i++) Settings.Set(keys[i], saved[i]);
-        }
+        using var state = new UserState([], "notify.enabled", "notify.quiet_hours", "notify.day", "notify.count");
+        var noon = new DateTime(2026, 3, 2, 12, 0, 0);
+        Settings.Set("notify.enabled", true);
+        Settings.Set("notify.quiet_hours", true);
+        Settings.Set("notify.day", "2026-03-02");
+        Settings.Set("notify.count", NotificationService.DailyBudget - 1);
+        Assert.True(NotificationService.WouldPopUp(NotifyKind.Info, noon));
+        Assert.False(NotificationService.WouldPopUp(NotifyKind.Info, noon.AddHours(11)));    // 23:00
+        Settings.Set("notify.count", NotificationService.DailyBudget);
+        Assert.False(NotificationService.WouldPopUp(NotifyKind.Threat, noon));
+        Assert.True(NotificationService.WouldPopUp(NotifyKind.Info, noon.AddDays(1)));       // a new day's budget
+        Assert.True(NotificationService.WouldPopUp(NotifyKind.Critical, noon.AddHours(11)));
+        Settings.Set("notify.enabled", false);
+        Assert.False(NotificationService.WouldPopUp(NotifyKind.Info, noon.AddDays(1)));
     }
 
     [Fact]
-    public async Task Update_check_stages_a_verified_file_and_refuses_a_damaged_one()
+    public async Task Update_check_runs_in_the_installed_copy_against_the_set_location_and_stages_only_a_verified_file()
     {
+        using var state = new UserState([DirectInstall.InstallDir, UserState.UpdatesDir], DirectUpdater.UrlSetting);
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
         int port = ((IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
         using var server = StubServer.Start(port);
+        Settings.Set(DirectUpdater.UrlSetting, server.UpdateUrl);
         var good = "new build"u8.ToArray();
-        try
+        server.Updates.Serve("99.0.0", "Belrivel.exe", good);
+        async Task<string?> Check()
         {
-            server.Updates.Serve("99.0.0", "Belrivel.exe", good);
-            Assert.Contains("99.0.0 is ready", await DirectUpdater.FetchAsync(server.UpdateUrl, CancellationToken.None));
-            Assert.Equal(good, File.ReadAllBytes(DirectInstall.StagedExe));
-            Assert.True(DirectInstall.StagedHashMatches());
-
-            server.Updates.Serve("99.0.1", "Belrivel.exe", "tampered"u8.ToArray(), announcedSha256: new string('0', 64));
-            Assert.Contains("damaged", await DirectUpdater.FetchAsync(server.UpdateUrl, CancellationToken.None));
-            Assert.Equal(good, File.ReadAllBytes(DirectInstall.StagedExe));   // the verified copy stays
-
-            server.Updates.Serve("0.0.1", "Belrivel.exe", good);
-            Assert.Equal("Belrivel is up to date.", await DirectUpdater.FetchAsync(server.UpdateUrl, CancellationToken.None));
+            await DirectUpdater.CheckAsync(manual: true, CancellationToken.None);
+            return DirectUpdater.LastResult;
         }
-        finally { DirectInstall.DiscardStaged("test"); }
+
+        await Check();                                       // a portable copy does not check
+        Assert.False(File.Exists(DirectInstall.StagedExe));
+
+        state.RunAs(DirectInstall.InstallExe);
+        Assert.Contains("99.0.0 is ready", await Check());
+        Assert.Equal(good, File.ReadAllBytes(DirectInstall.StagedExe));
+        Assert.True(DirectInstall.StagedHashMatches());
+
+        server.Updates.Serve("99.0.1", "Belrivel.exe", "tampered"u8.ToArray(), announcedSha256: new string('0', 64));
+        Assert.Contains("damaged", await Check());
+        Assert.Equal(good, File.ReadAllBytes(DirectInstall.StagedExe));   // the verified copy stays
+
+        server.Updates.Serve("0.0.1", "Belrivel.exe", good);
+        Assert.Equal("Belrivel is up to date.", await Check());
     }
 }

@@ -7,7 +7,7 @@ public class CoreTests
     [Fact]
     public void Settings_store_round_trips_values_and_reports_the_changed_key()
     {
-        var key = "test." + Guid.NewGuid().ToString("N");
+        const string key = "test.core.settings";
         string? changed = null;
         EventHandler<string> onChanged = (_, k) => changed = k;
         Settings.Changed += onChanged;
@@ -19,41 +19,70 @@ public class CoreTests
             Assert.Equal(key, changed);
             Assert.Contains(key, File.ReadAllText(Path.Combine(AppPaths.Data, "settings.json")));
         }
-        finally { Settings.Changed -= onChanged; }
+        finally
+        {
+            Settings.Changed -= onChanged;
+            Settings.Set<int?>(key, null);
+        }
     }
 
-    [Fact]
-    public async Task Change_journal_records_and_undoes_locally_once()
+    /// <summary>Runs <paramref name="body"/> on a change journal in a temp folder, as the interactive app.</summary>
+    private static async Task InTempJournal(Func<Task> body)
     {
         var dir = Directory.CreateTempSubdirectory();
         SystemChanges.FilePathOverride = Path.Combine(dir.FullName, "changes.json");
         SystemChanges.IsElevatedOverride = false;
         SystemChanges.ResetForTests();
-        try
-        {
-            string[]? got = null;
-            SystemChanges.RegisterLocalUndo("test.undo", a => { got = a; return Task.FromResult(true); });
-            var row = SystemChanges.Record("test", "Changed a thing", "detail", "test.undo", ["a", "b"], false);
-            var plain = SystemChanges.Record("test", "No undo", "detail", null, [], false);
-
-            Assert.Equal([plain.Id, row.Id], SystemChanges.All().Select(c => c.Id).OrderBy(id => id == row.Id));
-            Assert.False(await SystemChanges.UndoAsync(plain.Id));
-            Assert.True(await SystemChanges.UndoAsync(row.Id));
-            Assert.Equal(["a", "b"], got);
-            got = null;
-            Assert.True(await SystemChanges.UndoAsync(row.Id));   // already undone: not run again
-            Assert.Null(got);
-
-            SystemChanges.ResetForTests();                          // read back from the file
-            Assert.True(SystemChanges.All().Single(c => c.Id == row.Id).Undone);
-        }
+        try { await body(); }
         finally
         {
             SystemChanges.FilePathOverride = null;
             SystemChanges.IsElevatedOverride = null;
+            SystemChanges.ElevatedRunnerOverride = null;
             SystemChanges.ResetForTests();
+            dir.Delete(true);
         }
     }
+
+    [Fact]
+    public Task Change_journal_records_and_undoes_locally_once() => InTempJournal(async () =>
+    {
+        string[]? got = null;
+        SystemChanges.RegisterLocalUndo("test.undo", a => { got = a; return Task.FromResult(true); });
+        var row = SystemChanges.Record("test", "Changed a thing", "detail", "test.undo", ["a", "b"], false);
+        var plain = SystemChanges.Record("test", "No undo", "detail", null, [], false);
+
+        Assert.Equal([plain.Id, row.Id], SystemChanges.All().Select(c => c.Id).OrderBy(id => id == row.Id));
+        Assert.False(await SystemChanges.UndoAsync(plain.Id));
+        Assert.True(await SystemChanges.UndoAsync(row.Id));
+        Assert.Equal(["a", "b"], got);
+        got = null;
+        Assert.True(await SystemChanges.UndoAsync(row.Id));   // already undone: not run again
+        Assert.Null(got);
+
+        SystemChanges.ResetForTests();                          // read back from the file
+        Assert.True(SystemChanges.All().Single(c => c.Id == row.Id).Undone);
+    });
+
+    [Fact]
+    public Task Undo_all_sends_the_admin_rows_to_one_elevated_batch_and_marks_what_it_reversed() => InTempJournal(async () =>
+    {
+        var reversed = new List<string>();
+        Elevation.RegisterUndo("test.undo.admin", a => { if (a[0] == "stuck") return 1; reversed.Add(a[0]); return 0; });
+        var started = new List<string>();
+        // The elevated copy is the program started as "--elevated <task> <args>": Program.Main answers it with TryDispatch.
+        SystemChanges.ElevatedRunnerOverride = (task, args) =>
+        {
+            started.Add(task);
+            return Task.FromResult(Elevation.TryDispatch(["--elevated", task, .. args]) ?? 2);
+        };
+        var rows = new[] { "first", "stuck", "last" }.Select(a => SystemChanges.Record("test", a, "", "test.undo.admin", [a], true)).ToList();
+
+        Assert.Equal((2, 1), await SystemChanges.UndoAllAsync());
+        Assert.Equal([SystemChanges.UndoBatchTaskId], started);
+        Assert.Equal(["last", "first"], reversed);                // newest first
+        Assert.Equal([true, false, true], rows.Select(r => SystemChanges.All().Single(c => c.Id == r.Id).Undone));
+    });
 
     [Fact]
     public void Elevated_dispatch_gives_0_1_2_and_ignores_a_normal_start()
@@ -83,6 +112,32 @@ public class CoreTests
         Assert.True(Severity.Medium < Severity.High && Severity.High < Severity.Critical);
         Assert.True(new ProtectionItem("i", "i", "", Severity.Info).IsOk && new ProtectionItem("d", "d", "", default).IsOk);
         Assert.False(new ProtectionItem("n", "n", "", Severity.Notice).IsOk);
+    }
+
+    [Fact]
+    public void Publishing_a_check_raises_Updated_with_its_items_and_their_score()
+    {
+        IReadOnlyList<ProtectionItem> items = [new("a", "a", "", Severity.Good, 90), new("b", "b", "", Severity.Critical, 1)];
+        (IReadOnlyList<ProtectionItem> Items, int Score)? seen = null;
+        EventHandler onUpdated = (_, _) => seen = (ProtectionHub.Items, ProtectionHub.Score);
+        ProtectionHub.Updated += onUpdated;
+        try { ProtectionHub.Publish(items); }
+        finally { ProtectionHub.Updated -= onUpdated; }
+        Assert.Same(items, seen!.Value.Items);
+        Assert.Equal(49, seen.Value.Score);
+        Assert.NotNull(ProtectionHub.CheckedAt);
+    }
+
+    [Fact]
+    public void A_notification_reaches_the_shell_with_its_kind_and_feature()
+    {
+        var title = "test " + Guid.NewGuid();
+        Notify.Note? got = null;
+        EventHandler<Notify.Note> onRaised = (_, n) => { if (n.Title == title) got = n; };
+        Notify.Raised += onRaised;
+        try { Notify.Show(NotifyKind.Threat, title, "body", "scan"); }
+        finally { Notify.Raised -= onRaised; }
+        Assert.Equal((NotifyKind.Threat, "body", "scan"), (got!.Kind, got.Body, got.FeatureId));
     }
 
     [Fact]

@@ -61,12 +61,14 @@ public class SecurityTests
     }
 
     [Fact]
-    public async Task Check_run_never_throws_where_nothing_can_be_probed()
+    public async Task Check_run_where_nothing_can_be_probed_gives_every_check_as_unknown()
     {
         var items = await SecurityState.RunAsync(CancellationToken.None);
-        Assert.NotEmpty(items);
         Assert.Same(items, SecurityState.Last);
-        Assert.DoesNotContain(items, i => i.Severity >= Severity.High && i.Fix == null && i.Advice == null);
+        // Every probe and registry read fails here: each check is still listed, as unknown.
+        Assert.Equal(["sec.av", "sec.fw", "sec.wu", "sec.bitlocker", "sec.guest", "sec.wu.reboot", "sec.uac", "sec.smartscreen",
+            "sec.secureboot", "sec.rdp", "sec.ra", "sec.smb1", "sec.autoplay", "sec.signin", "sec.admin", "sec.hvci"], items.Select(i => i.Id));
+        Assert.All(items, i => Assert.True(i.Severity == Severity.Info && i.Advice != null, i.Id));
     }
 
     [Fact]
@@ -80,6 +82,5 @@ public class SecurityTests
         Assert.Equal(2, Elevation.TryDispatch(["--elevated", "security.fix", "sigupdate", key]));     // not reversible: no key
         Assert.Equal(2, Elevation.TryDispatch(["--elevated", "security.undo", "sigupdate", key]));
         Assert.Equal(2, Elevation.TryDispatch(["--elevated", "security.undo", "firewall", "ABC"]));
-        Assert.True(Elevation.IsUndoTask("security.undo"));
     }
 }
