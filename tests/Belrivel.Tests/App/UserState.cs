@@ -5,7 +5,7 @@ using Belrivel.Core;
 
 namespace Belrivel.Tests.App;
 
-/// <summary>The App tests share settings, the install folder, alerts.json and the process path.</summary>
+/// <summary>The App tests share settings, the install and updates folders and the process path.</summary>
 [CollectionDefinition("App", DisableParallelization = true)]
 public class AppCollection { }
 
