@@ -1,39 +1,47 @@
-using System.Reflection;
 using System.Security.Cryptography;
 using Belrivel.Passwords.Vault;
 
 namespace Belrivel.Tests.Passwords.Files;
 
 /// <summary>
-/// A session opened on an in-memory vault key in a temp folder. The key file is DPAPI-sealed and
-/// DPAPI is Windows only, so the session is opened the way its unlock paths end (OpenEnrolled) and
-/// confirmed the way its confirmations end (Grant), both of which only compare in-memory keys.
+/// A vault in a temp folder, made as the Vault page makes it: set up on this PC only (SetUpLocal),
+/// or with a phone (Enrol, the session's half of the phone enrolment), and confirmed with the PIN
+/// (ConfirmLocal). The test host's DPAPI stand-in seals the key files; there is no TPM here, so the
+/// device key falls back to DPAPI. Windows keeps a copy of the attempt counter in the registry,
+/// which Linux lacks, so the session gets the in-memory copy.
 /// </summary>
 internal sealed class TestVault : IDisposable
 {
-    private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-    private readonly byte[] _dek = RandomNumberGenerator.GetBytes(32);
+    /// <summary>Ten digits: a this-PC vault without a TPM needs them.</summary>
+    public const string Pin = "2468013579";
+    public long Now = 1_700_000_000_000;
+    public readonly MemoryAttemptMirror Mirror = new();
 
-    public TestVault()
+    public TestVault(bool phone = false, bool setUp = true)
     {
         Dir = Directory.CreateTempSubdirectory("belrivel-vault-").FullName;
-        Session = new VaultSession(Dir, new MemoryKeyStore(RandomNumberGenerator.GetBytes(32)),
-            now: () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), attempts: new MemoryAttemptMirror());
-        Call("OpenEnrolled", _dek.ToArray(), RandomNumberGenerator.GetBytes(32), null);
-        Assert.Equal(VaultState.Unlocked, Session.State);
+        Session = Restart();
+        if (setUp)
+            RecoveryCode = phone
+                ? Session.Enrol(Pin, Vault2fCrypto.NewVaultId(), RandomNumberGenerator.GetBytes(32), Vault2fCrypto.NewVaultId(), "Phone")
+                : Session.SetUpLocal(Pin);
     }
 
     public string Dir { get; }
-    public VaultSession Session { get; }
+    public VaultSession Session { get; private set; }
+    public string RecoveryCode { get; } = "";
 
-    /// <summary>The single-use export grant that a PIN + phone confirmation gives.</summary>
-    public void Confirm(string action) => Call("Grant", new SecretBytes(_dek.ToArray()), action, "wrong_phone");
-
-    private void Call(string method, params object?[] args)
+    /// <summary>The program started again on the same folder: the vault is locked. The PIN's KDF
+    /// runs the fewest iterations a key file may hold, to keep the tests fast.</summary>
+    public VaultSession Restart(IAttemptMirror? mirror = null)
     {
-        try { typeof(VaultSession).GetMethod(method, Private)!.Invoke(Session, args); }
-        catch (TargetInvocationException e) { throw e.InnerException!; }
+        Session?.Lock();
+        return Session = new VaultSession(Dir, new DpapiKeyFile(Path.Combine(Dir, "passwords.vault.bin")),
+            now: () => Now, attempts: mirror ?? Mirror) { NewPinIterations = VaultKeyFile.MinIter };
     }
+
+    /// <summary>The single-use export grant that the PIN confirmation gives.</summary>
+    public void Confirm(string action) => Assert.Equal(PinResult.Ok, Session.ConfirmLocal(Pin, action).Result);
 
     public void Dispose()
     {
