@@ -15,7 +15,7 @@ internal sealed class TestVault : IDisposable
     /// <summary>Ten digits: a this-PC vault without a TPM needs them.</summary>
     public const string Pin = "2468013579";
     public long Now = 1_700_000_000_000;
-    public readonly MemoryAttemptMirror Mirror = new();
+    private readonly MemoryAttemptMirror _mirror = new();
 
     public TestVault(bool phone = false, bool setUp = true)
     {
@@ -37,7 +37,7 @@ internal sealed class TestVault : IDisposable
     {
         Session?.Lock();
         return Session = new VaultSession(Dir, new DpapiKeyFile(Path.Combine(Dir, "passwords.vault.bin")),
-            now: () => Now, attempts: mirror ?? Mirror) { NewPinIterations = VaultKeyFile.MinIter };
+            now: () => Now, attempts: mirror ?? _mirror) { NewPinIterations = VaultKeyFile.MinIter };
     }
 
     /// <summary>The single-use export grant that the PIN confirmation gives.</summary>
