@@ -65,10 +65,11 @@ public class SecurityTests
     {
         var items = await SecurityState.RunAsync(CancellationToken.None);
         Assert.Same(items, SecurityState.Last);
-        // Every probe and registry read fails here: each check is still listed, as unknown.
+        // Each check is listed, in order; where every probe and registry read fails, as unknown.
         Assert.Equal(["sec.av", "sec.fw", "sec.wu", "sec.bitlocker", "sec.guest", "sec.wu.reboot", "sec.uac", "sec.smartscreen",
             "sec.secureboot", "sec.rdp", "sec.ra", "sec.smb1", "sec.autoplay", "sec.signin", "sec.admin", "sec.hvci"], items.Select(i => i.Id));
-        Assert.All(items, i => Assert.True(i.Severity == Severity.Info && i.Advice != null, i.Id));
+        if (!OperatingSystem.IsWindows())   // off Windows nothing can be probed
+            Assert.All(items, i => Assert.True(i.Severity == Severity.Info && i.Advice != null, i.Id));
     }
 
     [Fact]
