@@ -45,7 +45,8 @@ public class PhoneKeyTests(PasswordsServices pcs)
             Assert.Equal(kPhone, yes.KPhone!.Bytes);
             Assert.Equal(OpenKind.Opened, (await tf.EnrolAsync(Pin, asked, yes, Ct)).Kind);
             Assert.Equal(VaultState.Unlocked, VaultService.Session.State);
-            Assert.Equal((asked.VaultId, pcs.Phone.DevId), (VaultService.Session.Enrolment!.Value.VaultId, VaultService.Session.Enrolment.Value.PhoneDev));
+            var (vaultId, phoneDev, _) = VaultService.Session.Enrolment!.Value;
+            Assert.Equal((asked.VaultId, pcs.Phone.DevId), (vaultId, phoneDev));
         }
         finally
         {
