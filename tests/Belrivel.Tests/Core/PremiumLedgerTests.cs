@@ -16,7 +16,7 @@ public class PremiumLedgerTests
         string[] keys = [BelrivelHttp.SiteSetting, "pc.wallet", "pc.joined_at", "pc.balance", "pc.credits", "pc.synced_at", "pc.paid_day",
             "pc.ref_code", "pc.ref_code_pending", "pc.ref_sender_synced", "pc.ref_confirmed", "pc.ref_redeemed"];
         var saved = keys.Select(k => Settings.Get<JsonNode?>(k, null)).ToArray();
-        using var server = StubServer.Start(SyncRelayTests.FreePort());
+        using var server = StubServer.Start(PasswordsServices.FreePort());
         try
         {
             foreach (var k in keys) Settings.Set<JsonNode?>(k, null);
