@@ -30,15 +30,15 @@ public static class UpiCollectScam
     public static UpiSignal? Check(string text)
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
-        if (PinToReceive.IsMatch(NegatedPin.Replace(text, " ")) && (Upi.IsMatch(text) || Collect.IsMatch(text) || Lure.IsMatch(text)))
+        bool collect = Collect.IsMatch(text), upi = Upi.IsMatch(text), lure = Lure.IsMatch(text);
+        if (PinToReceive.IsMatch(NegatedPin.Replace(text, " ")) && (upi || collect || lure))
             return new(5, "Asks for your UPI PIN to receive money - a UPI PIN only ever sends money", true);
-        if (QrToReceive.IsMatch(text) && (Upi.IsMatch(text) || Collect.IsMatch(text) || Lure.IsMatch(text)))
+        if (QrToReceive.IsMatch(text) && (upi || collect || lure))
             return new(5, "Asks you to scan a QR code to receive money - scanning a QR code only ever pays", true);
-        bool collect = Collect.IsMatch(text);
-        if (collect && Lure.IsMatch(text))
+        if (collect && lure)
             return new(5, "A UPI collect request dressed up as money for you (cashback, refund or prize)", true);
-        if (Mistake.IsMatch(text) && SendBack.IsMatch(text) && (collect || Upi.IsMatch(text) || Money.IsMatch(text)))
-            return collect || Upi.IsMatch(text)
+        if (Mistake.IsMatch(text) && SendBack.IsMatch(text) && (collect || upi || Money.IsMatch(text)))
+            return collect || upi
                 ? new(4, "\"Sent by mistake, send it back\" - the wrong-transfer UPI scam", true)
                 : new(3, "Says money was sent to you by mistake and asks for it back", false);
         if (collect)
