@@ -1,7 +1,7 @@
 using System.Reflection;
 using System.Reflection.Emit;
-using System.Text.Json.Nodes;
 using Belrivel.Core;
+using Belrivel.Tests.Core;
 
 namespace Belrivel.Tests.App;
 
@@ -20,14 +20,14 @@ sealed class UserState : IDisposable
     private static readonly FieldInfo ProcessPath =
         typeof(Environment).GetField("s_processPath", BindingFlags.NonPublic | BindingFlags.Static)!;
     private readonly string _ownPath = Environment.ProcessPath!;
-    private readonly string[] _paths, _keys;
+    private readonly string[] _paths;
     private readonly string?[] _made;
-    private readonly JsonNode?[] _values;
+    private readonly Action _restoreSettings;
 
     public UserState(string[] paths, params string[] keys)
     {
-        (_paths, _keys) = (paths, keys);
-        _values = keys.Select(k => Settings.Get<JsonNode?>(k, null)).ToArray();
+        _paths = paths;
+        _restoreSettings = UserDataGuard.KeepSettings(keys);
         // The highest missing folder above each path: the test's own when it appears.
         _made = paths.Select(p =>
         {
@@ -61,7 +61,7 @@ sealed class UserState : IDisposable
     public void Dispose()
     {
         ProcessPath.SetValue(null, _ownPath);
-        for (int i = 0; i < _keys.Length; i++) Settings.Set(_keys[i], _values[i]);
+        _restoreSettings();
         for (int i = 0; i < _paths.Length; i++)
         {
             var p = _paths[i];

@@ -15,7 +15,7 @@ public class PremiumLedgerTests
     {
         string[] keys = [BelrivelHttp.SiteSetting, "pc.wallet", "pc.joined_at", "pc.balance", "pc.credits", "pc.synced_at", "pc.paid_day",
             "pc.ref_code", "pc.ref_code_pending", "pc.ref_sender_synced", "pc.ref_confirmed", "pc.ref_redeemed"];
-        var saved = keys.Select(k => Settings.Get<JsonNode?>(k, null)).ToArray();
+        var restore = UserDataGuard.KeepSettings(keys);
         using var server = StubServer.Start(PasswordsServices.FreePort());
         try
         {
@@ -35,9 +35,6 @@ public class PremiumLedgerTests
             Assert.Equal(0, Premium.Balance);
             Assert.False(Premium.HasRedeemed);
         }
-        finally
-        {
-            for (int i = 0; i < keys.Length; i++) Settings.Set(keys[i], saved[i]);
-        }
+        finally { restore(); }
     }
 }

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Text.Json.Nodes;
 using Belrivel.Core;
 
 namespace Belrivel.Tests.Core;
@@ -10,6 +11,13 @@ namespace Belrivel.Tests.Core;
 /// </summary>
 static class UserDataGuard
 {
+    /// <summary>Saves the named settings; the returned action sets them back (a missing key as null).</summary>
+    internal static Action KeepSettings(params string[] keys)
+    {
+        var saved = keys.Select(k => Settings.Get<JsonNode?>(k, null)).ToArray();
+        return () => { for (int i = 0; i < keys.Length; i++) Settings.Set(keys[i], saved[i]); };
+    }
+
     [ModuleInitializer]
     internal static void Keep()
     {

@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Belrivel.Core;
 using Belrivel.Shield.Radar;
+using Belrivel.Tests.Core;
 
 namespace Belrivel.Tests.Shield;
 
@@ -16,13 +17,6 @@ public class ScamRadarTests
           {"id":"","title":"No id"},
           {"id":"{{tag}}-x","title":""}]}
         """)!);
-
-    // Reads the settings a test changes; the returned action puts them back as they were.
-    internal static Action KeepSettings(params string[] keys)
-    {
-        var saved = keys.Select(k => Settings.Get<JsonNode?>(k, null)).ToArray();
-        return () => { for (int i = 0; i < keys.Length; i++) Settings.Set(keys[i], saved[i]); };
-    }
 
     [Fact]
     public void Feed_parse_keeps_valid_alerts_and_normalises_their_fields()
@@ -45,7 +39,7 @@ public class ScamRadarTests
     {
         var tag = "t" + Guid.NewGuid().ToString("N")[..8];
         var f = Feed(tag);
-        var restore = KeepSettings("radar.region", "radar.read", "radar.saved", "radar.filter_sev_off", "radar.filter_chan_off");
+        var restore = UserDataGuard.KeepSettings("radar.region", "radar.read", "radar.saved", "radar.filter_sev_off", "radar.filter_chan_off");
         try
         {
             ScamRadar.Region = "in-mh";
@@ -100,7 +94,7 @@ public class ScamRadarTests
         var day = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd");
         var cache = Path.Combine(AppPaths.Cache, ScamRadar.FeedFile);
         var oldCache = File.Exists(cache) ? File.ReadAllBytes(cache) : null;
-        var restore = KeepSettings("radar.region", "radar.notify", "radar.notified_at", "radar.known");
+        var restore = UserDataGuard.KeepSettings("radar.region", "radar.notify", "radar.notified_at", "radar.known");
         var canPopUp = Notify.CanPopUp;
         var notes = new List<Notify.Note>();
         EventHandler<Notify.Note> collect = (_, n) => { if (n.FeatureId == "radar") lock (notes) notes.Add(n); };

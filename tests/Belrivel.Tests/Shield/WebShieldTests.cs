@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Belrivel.Core;
 using Belrivel.Shield;
+using Belrivel.Tests.Core;
 
 namespace Belrivel.Tests.Shield;
 
@@ -144,7 +145,7 @@ public class WebShieldTests
         Assert.Equal("", Environment.SystemDirectory);
         var hosts = HostsEditor.HostsPath;
         var drivers = Path.GetDirectoryName(Path.GetDirectoryName(hosts))!;
-        var restore = ScamRadarTests.KeepSettings("shield.enabled", "shield.dns");
+        var restore = UserDataGuard.KeepSettings("shield.enabled", "shield.dns");
         Directory.CreateDirectory(Path.GetDirectoryName(hosts)!);
         File.WriteAllText(hosts, Foreign + HostsEditor.BuildSection(["bad.example.net"], DateTime.UtcNow), Encoding.Latin1);
         try
