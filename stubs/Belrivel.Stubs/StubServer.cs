@@ -29,11 +29,11 @@ public sealed class StubServer : IDisposable
     }
 
     public int Port { get; }
-    public string SyncUrl => $"http://127.0.0.1:{Port}{SyncPath}";
-    public string LinkUrl => $"http://127.0.0.1:{Port}{LinkPath}";
-    public string UpdateUrl => $"http://127.0.0.1:{Port}{UpdateStub.Path}";
     /// <summary>The origin for the setting services.url, under which the ledger answers.</summary>
     public string SiteUrl => $"http://127.0.0.1:{Port}";
+    public string SyncUrl => SiteUrl + SyncPath;
+    public string LinkUrl => SiteUrl + LinkPath;
+    public string UpdateUrl => SiteUrl + UpdateStub.Path;
 
     public static StubServer Start(int port)
     {
