@@ -288,9 +288,9 @@ internal sealed class DefenderCheck : IScanCheck
         List<string> resources, DateTime at, bool handled)
     {
         // Resource strings that hold a '_' and a ':' within the first 11 characters have that
-        // prefix removed, leaving the text after the first ':' as the path.
+        // prefix removed, leaving the text after the first ':' and any leading '_' as the path.
         var paths = resources.Select(r => r.Contains('_') && r.IndexOf(':') > 0 && r.IndexOf(':') < 12
-            ? r[(r.IndexOf(':') + 1)..] : r).ToList();
+            ? r[(r.IndexOf(':') + 1)..].TrimStart('_') : r).ToList();
         ctx.Add(new Finding
         {
             Id = "defender:" + PathUtil.StableHash(key),
