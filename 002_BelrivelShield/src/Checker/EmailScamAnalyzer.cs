@@ -221,7 +221,7 @@ public static class EmailScamAnalyzer
         var urls = hrefs.Concat(bareUrls).Distinct().ToList();
         // Links already found as bare URLs are skipped so the same URL is not scored twice; at
         // most five href-only links are scored.
-        foreach (var u in hrefs.Where(h2 => !bareUrls.Contains(h2)).Take(5))
+        foreach (var u in hrefs.Distinct().Where(h2 => !bareUrls.Contains(h2)).Take(5))
             findings.AddRange(ScamAnalyzer.UrlFindings(u).Where(f => f.Weight > 0));
 
         var totalLures = 0;
