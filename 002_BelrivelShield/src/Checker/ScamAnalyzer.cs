@@ -57,7 +57,7 @@ public static class ScamAnalyzer
     /// The lookbehind keeps the bare-domain branch from matching inside email addresses or in the
     /// middle of a longer word.
     /// </summary>
-    private static readonly Regex UrlRx = new(@"(?:https?://|www\.)[^\s<>""'()\[\]]+|(?<![\w@.])(?:[a-z0-9-]+\.)+(?:com|in|net|org|info|xyz|top|club|online|site|app|link|click|me|co|io|ly|gd|gl|to|tk|ml|ga|cf|gq|buzz|icu|work|live|shop|store|vip|pro|win|bid|loan|cc|ws|biz|cn|ru|su|vc)(?:/[^\s<>""'()\[\]]*)?", I);
+    private static readonly Regex UrlRx = new(@"(?:https?://|www\.)[^\s<>""'()\[\]]+|(?<![\w@.])(?:[a-z0-9-]+\.)+(?:com|in|net|org|info|xyz|top|club|online|site|app|link|click|me|co|io|ly|gd|gl|to|tk|ml|ga|cf|gq|buzz|icu|work|live|shop|store|vip|pro|win|bid|loan|cc|ws|biz|cn|ru|su|vc)(?![\w-])(?:/[^\s<>""'()\[\]]*)?", I);
     // Don't flag "do not share your OTP" as the sender asking for it.
     private static readonly Regex BenignOtp = new(@"\b(do not|don'?t|never|dont)\s+(share|disclose|reveal)", I);
     // "Do not share your OTP" is telling you to withhold it - mask those spans from sharing scoring.

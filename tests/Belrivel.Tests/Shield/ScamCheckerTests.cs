@@ -11,6 +11,7 @@ public class ScamCheckerTests
         Assert.Equal(Verdict.Scam, scam.Verdict);
         Assert.Equal("text", scam.Mode);
         Assert.Contains("kyc", scam.Keys);
+        Assert.Equal(["sbi-kyc-update.info"], ScamAnalyzer.Check("Update your SBI KYC today at sbi-kyc-update.info").Urls);
 
         var safe = ScamAnalyzer.Check("123456 is your OTP for a transaction of Rs 1,250.00 at AMAZON on your HDFC Bank card ending 4321. Valid for 10 mins. Do not share this OTP with anyone. - HDFC Bank");
         Assert.Equal(Verdict.Safe, safe.Verdict);
