@@ -48,10 +48,22 @@ internal sealed class SafePayPage : Grid
     private async Task RefreshCheckAsync()
     {
         IReadOnlyList<RemoteTool> running;
-        // A failing process scan is treated as nothing running, so the card shows the clear state
-        // instead of an error.
+        // A failing process scan shows that nothing could be checked, never the clear state.
         try { running = await Task.Run(RemoteTools.RunningNow); }
-        catch { running = Array.Empty<RemoteTool>(); }
+        catch (Exception ex)
+        {
+            Log.Write("safepay", "remote-tool check failed: " + ex.Message);
+            _check.Children.Clear();
+            _check.Children.Add(Ui.Column(
+                Ui.CardTitle("Could not check for remote-access apps"),
+                Ui.Muted("Safe Pay could not see which apps are running. Close AnyDesk, TeamViewer, RustDesk or similar apps yourself before banking.")));
+            if (_check.Parent is Border failedBorder)
+            {
+                failedBorder.SetResourceReference(Border.BackgroundProperty, "Belrivel.DangerSoft");
+                failedBorder.SetResourceReference(Border.BorderBrushProperty, "Belrivel.Danger");
+            }
+            return;
+        }
 
         _check.Children.Clear();
         bool clearRoom = running.Count == 0;
