@@ -36,12 +36,12 @@ public static class SafePayPolicy {
     /// <summary>
     /// Analyzer brands come first, so a bank key with the same brand keeps the analyzer's home
     /// list. Brands under three letters are dropped to avoid matching short unrelated labels; "Yes
-    /// Bank" becomes "YesBank".
+    /// Bank" becomes "yesbank".
     /// </summary>
     private static (string Brand, string[] Home)[] BuildBrands() {
         var list = new List<(string Brand, string[] Home)>();
         foreach (var (name, home) in Checker.ScamAnalyzer.Brands) {
-            string brand = name.Trim().Replace(" ", "");
+            string brand = name.Trim().Replace(" ", "").ToLowerInvariant();
             if (brand.Length >= 3) list.Add((brand, home));
         }
         foreach (var k in BankKeys)
@@ -157,8 +157,8 @@ public static class SafePayPolicy {
         string[] labels = host.Split(new[] { '.', '-', '_' },
             StringSplitOptions.RemoveEmptyEntries);
         foreach (var (brand, home) in Brands) {
-            // Brand comparison is ordinal, so a brand with capitals (analyzer names are not
-            // lowercased) never matches the lowercase labels. A label matches when it equals,
+            // Brand comparison is ordinal; brands are lowercased when built, like the
+            // labels. A label matches when it equals,
             // starts with or ends with the brand: "mycanara" and "canaraupdate" both match
             // "canara".
             if (!labels.Any(t => t == brand || t.StartsWith(brand, StringComparison.Ordinal)
