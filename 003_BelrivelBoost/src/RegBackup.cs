@@ -212,10 +212,12 @@ internal static class RegBackup
             var rv = ReadRaw(k, v);
             if (rv is not null) t.Values.Add(rv);
         }
-        // Recursion stops at MaxDepth; keys deeper than that are left out of the snapshot.
+        // Recursion stops at MaxDepth; a tree with keys deeper than that cannot be captured.
         if (depth < MaxDepth)
             foreach (var sub in k.GetSubKeyNames())
                 t.SubKeys.Add(ReadTree(k, sub, depth + 1));
+        else if (k.SubKeyCount > 0)
+            throw new IOException($"sub-key tree too deep: {name}");
         return t;
     }
 
