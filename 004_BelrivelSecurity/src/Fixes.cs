@@ -235,7 +235,7 @@ public static class Fixes
 
             // Journal a success; a policy-blocked Remote Desktop / Remote Assistance change is
             // journalled too, so its saved value can still be put back.
-            bool ok = rc == 0 || (rc == 3 && fixId is "rdp" or "ra");
+            bool ok = rc == 0 || (rc == 3 && fixId is "rdp" or "ra") || (fixId == "smb1" && rc is 11 or 12 or 13);
             if (ok)
             {
                 try
@@ -256,6 +256,10 @@ public static class Fixes
                     break;
                 case 3 when fixId is "rdp" or "ra":
                     Say(itemId, "A policy set on this PC (for example by your organisation) keeps this switched on, so Windows ignores the change.");
+                    break;
+                case 11 or 12 or 13 when fixId == "smb1":
+                    Say(itemId, $"Windows accepted only part of the change (code {rc}). You can undo the part that was made in Settings > System changes.");
+                    Analytics.Event("security_fix", new Dictionary<string, object?> { ["fix"] = fixId, ["ok"] = false, ["rc"] = rc });
                     break;
                 case 6:
                     Say(itemId, "Nothing was changed - Belrivel couldn't save the current setting first, so it did not touch it.");
