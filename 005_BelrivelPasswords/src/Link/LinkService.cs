@@ -297,8 +297,8 @@ public static class LinkService
             // The raw bytes are zeroed whether or not parsing succeeds.
             try { book = LinkPhoneBook.Parse(raw); }
             finally { CryptographicOperations.ZeroMemory(raw); }
-            // Parsed but damaged data is replaced with an empty book that is saved at once.
-            if (book == null) { Log.Write("link", "phone book damaged, starting empty"); book = LinkPhoneBook.NewEmpty(); Secrets.Save(BookName, book.Serialize()); }
+            // Parsed but damaged data is kept as stored and reported, never replaced with an empty book.
+            if (book == null) { Log.Write("link", "phone book damaged, not replaced"); throw new LinkApiException("identity_unreadable", 200); }
         }
         lock (Gate) _book = book;
     }
