@@ -215,7 +215,8 @@ internal sealed class SyncCard : Border
             "Belrivel PIN and that phone. A \"This PC only\" Vault is not synced.", "Belrivel.Body"), 4));
         var go = VUi.IconBtn("\uED14", "Sync with your phone", "Belrivel.PrimaryButton",
             () => StartPairingAsync(), "Sync with your phone: show the pairing QR code");
-        var code = VUi.Btn("I have a code", "Belrivel.SecondaryButton", () => SetMode(Mode.JoinCode),
+        var code = VUi.Btn("I have a code", "Belrivel.SecondaryButton",
+            () => { _codeBox.Text = ""; SetMode(Mode.JoinCode); },
             "Join with a code from another device");
         _body.Children.Add(VUi.Wrap(10, go, code));
     }
@@ -225,7 +226,6 @@ internal sealed class SyncCard : Border
         _body.Children.Add(VUi.Txt(
             "Type the 26-character code another Belrivel device shows under its QR code (for example a second PC).",
             "Belrivel.Body"));
-        _codeBox.Text = "";
         // The typed code is 26 characters, but a pasted pairing link is longer; SyncPairing.Parse
         // decides what is valid.
         _codeBox.MaxLength = 400;          // room for pasting a full pairing link
