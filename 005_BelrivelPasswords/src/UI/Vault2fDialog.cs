@@ -888,6 +888,7 @@ internal sealed class Vault2fDialog : VaultWindow
 
     private async Task RenewKeyAsync(bool setAside = false)
     {
+        _converting = true;
         StageWorking("Giving your Vault its new key… With many photos or files this takes a little while.");
         // A copy of the PIN key for this step, so the one held here stays as it is.
         var pin = SecretBytes.Copy(_kPin!.Bytes);
@@ -903,7 +904,7 @@ internal sealed class Vault2fDialog : VaultWindow
             StageMessage("Your Vault key was not renewed", VaultService.RekeyProblem(e.Reason, _s) + " Your Vault keeps its current key and works as before.",
                 ("Try again", () => Run(() => RenewKeyAsync(setAside))));
         }
-        finally { pin.Dispose(); }
+        finally { _converting = false; pin.Dispose(); }
     }
 
     private async Task NewCodeAsync(string pin)
