@@ -186,6 +186,8 @@ internal sealed class VaultCard : Border
             // since a WPF element can have only one logical parent at a time.
             foreach (FrameworkElement t in new FrameworkElement[] { _search, _searchHint, _count, _list, _pin, _tabStrip, _tabHost, _filterBar }) Detach(t);
             _tabHost.Content = null;
+            // The search controls were just taken out of the Passwords panel, so it is built again.
+            _pwPanel = null;
             ShowStatus("");
             _intro.Visibility = st == VaultState.Unlocked ? Visibility.Collapsed : Visibility.Visible;
             switch (st)
