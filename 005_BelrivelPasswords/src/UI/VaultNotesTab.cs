@@ -239,6 +239,7 @@ internal sealed class VaultNotesTab : VaultTab
             // The pending edit of the current note is written before another note replaces the
             // text boxes.
             SaveNow();                                   // never lose an edit in flight
+            if (_dirty) return;
             var n = _notes.FirstOrDefault(x => x.Id == id);
             if (n is null) return;
             Load(n);
@@ -284,6 +285,7 @@ internal sealed class VaultNotesTab : VaultTab
         // Saving can lead to a lock, and locking shuts this tab down; the editor must not be
         // rebuilt on a cleared tree.
         if (IsShutDown) return;   // the inflight save locked the Vault: the tree is being rebuilt
+        if (_dirty) return;
         CloseEditor();
         _editing = true;
         _delete.Visibility = Wpf.Visibility.Collapsed;
