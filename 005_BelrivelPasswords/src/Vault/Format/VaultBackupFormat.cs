@@ -456,7 +456,20 @@ public static class VaultBackupFormat
         {
             IReadOnlyList<string> tags = VaultTags.Normalize(m.Tags);
             // An empty tag list writes no tags field at all, which the reader treats as no tags.
-            return tags.Count == 0 ? null : Json(w => VaultTags.WriteArray(w, tags));
+            // Tags are dropped from the end until the array fits the size cap.
+            var kept = new List<string>(tags);
+            int cut = 0;
+            byte[]? arr = null;
+            while (kept.Count > 0)
+            {
+                arr = Json(w => VaultTags.WriteArray(w, kept));
+                if (arr.Length <= MaxTagsJsonBytes) break;
+                kept.RemoveAt(kept.Count - 1);
+                cut++;
+                arr = null;
+            }
+            if (cut > 0) Warn($"backup: {cut} tag(s) left out, the tag field is capped at {MaxTagsJsonBytes} bytes");
+            return arr;
         }
 
         // Note tags apply only to notes. Entries with an empty id or no labels are left out before
