@@ -108,7 +108,8 @@ public static class SystemChanges
                 return entry;
             }
             // Mutate, not Load-then-Save: a separate cache copy would overwrite another writer's new row.
-            Mutate(list => list.Add(entry));
+            try { Mutate(list => list.Add(entry)); }
+            catch (Exception ex) { Log.Error("changes.record", ex); return entry; }
         }
         Log.Write("changes", $"recorded {entry.Area} / {entry.Title}" + (entry.UndoTaskId == null ? " (cannot be undone)" : ""));
         RaiseChanged();
@@ -387,6 +388,8 @@ public static class SystemChanges
             // cached copy looks current.
             _stamp = default;
             var list = Load();
+            // With no copy ever read, an empty list must not replace the rows on disk.
+            if (_items == null) throw new IOException("The change ledger could not be read.");
             edit(list);
             Save(list);
         }
@@ -433,8 +436,9 @@ public static class SystemChanges
         {
             // Keep the previous copy rather than presenting an empty ledger and then writing it.
             Log.Error("changes.load", ex);
-            // If no earlier copy exists, the empty list below is cached and returned.
+            // If no earlier copy exists, the empty list below is returned but not cached.
             if (_items != null) return _items;
+            return list;
         }
         _items = list;
         _stamp = now;

@@ -62,6 +62,13 @@ public class CoreTests
 
         SystemChanges.ResetForTests();                          // read back from the file
         Assert.True(SystemChanges.All().Single(c => c.Id == row.Id).Undone);
+
+        // A ledger that cannot be read at the first read stays as it is; the new row is not written over it.
+        var cut = File.ReadAllText(SystemChanges.FilePathOverride!)[..^1];
+        File.WriteAllText(SystemChanges.FilePathOverride!, cut);
+        SystemChanges.ResetForTests();
+        SystemChanges.Record("test", "Later", "", null, [], false);
+        Assert.Equal(cut, File.ReadAllText(SystemChanges.FilePathOverride!));
     });
 
     [Fact]
