@@ -9,7 +9,7 @@ public class CoreTests
     {
         const string key = "test.core.settings";
         string? changed = null;
-        EventHandler<string> onChanged = (_, k) => changed = k;
+        EventHandler<string> onChanged = (_, k) => { if (k == key) changed = k; };   // other tests set keys meanwhile
         Settings.Changed += onChanged;
         try
         {

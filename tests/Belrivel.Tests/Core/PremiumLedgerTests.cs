@@ -5,7 +5,9 @@ using Belrivel.Tests.Passwords.Sync;
 
 namespace Belrivel.Tests.Core;
 
-// Premium against the ledger's stand-in in stubs/, reached through the setting services.url.
+// Premium against the ledger's stand-in in stubs/, reached through the setting services.url,
+// which no other test may read meanwhile (the feed cache test does).
+[Collection("Services origin")]
 public class PremiumLedgerTests
 {
     private static readonly CancellationToken Ct = CancellationToken.None;
@@ -38,3 +40,6 @@ public class PremiumLedgerTests
         finally { restore(); }
     }
 }
+
+[CollectionDefinition("Services origin", DisableParallelization = true)]
+public class ServicesOriginCollection { }
