@@ -1,6 +1,6 @@
 // Stands in for Belrivel's points ledger (Premium posts to BelrivelHttp.Site + Path; the setting
 // services.url names the origin), a billing service that is not rebuilt here. Written from the client
-// in 007_BelrivelCore (Premium.cs: join, sync, register_code, referral_status, resolve_code, install).
+// in Belrivel.Core (Premium.cs: join, sync, register_code, referral_status, resolve_code, install).
 // It answers unpaid: a join finds a PC the ledger knows with no points, a sync credits only what a
 // test gave with Credit, an install is never counted (so no code has a confirmed friend); codes are
 // registered and resolved from what was registered here. Everything is kept in memory.

@@ -1,5 +1,5 @@
 // Stands in for the Belrivel Link API (LinkApi.Url, path LinkApi.Path), the server between a PC
-// and its paired phones. Written from the PC client in 005_BelrivelPasswords (LinkApi.cs,
+// and its paired phones. Written from the PC client in Belrivel.Passwords (LinkApi.cs,
 // LinkService.cs: pc_register, pc_poll, pair_start, unpair). The phone's two calls, phone_pair
 // (claims a pairing code) and phone_send (leaves a sealed message for the PC), are this stand-in's
 // own, since the phone app is not in this repository. Everything is kept in memory; every field
