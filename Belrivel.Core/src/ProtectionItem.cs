@@ -26,24 +26,24 @@ public sealed record ProtectionItem : System.IEquatable<ProtectionItem>
         this.Weight = Weight;
     }
 
-    private readonly string cn;
+    private readonly string _id;
 
-    private readonly string co;
+    private readonly string _title;
 
-    private readonly string cp;
+    private readonly string _detail;
 
-    private readonly Severity cq;
+    private readonly Severity _severity;
 
-    private readonly int cr;
+    private readonly int _weight;
 
-    private readonly string cs;
+    private readonly string _fixLabel;
 
     /// <summary>
     /// Fix reports success as a bool and takes a token so a long repair can be cancelled.
     /// </summary>
-    private readonly System.Func<CancellationToken, System.Threading.Tasks.Task<bool>> cu;
+    private readonly System.Func<CancellationToken, System.Threading.Tasks.Task<bool>> _fix;
 
-    private readonly string cv;
+    private readonly string _advice;
 
     private System.Type EqualityContract
     {
@@ -57,11 +57,11 @@ public sealed record ProtectionItem : System.IEquatable<ProtectionItem>
     {
         get
         {
-            return cn;
+            return _id;
         }
         init
         {
-            cn = value;
+            _id = value;
         }
     }
 
@@ -69,11 +69,11 @@ public sealed record ProtectionItem : System.IEquatable<ProtectionItem>
     {
         get
         {
-            return co;
+            return _title;
         }
         init
         {
-            co = value;
+            _title = value;
         }
     }
 
@@ -81,11 +81,11 @@ public sealed record ProtectionItem : System.IEquatable<ProtectionItem>
     {
         get
         {
-            return cp;
+            return _detail;
         }
         init
         {
-            cp = value;
+            _detail = value;
         }
     }
 
@@ -93,11 +93,11 @@ public sealed record ProtectionItem : System.IEquatable<ProtectionItem>
     {
         get
         {
-            return cq;
+            return _severity;
         }
         init
         {
-            cq = value;
+            _severity = value;
         }
     }
 
@@ -105,11 +105,11 @@ public sealed record ProtectionItem : System.IEquatable<ProtectionItem>
     {
         get
         {
-            return cr;
+            return _weight;
         }
         init
         {
-            cr = value;
+            _weight = value;
         }
     }
 
@@ -117,11 +117,11 @@ public sealed record ProtectionItem : System.IEquatable<ProtectionItem>
     {
         get
         {
-            return cs;
+            return _fixLabel;
         }
         init
         {
-            cs = value;
+            _fixLabel = value;
         }
     }
 
@@ -129,11 +129,11 @@ public sealed record ProtectionItem : System.IEquatable<ProtectionItem>
     {
         get
         {
-            return cu;
+            return _fix;
         }
         init
         {
-            cu = value;
+            _fix = value;
         }
     }
 
@@ -141,11 +141,11 @@ public sealed record ProtectionItem : System.IEquatable<ProtectionItem>
     {
         get
         {
-            return cv;
+            return _advice;
         }
         init
         {
-            cv = value;
+            _advice = value;
         }
     }
 
@@ -203,21 +203,21 @@ public sealed record ProtectionItem : System.IEquatable<ProtectionItem>
     {
         return (((((((((((((((System.Collections.Generic.EqualityComparer<System.Type>.Default.GetHashCode(EqualityContract)
             * -1521134295)
-            + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(cn))
+            + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(_id))
             * -1521134295)
-            + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(co))
+            + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(_title))
             * -1521134295)
-            + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(cp))
+            + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(_detail))
             * -1521134295)
-            + System.Collections.Generic.EqualityComparer<Severity>.Default.GetHashCode(cq))
+            + System.Collections.Generic.EqualityComparer<Severity>.Default.GetHashCode(_severity))
             * -1521134295)
-            + System.Collections.Generic.EqualityComparer<int>.Default.GetHashCode(cr))
+            + System.Collections.Generic.EqualityComparer<int>.Default.GetHashCode(_weight))
             * -1521134295)
-            + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(cs))
+            + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(_fixLabel))
             * -1521134295)
-            + System.Collections.Generic.EqualityComparer<System.Func<CancellationToken, System.Threading.Tasks.Task<bool>>>.Default.GetHashCode(cu))
+            + System.Collections.Generic.EqualityComparer<System.Func<CancellationToken, System.Threading.Tasks.Task<bool>>>.Default.GetHashCode(_fix))
             * -1521134295)
-            + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(cv);
+            + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(_advice);
     }
 
     /// <summary>
@@ -229,14 +229,14 @@ public sealed record ProtectionItem : System.IEquatable<ProtectionItem>
         return (object)this == other
             || ((object?)other is not null
             && EqualityContract == other.EqualityContract
-            && System.Collections.Generic.EqualityComparer<string>.Default.Equals(cn, other.cn)
-            && System.Collections.Generic.EqualityComparer<string>.Default.Equals(co, other.co)
-            && System.Collections.Generic.EqualityComparer<string>.Default.Equals(cp, other.cp)
-            && System.Collections.Generic.EqualityComparer<Severity>.Default.Equals(cq, other.cq)
-            && System.Collections.Generic.EqualityComparer<int>.Default.Equals(cr, other.cr)
-            && System.Collections.Generic.EqualityComparer<string>.Default.Equals(cs, other.cs)
-            && System.Collections.Generic.EqualityComparer<System.Func<CancellationToken, System.Threading.Tasks.Task<bool>>>.Default.Equals(cu, other.cu)
-            && System.Collections.Generic.EqualityComparer<string>.Default.Equals(cv, other.cv));
+            && System.Collections.Generic.EqualityComparer<string>.Default.Equals(_id, other._id)
+            && System.Collections.Generic.EqualityComparer<string>.Default.Equals(_title, other._title)
+            && System.Collections.Generic.EqualityComparer<string>.Default.Equals(_detail, other._detail)
+            && System.Collections.Generic.EqualityComparer<Severity>.Default.Equals(_severity, other._severity)
+            && System.Collections.Generic.EqualityComparer<int>.Default.Equals(_weight, other._weight)
+            && System.Collections.Generic.EqualityComparer<string>.Default.Equals(_fixLabel, other._fixLabel)
+            && System.Collections.Generic.EqualityComparer<System.Func<CancellationToken, System.Threading.Tasks.Task<bool>>>.Default.Equals(_fix, other._fix)
+            && System.Collections.Generic.EqualityComparer<string>.Default.Equals(_advice, other._advice));
     }
 
     /// <summary>
@@ -245,14 +245,14 @@ public sealed record ProtectionItem : System.IEquatable<ProtectionItem>
     /// </summary>
     private ProtectionItem(ProtectionItem original)
     {
-        cn = original.cn;
-        co = original.co;
-        cp = original.cp;
-        cq = original.cq;
-        cr = original.cr;
-        cs = original.cs;
-        cu = original.cu;
-        cv = original.cv;
+        _id = original._id;
+        _title = original._title;
+        _detail = original._detail;
+        _severity = original._severity;
+        _weight = original._weight;
+        _fixLabel = original._fixLabel;
+        _fix = original._fix;
+        _advice = original._advice;
     }
 
     /// <summary>
