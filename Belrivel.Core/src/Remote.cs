@@ -19,15 +19,15 @@ public sealed record RemoteTool : System.IEquatable<RemoteTool>
         this.Services = Services;
     }
 
-    private readonly string cx;
+    private readonly string _key;
 
-    private readonly string cy;
+    private readonly string _name;
 
-    private readonly string[] cz;
+    private readonly string[] _processes;
 
-    private readonly string[] da;
+    private readonly string[] _displayNames;
 
-    private readonly string[] db;
+    private readonly string[] _services;
 
     private System.Type EqualityContract
     {
@@ -41,11 +41,11 @@ public sealed record RemoteTool : System.IEquatable<RemoteTool>
     {
         get
         {
-            return cx;
+            return _key;
         }
         init
         {
-            cx = value;
+            _key = value;
         }
     }
 
@@ -53,11 +53,11 @@ public sealed record RemoteTool : System.IEquatable<RemoteTool>
     {
         get
         {
-            return cy;
+            return _name;
         }
         init
         {
-            cy = value;
+            _name = value;
         }
     }
 
@@ -65,11 +65,11 @@ public sealed record RemoteTool : System.IEquatable<RemoteTool>
     {
         get
         {
-            return cz;
+            return _processes;
         }
         init
         {
-            cz = value;
+            _processes = value;
         }
     }
 
@@ -77,11 +77,11 @@ public sealed record RemoteTool : System.IEquatable<RemoteTool>
     {
         get
         {
-            return da;
+            return _displayNames;
         }
         init
         {
-            da = value;
+            _displayNames = value;
         }
     }
 
@@ -89,11 +89,11 @@ public sealed record RemoteTool : System.IEquatable<RemoteTool>
     {
         get
         {
-            return db;
+            return _services;
         }
         init
         {
-            db = value;
+            _services = value;
         }
     }
 
@@ -133,15 +133,15 @@ public sealed record RemoteTool : System.IEquatable<RemoteTool>
         // arrays are not equal.
         return (((((((((System.Collections.Generic.EqualityComparer<System.Type>.Default.GetHashCode(EqualityContract)
             * -1521134295)
-            + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(cx))
+            + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(_key))
             * -1521134295)
-            + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(cy))
+            + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(_name))
             * -1521134295)
-            + System.Collections.Generic.EqualityComparer<string[]>.Default.GetHashCode(cz))
+            + System.Collections.Generic.EqualityComparer<string[]>.Default.GetHashCode(_processes))
             * -1521134295)
-            + System.Collections.Generic.EqualityComparer<string[]>.Default.GetHashCode(da))
+            + System.Collections.Generic.EqualityComparer<string[]>.Default.GetHashCode(_displayNames))
             * -1521134295)
-            + System.Collections.Generic.EqualityComparer<string[]>.Default.GetHashCode(db);
+            + System.Collections.Generic.EqualityComparer<string[]>.Default.GetHashCode(_services);
     }
 
     public bool Equals(RemoteTool? other)
@@ -149,20 +149,20 @@ public sealed record RemoteTool : System.IEquatable<RemoteTool>
         return (object)this == other
             || ((object?)other is not null
             && EqualityContract == other.EqualityContract
-            && System.Collections.Generic.EqualityComparer<string>.Default.Equals(cx, other.cx)
-            && System.Collections.Generic.EqualityComparer<string>.Default.Equals(cy, other.cy)
-            && System.Collections.Generic.EqualityComparer<string[]>.Default.Equals(cz, other.cz)
-            && System.Collections.Generic.EqualityComparer<string[]>.Default.Equals(da, other.da)
-            && System.Collections.Generic.EqualityComparer<string[]>.Default.Equals(db, other.db));
+            && System.Collections.Generic.EqualityComparer<string>.Default.Equals(_key, other._key)
+            && System.Collections.Generic.EqualityComparer<string>.Default.Equals(_name, other._name)
+            && System.Collections.Generic.EqualityComparer<string[]>.Default.Equals(_processes, other._processes)
+            && System.Collections.Generic.EqualityComparer<string[]>.Default.Equals(_displayNames, other._displayNames)
+            && System.Collections.Generic.EqualityComparer<string[]>.Default.Equals(_services, other._services));
     }
 
     private RemoteTool(RemoteTool original)
     {
-        cx = original.cx;
-        cy = original.cy;
-        cz = original.cz;
-        da = original.da;
-        db = original.db;
+        _key = original._key;
+        _name = original._name;
+        _processes = original._processes;
+        _displayNames = original._displayNames;
+        _services = original._services;
     }
 
     public void Deconstruct(out string Key, out string Name, out string[] Processes, out string[] DisplayNames, out string[] Services)
