@@ -8,7 +8,6 @@ namespace Belrivel.Security;
 public partial class SecurityPage
 {
     private static readonly TimeSpan Stale = TimeSpan.FromMinutes(10);
-    private static readonly System.Windows.DependencyProperty TextElement_Foreground = TextElement.ForegroundProperty;
     private bool _protectedOpen;
     /// <summary>
     /// Ids of items whose fix is running; stops a second press on the same item and shows
@@ -242,7 +241,7 @@ public partial class SecurityPage
         text.Inlines.Add(new Run(item.Title) { FontWeight = System.Windows.FontWeights.SemiBold });
         // The two spaces separate the detail from the bold title within the same run of text.
         var detail = new Run("  " + item.Detail);
-        detail.SetResourceReference(TextElement_Foreground, "Belrivel.TextMuted");
+        detail.SetResourceReference(TextElement.ForegroundProperty, "Belrivel.TextMuted");
         text.Inlines.Add(detail);
         System.Windows.Controls.Grid.SetColumn(text, 1);
         grid.Children.Add(text);
