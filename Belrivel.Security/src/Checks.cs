@@ -210,7 +210,7 @@ static class Checks
         var products = Products(r["av"]);
         // This picks the first enabled product whose name does not start with Windows or Microsoft
         // Defender.
-        var defender = products.FirstOrDefault(p => !p.IsDefender && p.Enabled);
+        var thirdParty = products.FirstOrDefault(p => !p.IsDefender && p.Enabled);
         string mode = S(mp?["mode"]) ?? "";
         bool passive = mode.Contains("Passive", StringComparison.OrdinalIgnoreCase) ||
                        mode.Contains("EDR", StringComparison.OrdinalIgnoreCase);
@@ -231,8 +231,8 @@ static class Checks
 
         if (defenderCovering)
             yield return new("sec.av", "Antivirus", "Microsoft Defender real-time protection is on.", Severity.None, 25);
-        else if (defender is not null)
-            yield return new("sec.av", "Antivirus", $"{defender.Name} is protecting this PC (Microsoft Defender steps aside while it runs).", Severity.None, 25);
+        else if (thirdParty is not null)
+            yield return new("sec.av", "Antivirus", $"{thirdParty.Name} is protecting this PC (Microsoft Defender steps aside while it runs).", Severity.None, 25);
         else
             yield return new("sec.av", "Antivirus",
                 "Real-time protection is off - nothing is checking files as they arrive.",
@@ -261,13 +261,13 @@ static class Checks
                       FixLabel = "Update now", Fix = Fixes.Elevated("sec.av.sig", "sigupdate", "Virus definitions updated."),
                   };
         }
-        else if (defender is not null)
+        else if (thirdParty is not null)
         {
-            yield return defender.UpToDate
-                ? new("sec.av.sig", "Virus definitions", $"{defender.Name} reports its definitions are up to date.", Severity.None, 10)
-                : new("sec.av.sig", "Virus definitions", $"{defender.Name} reports its definitions are out of date.", Severity.High, 10)
+            yield return thirdParty.UpToDate
+                ? new("sec.av.sig", "Virus definitions", $"{thirdParty.Name} reports its definitions are up to date.", Severity.None, 10)
+                : new("sec.av.sig", "Virus definitions", $"{thirdParty.Name} reports its definitions are out of date.", Severity.High, 10)
                   {
-                      Advice = $"Open {defender.Name} and run its update - out-of-date definitions miss new malware.",
+                      Advice = $"Open {thirdParty.Name} and run its update - out-of-date definitions miss new malware.",
                   };
         }
 
