@@ -181,7 +181,7 @@ public static class SystemChanges
         // together. A batch that comes back declined takes the rest with it, so undo-all never turns
         // into a second consent prompt per change.
         var admin = pending.Where(ch => ch.NeedsAdmin && isBatchable(ch.UndoTaskId!)).ToList();
-        var solo = pending.Where(@do => @do.NeedsAdmin && !isBatchable(@do.UndoTaskId!)).ToList();
+        var solo = pending.Where(ch => ch.NeedsAdmin && !isBatchable(ch.UndoTaskId!)).ToList();
         bool declined = false;
 
         for (int start = 0; start < admin.Count; start += MaxBatch)
@@ -218,7 +218,7 @@ public static class SystemChanges
         }
 
         // Local rows need no consent, so they still run after a decline.
-        foreach (var e in pending.Where(ex => !ex.NeedsAdmin))
+        foreach (var e in pending.Where(ch => !ch.NeedsAdmin))
         {
             bool one;
             try { one = await RunLocal(e); }
@@ -426,9 +426,9 @@ public static class SystemChanges
         {
             if (File.Exists(FilePath))
             {
-                var one = JsonSerializer.Deserialize<List<SystemChange>>(File.ReadAllText(FilePath), Json);
-                if (one != null)
-                    list.AddRange(one.Where(e => e != null && !string.IsNullOrEmpty(e.Id))
+                var stored = JsonSerializer.Deserialize<List<SystemChange>>(File.ReadAllText(FilePath), Json);
+                if (stored != null)
+                    list.AddRange(stored.Where(e => e != null && !string.IsNullOrEmpty(e.Id))
                         .Select(e => e with { UndoArgs = e.UndoArgs ?? Array.Empty<string>() }));
             }
         }
