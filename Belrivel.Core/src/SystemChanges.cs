@@ -202,7 +202,7 @@ public static class SystemChanges
             // -1 or -2 is treated as a declined prompt. The admin rows not yet sent are counted as
             // failed and no further batch is attempted. Example: 70 admin rows, start 30, chunk 30
             // gives 70 - 30 - 30 = 10 more failures.
-            if (code is -2 or -1) { failed += admin.Count - start - chunk.Count; declined = true; break; }
+            if (code is -1 or Elevation.TimedOut) { failed += admin.Count - start - chunk.Count; declined = true; break; }
         }
 
         foreach (var e in solo)
@@ -214,7 +214,7 @@ public static class SystemChanges
             try { code = await RunElevated(e.UndoTaskId!, e.UndoArgs); }
             catch (Exception ex) { Log.Error("changes.undo_all", ex); code = 1; }
             if (code == 0) { ok++; done.Add(e.Id); }
-            else { failed++; if (code is -2 or -1) declined = true; }
+            else { failed++; if (code is -1 or Elevation.TimedOut) declined = true; }
         }
 
         // Local rows need no consent, so they still run after a decline.
