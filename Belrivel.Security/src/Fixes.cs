@@ -315,12 +315,12 @@ public static class Fixes
             {
                 // The previous value, or its absence, is captured before the write, so the undo
                 // can also remove a value that did not exist before.
-                var hiveEncoded = AdminBackup.CaptureRegistryValue(RegistryHive.CurrentUser, AutoPlayKey, AutoPlayValue);
+                var captured = AdminBackup.CaptureRegistryValue(RegistryHive.CurrentUser, AutoPlayKey, AutoPlayValue);
                 using (var key = Native.Hkcu.CreateSubKey(AutoPlayKey, true)!)
                     key.SetValue(AutoPlayValue, 1, RegistryValueKind.DWord);
                 SystemChanges.Record(Area, "AutoPlay turned off for your account",
                     "DisableAutoplay set to 1 under HKCU\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\AutoplayHandlers. Undo restores the earlier value.",
-                    LocalAutoPlayUndoId, [Convert.ToBase64String(hiveEncoded)], false);
+                    LocalAutoPlayUndoId, [Convert.ToBase64String(captured)], false);
                 Say(itemId, "AutoPlay is off. You can undo this in Settings > System changes.");
                 ProtectionHub.RequestRefresh();
                 return Task.FromResult(true);
@@ -339,10 +339,10 @@ public static class Fixes
         {
             if (args.Length != 1) return Task.FromResult(false);
             var encoded = Convert.FromBase64String(args[0]);
-            var probed = AdminBackup.DecodeRegValue(encoded);
+            var saved = AdminBackup.DecodeRegValue(encoded);
             // Restore only a DWord or an absent value. Anything else in the row is refused rather
             // than written into the user's AutoPlay key.
-            if (probed.Present && probed.Kind != RegistryValueKind.DWord) return Task.FromResult(false);
+            if (saved.Present && saved.Kind != RegistryValueKind.DWord) return Task.FromResult(false);
             AdminBackup.RestoreRegistryValue(RegistryHive.CurrentUser, AutoPlayKey, AutoPlayValue, encoded);
             ProtectionHub.RequestRefresh();
             return Task.FromResult(true);
@@ -590,13 +590,13 @@ public static class Fixes
                     if (on.Count > 0)
                     {
                         var names = string.Join(",", on.Select(f => $"'{f}'"));
-                        int c1 = Ps($"try {{ Enable-WindowsOptionalFeature -Online -FeatureName {names} -NoRestart -ErrorAction Stop | Out-Null; exit 0 }} catch {{ exit 1 }}", 300000);
-                        if (c1 != 0) rc = c1;
+                        int featureCode = Ps($"try {{ Enable-WindowsOptionalFeature -Online -FeatureName {names} -NoRestart -ErrorAction Stop | Out-Null; exit 0 }} catch {{ exit 1 }}", 300000);
+                        if (featureCode != 0) rc = featureCode;
                     }
                     if (values.TryGetValue("smb:server", out var server) && server.Equals("True", StringComparison.OrdinalIgnoreCase))
                     {
-                        int c2 = Ps("try { Set-SmbServerConfiguration -EnableSMB1Protocol $true -Force -ErrorAction Stop | Out-Null; exit 0 } catch { exit 1 }", 120000);
-                        if (c2 != 0) rc = c2;
+                        int serverCode = Ps("try { Set-SmbServerConfiguration -EnableSMB1Protocol $true -Force -ErrorAction Stop | Out-Null; exit 0 } catch { exit 1 }", 120000);
+                        if (serverCode != 0) rc = serverCode;
                     }
                     // The two client-side values: put back only those the capture found present.
                     {
@@ -624,14 +624,14 @@ public static class Fixes
                 case "guest":
                     // Undo only re-enables the Guest account when it was enabled before. "none"
                     // and "disabled" restore nothing and count as success.
-                    if (values.TryGetValue("guest", out var gs) && gs == "enabled")
+                    if (values.TryGetValue("guest", out var guestState) && guestState == "enabled")
                     {
-                        int c = Ps("try { $u = Get-LocalUser -ErrorAction Stop | Where-Object { $_.SID.Value -like '*-501' } | Select-Object -First 1; if (-not $u) { exit 1 }; Enable-LocalUser -SID $u.SID -ErrorAction Stop; exit 0 } catch { exit 1 }");
-                        if (c != 0) rc = c;
+                        int guestCode = Ps("try { $u = Get-LocalUser -ErrorAction Stop | Where-Object { $_.SID.Value -like '*-501' } | Select-Object -First 1; if (-not $u) { exit 1 }; Enable-LocalUser -SID $u.SID -ErrorAction Stop; exit 0 } catch { exit 1 }");
+                        if (guestCode != 0) rc = guestCode;
                     }
                     break;
                 case "pua":
-                    string? mode = values.TryGetValue("pua", out var ps) ? ps switch
+                    string? mode = values.TryGetValue("pua", out var puaState) ? puaState switch
                     {
                         "0" => "Disabled",
                         "1" => "Enabled",
@@ -641,8 +641,8 @@ public static class Fixes
                     // A backup without a valid PUA value returns 4 and keeps its file, like the
                     // other no-safe-restore cases.
                     if (mode == null) return 4;
-                    int cp = Ps($"try {{ Set-MpPreference -PUAProtection {mode} -ErrorAction Stop; exit 0 }} catch {{ exit 1 }}");
-                    if (cp != 0) rc = cp;
+                    int puaCode = Ps($"try {{ Set-MpPreference -PUAProtection {mode} -ErrorAction Stop; exit 0 }} catch {{ exit 1 }}");
+                    if (puaCode != 0) rc = puaCode;
                     break;
             }
             if (rc != 0) return 5;
