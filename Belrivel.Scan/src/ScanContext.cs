@@ -171,10 +171,9 @@ public static class ScanEngine
                 try
                 {
                     // A deliberately-run scan runs like any other piece of work: its parallelism is how a machine
-                    // scan gets to be routine at all (AsyncPerfRetro.md R3). The Daily sweep is the opposite — a
-                    // background job in a GUI app that must stay invisible and politely first-served (reports/
-                    // loop-guard.md §12) — so it keeps its own dedicated BelowNormal-priority thread, run
-                    // synchronously to completion with no async awaits inside it.
+                    // scan gets to be routine at all. The Daily sweep is the opposite — a background job in a GUI
+                    // app that must stay invisible and politely first-served — so it keeps its own dedicated
+                    // BelowNormal-priority thread, run synchronously to completion with no async awaits inside it.
                     var check = checks[i];
                     if (!options.Daily)
                     {
@@ -214,7 +213,7 @@ public static class ScanEngine
         finally
         {
             // A full-reputation trust answer gathered during this scan must land on disk, even if the scan is
-            // cancelled mid-way (`reports/security-cache.md` §6, rule 3).
+            // cancelled mid-way.
             Authenticode.Persist();
         }
 
@@ -230,7 +229,7 @@ public static class ScanEngine
 }
 
 /// <summary>
-/// The same trace every product-level change is written to (see reports/changes.md), plus — for a change that means
+/// The same trace every product-level change is written to, plus — for a change that means
 /// writing a file a non-elevated copy of the tool can't already write — the elevation-proof backup of what was in
 /// its place first, under AdminBackup's "Scan" area.
 /// </summary>
