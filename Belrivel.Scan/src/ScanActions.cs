@@ -559,8 +559,8 @@ public static class ScanActions
         // with clear wording.
         if (!File.Exists(legacyMoved)) return new Outcome(false, "Belrivel's saved copy is missing.");
         if (File.Exists(path)) return new Outcome(false, "A file with that name is already in the Startup folder.");
-        var rc2 = await Elevation.RunAsync(ElevatedStartupFile, new[] { "legacy", legacyMoved, path });
-        if (rc2 != 0) return new Outcome(false, StartupRestoreError(rc2));
+        var legacyRc = await Elevation.RunAsync(ElevatedStartupFile, new[] { "legacy", legacyMoved, path });
+        if (legacyRc != 0) return new Outcome(false, StartupRestoreError(legacyRc));
         // The moved copy is removed only after the helper confirmed the restore. If removal fails,
         // it is logged and left behind.
         try { File.Delete(legacyMoved); } catch (Exception ex) { Log.Write("scan.restore", "old copy kept: " + ex.Message); }
@@ -654,7 +654,7 @@ public static class ScanActions
         // If that fails, the elevated helper runs schtasks.
         var (rc, output) = await Shell.PowerShellAsync(
             "$ErrorActionPreference='Stop'; " +
-            $"{verb}-ScheduledTask -TaskPath {dl(taskPath)} -TaskName {dl(taskName)} | Out-Null; 'ok'",
+            $"{verb}-ScheduledTask -TaskPath {PsQuote(taskPath)} -TaskName {PsQuote(taskName)} | Out-Null; 'ok'",
             ct, 30000);
         // Success needs both exit code 0 and the "ok" marker, because a non-terminating error
         // could still exit 0 without the marker.
@@ -701,7 +701,7 @@ public static class ScanActions
         });
         ScanJournal.Record("Proxy turned off",
             "Internet settings (your account): ProxyEnable set to 0" +
-            (backup.TryGetValue("AutoConfigURL", out var pac2) ? ", automatic configuration script \"" + pac2 + "\" removed" : "") +
+            (backup.TryGetValue("AutoConfigURL", out var removedPac) ? ", automatic configuration script \"" + removedPac + "\" removed" : "") +
             ". Undo puts the previous values back.",
             ScanActions.UndoProxy, new[] { f.Id, B64(System.Text.Json.JsonSerializer.Serialize(backup)) });
         return new Outcome(true, "Proxy turned off. Use Restore if your office or VPN needs it.");
@@ -1002,8 +1002,8 @@ public static class ScanActions
                     if (!Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes))
                             .Equals(hash, StringComparison.OrdinalIgnoreCase)) return 4;
                     // Re-assessed in the elevated token: only files the scan itself would report.
-                    var by = AutorunCheck.AssessStartupFile(path);
-                    if (by == null || by.Severity == null) return 5;
+                    var assessment = AutorunCheck.AssessStartupFile(path);
+                    if (assessment == null || assessment.Severity == null) return 5;
                     // Copy first, remove the source second.
                     if (!ScanJournal.AdminSave(StartupArea, bname, bytes)) return 5; // never remove without a backup
                     using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(StartupBackupKey, true))
@@ -1017,13 +1017,13 @@ public static class ScanActions
                 // A directory that now sits at the path also blocks the restore. WriteNew would
                 // fail on it anyway, and code 6 reports it as a name clash.
                 if (File.Exists(path) || Directory.Exists(path)) return 6;
-                var bytes2 = ScanJournal.AdminLoad(StartupArea, bname);
-                if (bytes2 == null) return 3;
+                var savedBytes = ScanJournal.AdminLoad(StartupArea, bname);
+                if (savedBytes == null) return 3;
                 // The saved copy is hashed again before writing, so a changed copy in the store is
                 // never put back (code 4).
-                if (!Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes2))
+                if (!Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(savedBytes))
                         .Equals(hash, StringComparison.OrdinalIgnoreCase)) return 4;
-                WriteNew(path, bytes2);
+                WriteNew(path, savedBytes);
                 // The copy and the record are removed only after the file was written, so a failed
                 // write leaves everything available for retry.
                 ScanJournal.AdminDelete(StartupArea, bname);
@@ -1263,7 +1263,7 @@ public static class ScanActions
 
     // Single-quoted PowerShell literal: quotes, including the typographic look-alikes PowerShell
     // also treats as single quotes, are doubled.
-    internal static string dl(string s)
+    internal static string PsQuote(string s)
     {
         var sb = new System.Text.StringBuilder("'");
         foreach (char c in s)

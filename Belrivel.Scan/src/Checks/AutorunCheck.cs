@@ -163,7 +163,7 @@ internal sealed class AutorunCheck : IScanCheck
             // Disabled tasks are neither counted nor assessed.
             if (t.Disabled) continue;
             checkedCount++;
-            bool ms = TaskScope.IsMicrosoft(t.FullName, t.Author, t.Uri);
+            bool isMicrosoft = TaskScope.IsMicrosoft(t.FullName, t.Author, t.Uri);
             foreach (var (exe, args) in t.Actions)
             {
                 var a = AssessTaskAction(exe, args);
@@ -176,15 +176,15 @@ internal sealed class AutorunCheck : IScanCheck
                     Title = a.Severity >= Severity.High ? $"Suspicious scheduled task \"{t.TaskName}\""
                           : a.Missing ? $"Scheduled task \"{t.TaskName}\" points to a missing file"
                           : $"Scheduled task \"{t.TaskName}\" to review",
-                    Detail = $"{PathUtil.Short(a.Target.Length > 0 ? a.Target : exe)}{(args.Length > 0 ? " " + Trim(args, 80) : "")} · {string.Join(" · ", a.Signals)}" + (ms ? " · says it is from Microsoft" : ""),
+                    Detail = $"{PathUtil.Short(a.Target.Length > 0 ? a.Target : exe)}{(args.Length > 0 ? " " + Trim(args, 80) : "")} · {string.Join(" · ", a.Signals)}" + (isMicrosoft ? " · says it is from Microsoft" : ""),
                     Path = File.Exists(a.Target) ? a.Target : null,
                     // Microsoft's own tasks are left alone. The Microsoft label on a task is not proof of
                     // anything, and Belrivel is not going to be the piece that turns Windows Update off.
-                    Advice = (ms
+                    Advice = (isMicrosoft
                         ? "Scheduled tasks can start programs at logon or on a timer. This one says it is from Microsoft, so Belrivel doesn't change it. If you don't recognise it, check it in Task Scheduler (taskschd.msc) or run a Microsoft Defender scan."
                         : "Scheduled tasks can start programs at logon or on a timer. If you don't recognise this one, tap Disable (you can Restore it later)."),
                     Severity = a.Severity.Value,
-                    Actions = (ms ? FindingActions.None : FindingActions.Disable)
+                    Actions = (isMicrosoft ? FindingActions.None : FindingActions.Disable)
                         | FindingActions.Restore
                         | (File.Exists(a.Target) ? FindingActions.OpenLocation : FindingActions.None),
                     Data = { ["taskPath"] = t.TaskPath, ["taskName"] = t.TaskName, ["author"] = t.Author ?? "", ["uri"] = t.Uri ?? "" },
@@ -265,8 +265,8 @@ internal sealed class AutorunCheck : IScanCheck
         {
             a.Score += 1; a.Signals.Add($"runs through {Path.GetFileName(exe)}");
             // The target is the file the host is actually run against ("powershell.exe -File x.ps1", "wscript.exe x.vbs").
-            var hosted_ = PathUtil.HostedTarget(args);
-            if (hosted_ != null) target = hosted_;
+            var hostedFile = PathUtil.HostedTarget(args);
+            if (hostedFile != null) target = hostedFile;
         }
         else if (ScriptExts.Contains(Path.GetExtension(exe), StringComparer.OrdinalIgnoreCase))
         { a.Score += 1; a.Signals.Add("a script, not a program"); }
@@ -362,11 +362,11 @@ internal sealed class AutorunCheck : IScanCheck
         if (t is null) return "the task is not in the list";
         // The task counts as flagged only when at least one action would produce a finding, the
         // same test the scan uses; IsAllowed gets its full name only in that case.
-        var resolved = t.Actions.Any(x => AssessTaskAction(x.exe, x.args).Severity != null) ? new[] { t.FullName } : Array.Empty<string>();
+        var flagged = t.Actions.Any(x => AssessTaskAction(x.exe, x.args).Severity != null) ? new[] { t.FullName } : Array.Empty<string>();
         // Microsoft's tasks are refused even when flagged, matching the scan, which offers no
         // Disable for them.
         if (TaskScope.IsMicrosoft(tn, t.Author, t.Uri)) return "the task is Microsoft's";
-        return TaskScope.IsAllowed(tn, t.Author, t.Uri, resolved) ? null : "the scan does not flag this task";
+        return TaskScope.IsAllowed(tn, t.Author, t.Uri, flagged) ? null : "the scan does not flag this task";
     }
 
     internal static string ReadString(JsonElement e, string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
