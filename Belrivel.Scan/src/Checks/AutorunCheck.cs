@@ -76,8 +76,7 @@ internal sealed class AutorunCheck : IScanCheck
         // ---- Run / RunOnce registry values ---------------------------------------------
         foreach (var (hive, path) in RunKeys)
         {
-            var ct = ctx.Ct;
-            ct.ThrowIfCancellationRequested();
+            ctx.Ct.ThrowIfCancellationRequested();
             try
             {
                 using var key = hive.OpenSubKey(path);

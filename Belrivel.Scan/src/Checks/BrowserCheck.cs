@@ -166,13 +166,12 @@ internal sealed class BrowserCheck : IScanCheck
             // Disable action can find and comment out exactly that text.
             var host = HostsLine.FlaggedHost(raw);
             if (host is null) continue;
-            var hosts = new List<string> { host };
             ctx.Add(new Finding
             {
                 Id = "hosts:" + PathUtil.StableHash(raw.Trim()),
                 Kind = FindingKind.Hosts,
                 Category = "Browser",
-                Title = hosts[0] + " is redirected to another server",
+                Title = host + " is redirected to another server",
                 Detail = "hosts file: " + raw.Trim(),
                 Path = HostsPath,
                 Advice = "Your PC's hosts file sends this website to a different computer — a classic trick to show a fake bank or login page. Don't log in anywhere until it's fixed. Disable comments the line out (needs admin approval).",

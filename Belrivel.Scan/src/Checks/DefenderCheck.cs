@@ -32,12 +32,11 @@ internal sealed class DefenderCheck : IScanCheck
 
     public async Task RunAsync(ScanContext ctx)
     {
-        var ct = ctx.Ct;
         ctx.StepProgress(0.01, "Checking Microsoft Defender…");
 
         // Checked first so that a machine protected by another antivirus gets one note and no scan
         // or history read.
-        var (active, mode) = await IsDefenderActiveAsync(ct);
+        var (active, mode) = await IsDefenderActiveAsync(ctx.Ct);
         if (!active)
         {
             ctx.Add(new Finding
