@@ -1178,8 +1178,8 @@ public static class ScanActions
             // The start and end marker lines are never yielded themselves. Nothing outside the
             // block is yielded until an end marker follows, so an unclosed block hides the rest of
             // the file.
-            if (t.StartsWith("# >>> Belrivel Web Shield", StringComparison.OrdinalIgnoreCase)) inBelrivel = true;
-            else if (t.StartsWith("# <<< Belrivel Web Shield", StringComparison.OrdinalIgnoreCase)) inBelrivel = false;
+            if (t.StartsWith(BrowserCheck.BelrivelBlockStart, StringComparison.OrdinalIgnoreCase)) inBelrivel = true;
+            else if (t.StartsWith(BrowserCheck.BelrivelBlockEnd, StringComparison.OrdinalIgnoreCase)) inBelrivel = false;
             else if (!inBelrivel) yield return i;
         }
     }
