@@ -41,9 +41,9 @@ public static class Program
         var background =
             args.Any(a => string.Equals(a, "--background", StringComparison.OrdinalIgnoreCase))
             || StartupRegistration.LaunchedByStartupTask();
-        var openPage = Array.FindIndex(args, a => string.Equals(a, "--open", StringComparison.OrdinalIgnoreCase));
+        var openIndex = Array.FindIndex(args, a => string.Equals(a, "--open", StringComparison.OrdinalIgnoreCase));
         // --open as the last argument, with no value after it, gives no request.
-        var openRequest = openPage >= 0 && openPage + 1 < args.Length ? args[openPage + 1] : null;
+        var openRequest = openIndex >= 0 && openIndex + 1 < args.Length ? args[openIndex + 1] : null;
 
         EventWaitHandle activate;
         Mutex singleInstance;

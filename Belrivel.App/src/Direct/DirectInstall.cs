@@ -97,8 +97,8 @@ public static class DirectInstall
     public static void Install(bool startWithWindows)
     {
         var src = SelfPath ?? throw new InvalidOperationException("Belrivel could not find its own file.");
-        const string C = "setup";
-        Log.Write(C, $"install v{AppInfo.Version} from {src} to {InstallDir} " +
+        const string LogArea = "setup";
+        Log.Write(LogArea, $"install v{AppInfo.Version} from {src} to {InstallDir} " +
                      $"(start with Windows: {(startWithWindows ? "on" : "off")})");
 
         // An upgrade runs while Belrivel may itself be the thing being replaced.
@@ -125,7 +125,7 @@ public static class DirectInstall
         // This process still runs from the downloaded copy, so register the installed path instead.
         StartupRegistration.SetFor(InstallExe, startWithWindows);
 
-        Log.Write(C, $"installed: {InstallExe}");
+        Log.Write(LogArea, $"installed: {InstallExe}");
     }
 
     /// <summary>Relaunch the installed copy; the caller is expected to exit right after.</summary>
@@ -219,8 +219,8 @@ public static class DirectInstall
             }
             // A working copy left over from an interrupted swap.
             {
-                var dl = Path.Combine(InstallDir, "Belrivel.exe.new");
-                if (File.Exists(dl)) { try { File.Delete(dl); } catch { } }
+                var leftover = Path.Combine(InstallDir, "Belrivel.exe.new");
+                if (File.Exists(leftover)) { try { File.Delete(leftover); } catch { } }
             }
             // A staged update that is not newer than the running copy, or one missing either of
             // its two files, is cleared here. PendingStaged is null in both cases.
