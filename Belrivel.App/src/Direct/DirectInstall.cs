@@ -407,8 +407,8 @@ public static class DirectInstall
         if (!IsInstalledCopy || !UpdateTrial.Confirm(InstallDir, SelfVersion)) return;
         // The version that was rolled back off now starts fine, so the rollback
         // marker no longer holds anything back.
-        if (Settings.Get("update.rolled_back_version", "") == SelfVersion.ToString(3))
-            Settings.Set("update.rolled_back_version", "");
+        if (Settings.Get(UpdateTrial.RolledBackKey, "") == SelfVersion.ToString(3))
+            Settings.Set(UpdateTrial.RolledBackKey, "");
     }
 
     /// <summary>This start never reached the first screen; count it against the trial if one is open.</summary>
@@ -428,7 +428,7 @@ public static class DirectInstall
     /// and the file Windows is running from cannot be replaced, so the work is done
     /// by a copy in the work folder.
     /// </summary>
-    public static string RollbackExe => Path.Combine(DirectUpdater.UpdatesDir, "Belrivel.rollback.exe");
+    public static string RollbackExe => Path.Combine(DirectUpdater.UpdatesDir, UpdateTrial.RollbackExeName);
 
     public static bool LaunchRollback(bool background)
     {
@@ -493,7 +493,7 @@ public static class DirectInstall
         UpdateTrial.Clear(InstallDir, null);
         // Records the version that was walked back. ConfirmStart clears this mark once that same
         // version later starts successfully.
-        Settings.Set("update.rolled_back_version", SelfVersion.ToString(3));
+        Settings.Set(UpdateTrial.RolledBackKey, SelfVersion.ToString(3));
         return true;
     }
 

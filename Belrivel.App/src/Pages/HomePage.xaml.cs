@@ -297,7 +297,7 @@ public partial class HomePage : UserControl
         ChangesLine.Text = $"Belrivel has made {count} change{(count == 1 ? "" : "s")} to Windows settings.";
     }
 
-    private void Changes_Click(object sender, RoutedEventArgs e) => Navigator.Go("changes");
+    private void Changes_Click(object sender, RoutedEventArgs e) => Navigator.Go(MainWindow.ChangesId);
 
     // ------------------------------------------------------------- premium
 

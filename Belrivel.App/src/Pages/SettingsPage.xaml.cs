@@ -76,7 +76,7 @@ public partial class SettingsPage
     }
 
     private void OpenChanges_Click(object sender, RoutedEventArgs e) =>
-        Navigator.Go("changes");
+        Navigator.Go(MainWindow.ChangesId);
 
     /// <summary>
     /// How this copy gets updated and how fresh it is.
