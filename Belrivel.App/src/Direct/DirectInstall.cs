@@ -97,8 +97,8 @@ public static class DirectInstall
     public static void Install(bool startWithWindows)
     {
         var src = SelfPath ?? throw new InvalidOperationException("Belrivel could not find its own file.");
-        const string C = "setup";
-        Log.Write(C, $"install v{AppInfo.Version} from {src} to {InstallDir} " +
+        const string LogArea = "setup";
+        Log.Write(LogArea, $"install v{AppInfo.Version} from {src} to {InstallDir} " +
                      $"(start with Windows: {(startWithWindows ? "on" : "off")})");
 
         // An upgrade runs while Belrivel may itself be the thing being replaced.
@@ -125,7 +125,7 @@ public static class DirectInstall
         // This process still runs from the downloaded copy, so register the installed path instead.
         StartupRegistration.SetFor(InstallExe, startWithWindows);
 
-        Log.Write(C, $"installed: {InstallExe}");
+        Log.Write(LogArea, $"installed: {InstallExe}");
     }
 
     /// <summary>Relaunch the installed copy; the caller is expected to exit right after.</summary>
@@ -219,8 +219,8 @@ public static class DirectInstall
             }
             // A working copy left over from an interrupted swap.
             {
-                var dl = Path.Combine(InstallDir, "Belrivel.exe.new");
-                if (File.Exists(dl)) { try { File.Delete(dl); } catch { } }
+                var leftover = Path.Combine(InstallDir, "Belrivel.exe.new");
+                if (File.Exists(leftover)) { try { File.Delete(leftover); } catch { } }
             }
             // A staged update that is not newer than the running copy, or one missing either of
             // its two files, is cleared here. PendingStaged is null in both cases.
@@ -407,8 +407,8 @@ public static class DirectInstall
         if (!IsInstalledCopy || !UpdateTrial.Confirm(InstallDir, SelfVersion)) return;
         // The version that was rolled back off now starts fine, so the rollback
         // marker no longer holds anything back.
-        if (Settings.Get("update.rolled_back_version", "") == SelfVersion.ToString(3))
-            Settings.Set("update.rolled_back_version", "");
+        if (Settings.Get(UpdateTrial.RolledBackKey, "") == SelfVersion.ToString(3))
+            Settings.Set(UpdateTrial.RolledBackKey, "");
     }
 
     /// <summary>This start never reached the first screen; count it against the trial if one is open.</summary>
@@ -428,7 +428,7 @@ public static class DirectInstall
     /// and the file Windows is running from cannot be replaced, so the work is done
     /// by a copy in the work folder.
     /// </summary>
-    public static string RollbackExe => Path.Combine(DirectUpdater.UpdatesDir, "Belrivel.rollback.exe");
+    public static string RollbackExe => Path.Combine(DirectUpdater.UpdatesDir, UpdateTrial.RollbackExeName);
 
     public static bool LaunchRollback(bool background)
     {
@@ -493,7 +493,7 @@ public static class DirectInstall
         UpdateTrial.Clear(InstallDir, null);
         // Records the version that was walked back. ConfirmStart clears this mark once that same
         // version later starts successfully.
-        Settings.Set("update.rolled_back_version", SelfVersion.ToString(3));
+        Settings.Set(UpdateTrial.RolledBackKey, SelfVersion.ToString(3));
         return true;
     }
 
