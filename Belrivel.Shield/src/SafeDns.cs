@@ -345,10 +345,10 @@ public static class SafeDns
                 Log.Write("shield.dns", "refused: domain-joined PC (" + domain + ") - nothing changed");
                 return ExitManaged;
             }
-            foreach (var skipped in ActiveAdapters())
+            foreach (var adapter in ActiveAdapters())
             {
-                var why = SkipReason(skipped);
-                if (why != null) Log.Write("shield.dns", $"left alone: {Trim(skipped.Name, 64)} ({why})");
+                var why = SkipReason(adapter);
+                if (why != null) Log.Write("shield.dns", $"left alone: {Trim(adapter.Name, 64)} ({why})");
             }
             var adapters = EligibleAdapters().ToList();
             if (adapters.Count == 0)

@@ -267,13 +267,13 @@ public static class EmailScamAnalyzer
 
         // -------- verdict -------------------------------------------------------------------
         var risk = findings.Sum(f => f.Weight);
-        var strongAuth = findings.Any(f => f.Weight >= 4);
+        var strongFinding = findings.Any(f => f.Weight >= 4);
         // The checks run in order: a summed weight of 7 or more is enough alone; a single
         // weight-4+ finding needs a link or attachment to act on; a discredited sender needs at
         // least one lure. For example, a DMARC fail (5) plus a generic greeting (1) is only 6, but
         // with any URL the second check already makes it a scam.
         var v = risk >= 7 ? Verdict.Scam
-              : strongAuth && (urls.Count > 0 || h.Attachments.Count > 0) ? Verdict.Scam
+              : strongFinding && (urls.Count > 0 || h.Attachments.Count > 0) ? Verdict.Scam
               : senderLow && totalLures > 0
                   ? Verdict.Scam
               : risk >= 3 ? Verdict.Suspicious

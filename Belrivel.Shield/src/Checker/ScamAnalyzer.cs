@@ -310,19 +310,19 @@ public static class ScamAnalyzer
         var urls = ExtractUrls(cleaned);
         foreach (var u in urls.Take(5)) findings.AddRange(UrlFindings(u));
 
-        // Despite its name, this counts links that are not official government URLs. Both checks
+        // This counts links that are not official government URLs. Both checks
         // below need at least one such link.
-        var officialChallan = urls.Count(u => !IsOfficialGovUrl(u)); // links aimed at a non-gov site
+        var nonGovLinks = urls.Count(u => !IsOfficialGovUrl(u)); // links aimed at a non-gov site
         // An e-challan lure fires only when a non-government link is present. A challan text
         // linking only to a .gov.in site is not flagged here.
-        if (officialChallan > 0 && Challan.IsMatch(cleaned))
+        if (nonGovLinks > 0 && Challan.IsMatch(cleaned))
         {
             findings.Add(new(4, "Traffic fine / e-challan message with a link that is not a government site - real e-challans are paid only on echallan.parivahan.gov.in or the mParivahan app", "challan"));
             risk++;
         }
         // The smishing finding depends on risk, so it must come after the challan step, which can
         // raise risk.
-        if (officialChallan > 0 && risk > 0) findings.Add(new(3, "A link combined with scam wording (the classic smishing pattern)"));
+        if (nonGovLinks > 0 && risk > 0) findings.Add(new(3, "A link combined with scam wording (the classic smishing pattern)"));
         if (urls.Count > 2) findings.Add(new(1, "Contains several links"));
         // A phone number counts only alongside some scam wording, because numbers alone are common
         // in genuine messages.

@@ -192,14 +192,14 @@ internal sealed class ScamCheckerPage : Grid
         }
 
         // Related Scam Radar alerts, only under a flagged verdict.
-        foreach (var origin in RelatedAlerts(r, text))
+        foreach (var alert in RelatedAlerts(r, text))
         {
-            var link = Ui.Small("Scam Radar: " + Shorten(origin.Title, 60), (_, _) =>
+            var link = Ui.Small("Scam Radar: " + Shorten(alert.Title, 60), (_, _) =>
             {
                 Navigator.Go("radar");
             }, "\uE7BA");
             link.Margin = new Thickness(0, 0, 8, 6);
-            link.ToolTip = origin.Summary;
+            link.ToolTip = alert.Summary;
             actions.Children.Add(link);
         }
 
