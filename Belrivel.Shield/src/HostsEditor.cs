@@ -234,7 +234,7 @@ public static class HostsEditor
         {
             var d = raw.TrimEnd('\r');
             if (d.Length == 0) continue;
-            if (d.Length > 253 || !HostName.IsValid(d) || SafeList.IsSafe(d) || !set.Add(d))
+            if (d.Length > HostName.MaxLength || !HostName.IsValid(d) || SafeList.IsSafe(d) || !set.Add(d))
             { rejected++; continue; }
             list.Add(d);
             if (list.Count > MaxEntries) throw new InvalidDataException("too many entries");
@@ -256,7 +256,7 @@ public static class HostsEditor
                 var fi = new FileInfo(p);
                 if (!fi.Exists || fi.Attributes.HasFlag(FileAttributes.ReparsePoint)) return null;
             }
-            if (new FileInfo(feedPath).Length > 8 * 1024 * 1024 || new FileInfo(sigPath).Length > 4096) return null;
+            if (new FileInfo(feedPath).Length > FeedSignature.MaxFeedBytes || new FileInfo(sigPath).Length > FeedSignature.MaxSigBytes) return null;
             var feedBytes = File.ReadAllBytes(feedPath);
             var sig = File.ReadAllBytes(sigPath);
             if (!FeedSignature.Verify(feedBytes, sig)) return null;

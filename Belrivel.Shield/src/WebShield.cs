@@ -125,8 +125,8 @@ public static class WebShield
                         : "The blocked-sites list could not be downloaded. Check your internet connection and try again.");
                 list = DesiredDomains(feed);
                 if (list.Count == 0) return (false, "Nothing to block: every site on the list is allowed by you or on the never-block list.");
-                if (list.Count > 50000)
-                    return (false, $"The list has {list.Count:N0} sites, more than the {50000:N0} the hosts file can safely hold. Turn off \"Also block ads & trackers\" and try again.");
+                if (list.Count > HostsEditor.MaxEntries)
+                    return (false, $"The list has {list.Count:N0} sites, more than the {HostsEditor.MaxEntries:N0} the hosts file can safely hold. Turn off \"Also block ads & trackers\" and try again.");
                 if (before.Present && before.Domains.ToHashSet(StringComparer.Ordinal).SetEquals(list))
                 {
                     // The list on disk is already what's wanted - nothing to re-write, just make the intent match the state.
@@ -236,11 +236,11 @@ public static class WebShield
             var wasActive = await Task.Run(SafeDns.IsActive).ConfigureAwait(false);
             var code = await Elevation.RunAsync(DnsTask, new[] { safe ? "safe" : "auto" }).ConfigureAwait(false);
             if (code == -1) return (false, "Cancelled - Windows needs your OK to change the DNS setting. Nothing was changed.");
-            if (code == 7) return (false, "Belrivel could not save your current DNS servers first, so nothing was changed.");
-            if (code == 8) return (false, "This PC is managed by an organisation (joined to a domain), so Safe DNS stays off. Nothing was changed.");
-            if (code == 9) return (false, "The network in use is a VPN, a virtual adapter or a company network with its own DNS servers, so Safe DNS left it alone. Nothing was changed.");
-            if (code == 11) return (false, "Belrivel could not confirm that the internet works on this network (it may have a sign-in page). Sign in to the network first, then try again. Nothing was changed.");
-            if (code == 10)
+            if (code == SafeDns.ExitNoSafeBackup) return (false, "Belrivel could not save your current DNS servers first, so nothing was changed.");
+            if (code == SafeDns.ExitManaged) return (false, "This PC is managed by an organisation (joined to a domain), so Safe DNS stays off. Nothing was changed.");
+            if (code == SafeDns.ExitNoEligible) return (false, "The network in use is a VPN, a virtual adapter or a company network with its own DNS servers, so Safe DNS left it alone. Nothing was changed.");
+            if (code == SafeDns.ExitNoInternetBefore) return (false, "Belrivel could not confirm that the internet works on this network (it may have a sign-in page). Sign in to the network first, then try again. Nothing was changed.");
+            if (code == SafeDns.ExitRevertedNoInternet)
             {
                 Settings.Set(KDns, false);
                 Raise();
@@ -292,10 +292,10 @@ public static class WebShield
     static string Failure(int code, string what) => code switch
     {
         -1 => "Cancelled - Windows needs your OK (the admin prompt) to change " + what + ". Nothing was changed.",
-        -2 => "No answer from the admin step - " + what + " may not have changed. Open Web Shield again to see the current state.",
-        4 => "The prepared list did not match the verified blocked-sites list, so nothing was changed. Press Refresh list and try again.",
-        6 => "The saved copy of the hosts file is missing or changed since it was offered, so nothing was restored.",
-        7 => "Belrivel could not make its protected backup copy first, so " + what + " was not changed.",
+        Elevation.TimedOut => "No answer from the admin step - " + what + " may not have changed. Open Web Shield again to see the current state.",
+        HostsEditor.ExitBadList => "The prepared list did not match the verified blocked-sites list, so nothing was changed. Press Refresh list and try again.",
+        HostsEditor.ExitBackupInvalid => "The saved copy of the hosts file is missing or changed since it was offered, so nothing was restored.",
+        HostsEditor.ExitNoSafeBackup => "Belrivel could not make its protected backup copy first, so " + what + " was not changed.",
         _ => $"Windows did not accept the change (code {code}). If your antivirus protects the hosts file, allow Belrivel and try again.",
     };
 

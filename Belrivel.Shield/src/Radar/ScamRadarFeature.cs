@@ -35,7 +35,7 @@ public sealed class ScamRadarFeature : IFeature
                     catch (OperationCanceledException) { return; }
                     catch (Exception ex) { Log.Error("radar.tick", ex); }
                     // 12 hours, the same as the feed's cache age.
-                    await Task.Delay(TimeSpan.FromHours(12), ct);
+                    await Task.Delay(ScamRadar.MaxAge, ct);
                 }
             }
             catch (OperationCanceledException) { }
