@@ -136,8 +136,7 @@ public static class WebShield
                     Log.Write("shield", $"update clicked: list v{feed.Version} already applied - up to date");
                     return (true, $"Web Shield is up to date - checked just now (list version {feed.Version}, {before.Domains.Count:N0} dangerous sites blocked).");
                 }
-                var paths = await Task.Run(() => PrepareList(list, feed), ct).ConfigureAwait(false);
-                domainsArg = paths;
+                domainsArg = await Task.Run(() => PrepareList(list, feed), ct).ConfigureAwait(false);
             }
             else if (!before.Present)
             {

@@ -238,7 +238,7 @@ public static class ScamRadar
         // Over 400 entries, ids no longer in the current feed are pruned first, so live read marks
         // survive the 400 cap in PutSet.
         PutSet(KRead, read.Count > 400 && live is not null
-            ? read.Where(live.Contains) : (IEnumerable<string>)read);
+            ? read.Where(live.Contains) : read);
         Raise();
         return true;
     }

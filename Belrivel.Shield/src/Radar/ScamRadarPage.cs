@@ -85,8 +85,7 @@ internal sealed class ScamRadarPage : Grid
         }
         if (_view != "Saved" && items.Count > 0)
         {
-            var all = items;
-            var markAll = Ui.Small("Mark all read", (_, _) => ScamRadar.MarkAllRead(all));
+            var markAll = Ui.Small("Mark all read", (_, _) => ScamRadar.MarkAllRead(items));
             markAll.Margin = new Thickness(12, 0, 6, 6);
             _tabs.Children.Add(markAll);
         }
