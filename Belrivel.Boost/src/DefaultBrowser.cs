@@ -5,7 +5,7 @@ namespace Belrivel.Boost;
 
 /// <summary>
 /// Default-browser awareness. Windows 10/11 refuse to let any installer set the browser — a UserChoice key is
-/// hashed to the current user SID, so writing one by hand fails. So Belrivel never claims it (engine §3.74): it
+/// hashed to the current user SID, so writing one by hand fails. So Belrivel never claims it: it
 /// detects, points to the right Settings page, notices when you come back changed, and lets you keep the
 /// current browser as the protected one.
 /// </summary>

@@ -5,7 +5,7 @@ using Belrivel.Core;
 namespace Belrivel.Boost;
 
 /// <summary>
-/// Default-browser awareness (engine §3.74): which browser opens links and which one is protected, an explanation
+/// Default-browser awareness: which browser opens links and which one is protected, an explanation
 /// of why the browser can only be set in Settings, and a notice when it changes without you. The actions — Keep
 /// this browser and Open Default apps — sit inside the browser card itself; nothing here opens a window on its
 /// own and the UI never claims to have set a default.

@@ -18,7 +18,7 @@ internal sealed class DownloadItem
 }
 
 /// <summary>
-/// The Downloads organizer's engine half (engine §3.75): sorts the current user's Downloads folder by kind — an
+/// The Downloads organizer's engine half: sorts the current user's Downloads folder by kind — an
 /// ordinary top-level sort — under simple rules: one file at a time, never overwriting a file with the same name,
 /// a subfolder created only for what actually moved. It never touches subfolders, never moves the folder itself,
 /// and never deletes anything.

@@ -8,7 +8,7 @@ using static Belrivel.Boost.Ui;
 namespace Belrivel.Boost
 {
     /// <summary>
-    /// Downloads organizer (idea #21): lists the files left loose in the
+    /// Downloads organizer: lists the files left loose in the
     /// Downloads folder with their sizes, lets the person filter and search
     /// them, and deletes what they tick. Files go to the Recycle Bin, so the
     /// action is never permanent, and the app never deletes anything on its
@@ -24,7 +24,7 @@ namespace Belrivel.Boost
         private readonly Button _refreshBtn;
         private readonly Border _listCard;
 
-        // guards the buttons so a second scan or batch cannot run on top (#24)
+        // guards the buttons so a second scan or batch cannot run on top
         private bool _busy;
 
         private List<DownloadItem> _all = new List<DownloadItem>();
@@ -33,7 +33,7 @@ namespace Belrivel.Boost
         private string _kind = "all";
         private string _age = "all";
 
-        // the chip rows are rebuilt in place rather than recreated each load (#24)
+        // the chip rows are rebuilt in place rather than recreated each load
         private readonly WrapPanel _kindBar = new WrapPanel();
         private readonly WrapPanel _ageBar = new WrapPanel { Margin = new Thickness(0, 2, 0, 0) };
 
@@ -88,7 +88,7 @@ namespace Belrivel.Boost
             );
 
             // the heaviest folder in the tree: a power user with thousands of
-            // files gets only visible rows materialised (#24)
+            // files gets only visible rows materialised
             var list = VirtualList(_shown, o => BuildRow((DownloadItem)o));
 
             _listCard = Card(Stack(
@@ -100,7 +100,7 @@ namespace Belrivel.Boost
 
             Content = Stack(Card(summaryCard), _listCard);
 
-            // auto-scan the first time the tool opens (#24). LoadAsync is reused
+            // auto-scan the first time the tool opens. LoadAsync is reused
             // behind the Refresh button, but a fresh open needs no click.
             Loaded += async (_, _) =>
             {
@@ -124,7 +124,7 @@ namespace Belrivel.Boost
             {
                 // The two-minute token is handed to the scan, so a folder that hangs ends up in
                 // the catch as an error and the button comes back.
-                using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2)); // bound a hung network share (#24)
+                using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2)); // bound a hung network share
                 _all = await DownloadsOrganizer.ScanAsync(cts.Token);
                 // The empty message clears a status left over from a delete, a move or a failed
                 // scan before the new counts show.
@@ -172,7 +172,7 @@ namespace Belrivel.Boost
 
         /// <summary>
         /// Repaints the filter chips without rebuilding the list below them, so
-        /// the cards keep their place in the scroll (#24).
+        /// the cards keep their place in the scroll.
         /// </summary>
         private void RenderBars()
         {
@@ -231,13 +231,13 @@ namespace Belrivel.Boost
 
             // While _busy is set, ticking a box cannot re-enable the buttons, because
             // UpdateSelected is what sets them.
-            _deleteBtn.IsEnabled = _moveBtn.IsEnabled = picked.Count > 0 && !_busy; // freeze while a batch runs (#24)
+            _deleteBtn.IsEnabled = _moveBtn.IsEnabled = picked.Count > 0 && !_busy; // freeze while a batch runs
         }
 
         private void SetAllShown(bool on)
         {
             // "Clear selection" unticks every scanned file, not just the rows the
-            // filters happen to show (#24): otherwise selections hidden by a
+            // filters happen to show: otherwise selections hidden by a
             // filter silently survive and only come back when the filter clears.
             if (!on)
             {
@@ -301,7 +301,7 @@ namespace Belrivel.Boost
         }
 
         /// <summary>
-        /// Sends the ticked files to the Recycle Bin (#21). Never a permanent
+        /// Sends the ticked files to the Recycle Bin. Never a permanent
         /// delete, never the whole folder, confirmed first, and on a worker
         /// thread so the window keeps repainting.
         /// </summary>
@@ -322,7 +322,7 @@ namespace Belrivel.Boost
             {
                 // The window handle is read on the UI thread before moving to the worker, because
                 // the worker cannot touch the visual tree.
-                var owner = Ui.OwnerHandle(this); // now valid: the view is on screen (#24)
+                var owner = Ui.OwnerHandle(this); // now valid: the view is on screen
 
                 // ToList forces every recycle to run on the worker. A lazy Select would run them
                 // back on the UI thread during the foreach.
@@ -369,7 +369,7 @@ namespace Belrivel.Boost
         }
 
         /// <summary>
-        /// Moves the ticked files into folders named after their type (idea #23),
+        /// Moves the ticked files into folders named after their type,
         /// inside Downloads only, and never overwrites: a name already taken by
         /// another file gets a number added instead.
         /// </summary>
@@ -379,7 +379,7 @@ namespace Belrivel.Boost
             if (sel.Count == 0 || _busy) return;
 
             // unfinished downloads are still being written by the browser; moving
-            // one would orphan the download, so those are left out (#24)
+            // one would orphan the download, so those are left out
             var movable = sel.Where(i => i.Kind != "Unfinished download").ToList();
             if (movable.Count == 0)
             {
@@ -408,7 +408,7 @@ namespace Belrivel.Boost
                     false))
                 return;
 
-            _busy = true; // freeze the toolbar while files move (#24)
+            _busy = true; // freeze the toolbar while files move
             UpdateSelected();
             try
             {
@@ -428,7 +428,7 @@ namespace Belrivel.Boost
                 int done = 0, failed = 0;
 
                 // Journal only the moves that really happened, together with the
-                // folders this run created, so Undo can put them back (#36).
+                // folders this run created, so Undo can put them back.
                 var journal = new ToolboxJournal.MoveList { Downloads = downloads, CreatedFolders = created };
 
                 // Each failed move is counted but left in the list, still ticked, so it can be
