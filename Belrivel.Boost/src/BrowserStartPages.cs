@@ -780,11 +780,10 @@ internal static class BrowserStartPages
             if (k is null) return false;
             if (firefox)
             {
-                // Despite its name, this variable opens the SearchEngines subkey, which holds the
-                // Default value.
-                using var home = k.OpenSubKey(FirefoxSearchKey);
+                // This opens the SearchEngines subkey, which holds the Default value.
+                using var search = k.OpenSubKey(FirefoxSearchKey);
                 return k.GetSubKeyNames().Contains(FirefoxHomepageKey, StringComparer.OrdinalIgnoreCase)
-                       || home?.GetValue("Default") is not null;
+                       || search?.GetValue("Default") is not null;
             }
             var subs = k.GetSubKeyNames();
             return ChromiumPolicyValues.Any(v => k.GetValue(v) is not null)

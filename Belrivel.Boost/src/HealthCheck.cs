@@ -220,13 +220,13 @@ internal static class HealthCheck
 
     private static HealthGroup Memory()
     {
-        var (free, total, percent) = SystemStatus.Ram();
+        var (used, total, percent) = SystemStatus.Ram();
         var g = new HealthGroup
         {
             Id = "memory",
             Title = "Memory",
             Severity = percent >= 90 ? Severity.Warn : percent >= 80 ? Severity.Attention : Severity.Good,
-            Summary = $"{percent}% of memory in use ({Fmt.Bytes(free)} of {Fmt.Bytes(total)}).",
+            Summary = $"{percent}% of memory in use ({Fmt.Bytes(used)} of {Fmt.Bytes(total)}).",
             ProceedLabel = "Boost"
         };
         g.Proceed = async (prog, c) =>

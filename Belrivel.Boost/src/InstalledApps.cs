@@ -162,12 +162,12 @@ static class InstalledApps
             var doc = XDocument.Load(manifest);
             // Matching on LocalName ignores the manifest's XML namespace.
             var props = doc.Root?.Elements().FirstOrDefault(el => el.Name.LocalName == "Properties");
-            static string? pp(string local, XElement? p)
+            static string? ReadProp(string local, XElement? p)
             {
                 var v = p?.Elements().FirstOrDefault(el => el.Name.LocalName == local)?.Value?.Trim();
                 return string.IsNullOrEmpty(v) || v.StartsWith("ms-resource:", StringComparison.OrdinalIgnoreCase) ? null : v;
             }
-            return (pp("DisplayName", props), pp("PublisherDisplayName", props));
+            return (ReadProp("DisplayName", props), ReadProp("PublisherDisplayName", props));
         }
         catch { return (null, null); }
     }
@@ -287,12 +287,12 @@ static class InstalledApps
         // digits and ._~- are let through; a quote or other character is refused before any
         // command runs.
         if (!PackageNameOk.IsMatch(fullName)) return (false, "This app's package name looks unusual, so Belrivel didn't touch it.");
-        var (c, o) = await Shell.PowerShellAsync(
+        var (code, output) = await Shell.PowerShellAsync(
             $"$ErrorActionPreference='Stop'; try {{ Remove-AppxPackage -Package '{fullName}'; 'OK' }} catch {{ $_.Exception.Message; exit 1 }}",
             ct, timeoutMs: 180_000);
         // On failure the first line of output is the exception message echoed by the catch block
         // in the script.
-        return c == 0 ? (true, "Removed.") : (false, o.Trim().Split('\n').FirstOrDefault()?.Trim() ?? "Windows could not remove it.");
+        return code == 0 ? (true, "Removed.") : (false, output.Trim().Split('\n').FirstOrDefault()?.Trim() ?? "Windows could not remove it.");
     }
 
     static readonly Regex PackageNameOk = new(@"^[A-Za-z0-9._~\-]+$", RegexOptions.Compiled);

@@ -89,13 +89,13 @@ internal sealed class ProcessesView : UserControl
         // Column headings, then the list
         var head = Ui.Columns("*", "70", "90", "90", "200");
         head.Children.Add(Ui.At(Ui.Text("App", "Belrivel.Muted"), 0));
-        var h1 = Ui.Text("CPU", "Belrivel.Muted"); h1.TextAlignment = TextAlignment.Center;
-        head.Children.Add(Ui.At(h1, 1));
-        var h2 = Ui.Text("Memory", "Belrivel.Muted"); h2.TextAlignment = TextAlignment.Center;
-        head.Children.Add(Ui.At(h2, 2));
-        var h3 = Ui.Text("I/O", "Belrivel.Muted"); h3.TextAlignment = TextAlignment.Center;
-        head.Children.Add(Ui.At(h3, 3));
-        h3.ToolTip = "Data the app reads and writes per second: files, network and devices";
+        var cpuHead = Ui.Text("CPU", "Belrivel.Muted"); cpuHead.TextAlignment = TextAlignment.Center;
+        head.Children.Add(Ui.At(cpuHead, 1));
+        var memHead = Ui.Text("Memory", "Belrivel.Muted"); memHead.TextAlignment = TextAlignment.Center;
+        head.Children.Add(Ui.At(memHead, 2));
+        var ioHead = Ui.Text("I/O", "Belrivel.Muted"); ioHead.TextAlignment = TextAlignment.Center;
+        head.Children.Add(Ui.At(ioHead, 3));
+        ioHead.ToolTip = "Data the app reads and writes per second: files, network and devices";
         head.Margin = new Thickness(0, 0, 0, 4);
 
         var list = Ui.VirtualList(_items, o => BuildRow((ProcRow)o), height: 460);

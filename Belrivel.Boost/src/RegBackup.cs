@@ -180,8 +180,8 @@ internal static class RegBackup
     {
         // Always the 64-bit view, so a snapshot restores to the same physical key whatever the
         // process bitness.
-        using var basek = OpenHive(hive)!;
-        using var k = basek.OpenSubKey(keyPath);
+        using var baseKey = OpenHive(hive)!;
+        using var k = baseKey.OpenSubKey(keyPath);
         var snap = new RegSnapshot { Hive = hive, KeyPath = keyPath };
         // A missing key yields an empty snapshot instead of an error.
         if (k is null) return snap;
@@ -225,10 +225,10 @@ internal static class RegBackup
     /// and bytes, every sub-key tree. Creates the key if it was removed.</summary>
     public static void Restore(RegSnapshot s)
     {
-        using var basek = OpenHive(s.Hive)!;
+        using var baseKey = OpenHive(s.Hive)!;
         // CreateSubKey also opens an existing key, so restoring over live content overwrites
         // matching values and keeps the rest.
-        using var k = basek.CreateSubKey(s.KeyPath, writable: true)
+        using var k = baseKey.CreateSubKey(s.KeyPath, writable: true)
                       ?? throw new IOException($"cannot open {s.KeyPath}");
         foreach (var v in s.Values) WriteRaw(k, v);
         foreach (var t in s.SubKeys) WriteTree(k, t);
@@ -246,24 +246,24 @@ internal static class RegBackup
     /// itself and everything else stay. Returns how many succeeded.</summary>
     public static int Remove(RegSnapshot s)
     {
-        using var basek = OpenHive(s.Hive)!;
-        using var k = basek.OpenSubKey(s.KeyPath, writable: true);
+        using var baseKey = OpenHive(s.Hive)!;
+        using var k = baseKey.OpenSubKey(s.KeyPath, writable: true);
         if (k is null) return 0;
-        var ok = 0;
+        var removed = 0;
         // Counts only items that existed before deletion, so a repeated Remove returns 0.
         foreach (var v in s.Values)
             if (k.GetValueNames().Contains(v.Name, StringComparer.OrdinalIgnoreCase))
             {
                 k.DeleteValue(v.Name, throwOnMissingValue: false);
-                ok++;
+                removed++;
             }
         foreach (var t in s.SubKeys)
             if (k.GetSubKeyNames().Contains(t.Name, StringComparer.OrdinalIgnoreCase))
             {
                 k.DeleteSubKeyTree(t.Name, throwOnMissingSubKey: false);
-                ok++;
+                removed++;
             }
-        return ok;
+        return removed;
     }
 
     // ---- raw value codec (type tag + exact bytes, both directions) ----

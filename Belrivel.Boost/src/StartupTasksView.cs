@@ -129,12 +129,12 @@ internal sealed class StartupTasksView : UserControl
 
         // The summary counts all non-Microsoft items whatever the filter. For example, 40 tasks
         // with 31 from Microsoft give 9 here and 31 Windows tasks in the note.
-        var taskDrivers = _allTasks.Count(t => !t.IsMicrosoft);
-        var taskSystem = _allTasks.Count - taskDrivers;
-        var serviceDrivers = _allServices.Count(s => !s.IsMicrosoft);
-        var serviceSystem = _allServices.Count - serviceDrivers;
+        var otherTasks = _allTasks.Count(t => !t.IsMicrosoft);
+        var taskSystem = _allTasks.Count - otherTasks;
+        var otherServices = _allServices.Count(s => !s.IsMicrosoft);
+        var serviceSystem = _allServices.Count - otherServices;
 
-        _summary.Text = $"{Fmt.Plural(taskDrivers, "task")} and {Fmt.Plural(serviceDrivers, "service")} from other companies start with Windows";
+        _summary.Text = $"{Fmt.Plural(otherTasks, "task")} and {Fmt.Plural(otherServices, "service")} from other companies start with Windows";
         _tasksTitle.Text = $"Scheduled tasks at sign-in or start-up ({_tasks.Count})";
         _servicesTitle.Text = $"Services that start automatically ({_services.Count})";
         // The administrator remark appears whenever any task folder could not be read, even if the

@@ -243,16 +243,16 @@ internal static class Toolbox
             // A /release failure that does not look like an elevation problem does not stop the
             // flow. /renew still runs, and its result decides the outcome.
             if (code != 0 && NeedsElevation(output)) return await RenewElevatedAsync();
-            (int code2, string output2) = await Shell.RunAsync(ipc, "/renew", CancellationToken.None, 120000);
-            if (code2 != 0 && NeedsElevation(output2)) return await RenewElevatedAsync();
-            if (code2 == 0)
+            (int renewCode, string renewOutput) = await Shell.RunAsync(ipc, "/renew", CancellationToken.None, 120000);
+            if (renewCode != 0 && NeedsElevation(renewOutput)) return await RenewElevatedAsync();
+            if (renewCode == 0)
             {
                 JournalRenewIp();
                 return (true, "New IP address received. You're back online.");
             }
             // The /renew output is preferred. The /release output is used only when /renew printed
             // nothing.
-            return (false, "The IP address could not be renewed: " + LastLine(output2.Length > 0 ? output2 : output));
+            return (false, "The IP address could not be renewed: " + LastLine(renewOutput.Length > 0 ? renewOutput : output));
         }
         catch (Exception ex)
         {
@@ -546,12 +546,12 @@ internal static class Toolbox
         // 2 means rejected arguments, which keeps it apart from 1 for a failed command.
         if (args.Length != 1 || !NetResetArgs.Contains(args[0])) return 2;
         string netsh = Path.Combine(Sys32, "netsh.exe");
-        int r1 = RunFixed(netsh, "winsock reset");
-        int r2 = RunFixed(netsh, "int ip reset");
-        if (r1 == 0 && r2 == 0) return 0;
+        int winsockResult = RunFixed(netsh, "winsock reset");
+        int ipResult = RunFixed(netsh, "int ip reset");
+        if (winsockResult == 0 && ipResult == 0) return 0;
         // Both steps failing gives 1, and exactly one failing gives 3. ResetNetworkAsync treats 3
         // as a partial success.
-        return r1 != 0 && r2 != 0 ? 1 : 3; // 3 = one step did not report success (the other did)
+        return winsockResult != 0 && ipResult != 0 ? 1 : 3; // 3 = one step did not report success (the other did)
     }
 
     /// <summary>Elevated: release the IP address and ask for a new one.</summary>
