@@ -117,9 +117,9 @@ internal static class StartupManager
         foreach (var file in Directory.EnumerateFiles(dir))
         {
             ct.ThrowIfCancellationRequested();
-            var file1 = Path.GetFileName(file);
+            var fileName = Path.GetFileName(file);
             // desktop.ini is a folder settings file, not a startup program.
-            if (file1.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)) continue;
+            if (fileName.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)) continue;
 
             // A shortcut points at the real program; following it is what gives us a size and a name.
             var target = file.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) ? ShortcutTarget(file) : file;
@@ -128,8 +128,8 @@ internal static class StartupManager
             if (target is not null && !File.Exists(target)) target = null;
 
             var name = Path.GetFileNameWithoutExtension(file);
-            list.Add(Make(scope, file1, name, file, target, location, admin,
-                ReadApproved(approvedRoot, ApprovedBase + "StartupFolder", file1)));
+            list.Add(Make(scope, fileName, name, file, target, location, admin,
+                ReadApproved(approvedRoot, ApprovedBase + "StartupFolder", fileName)));
         }
     }
 
@@ -145,12 +145,12 @@ internal static class StartupManager
             ct.ThrowIfCancellationRequested();
             try
             {
-                using var ok = tasks.OpenSubKey(app);
-                if (ok is null) continue;
+                using var appKey = tasks.OpenSubKey(app);
+                if (appKey is null) continue;
                 var tasksForApp = new List<(string Id, int State)>();
-                foreach (var id in ok.GetSubKeyNames())
+                foreach (var id in appKey.GetSubKeyNames())
                 {
-                    using var t = ok.OpenSubKey(id);
+                    using var t = appKey.OpenSubKey(id);
                     // Only DWORD State values are kept. Tasks with any other value kind are
                     // skipped silently.
                     if (t?.GetValue("State") is int state) tasksForApp.Add((id, state));

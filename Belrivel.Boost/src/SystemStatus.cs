@@ -42,17 +42,17 @@ internal static class SystemStatus
         lock (Gate)
         {
             // If Windows cannot give times, the last known figure is shown rather than zero.
-            if (!Native.GetSystemTimes(out Native.FILETIME ft, out Native.FILETIME kt, out Native.FILETIME ut))
+            if (!Native.GetSystemTimes(out Native.FILETIME idleTime, out Native.FILETIME kernelTime, out Native.FILETIME userTime))
                 return _lastCpu;
 
             // Kernel time already includes idle time, so busy is total minus idle. Example: 1000
             // elapsed, 250 idle, 75%.
-            ulong total = kt.Value + ut.Value;
-            ulong idle = ft.Value - _lastIdle;
+            ulong total = kernelTime.Value + userTime.Value;
+            ulong idle = idleTime.Value - _lastIdle;
             ulong elapsed = total - _lastTotal;
 
             bool first = _lastTotal == 0;
-            _lastIdle = ft.Value;
+            _lastIdle = idleTime.Value;
             _lastTotal = total;
 
             // The first call only seeds the totals and returns 0.
