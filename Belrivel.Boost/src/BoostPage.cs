@@ -394,8 +394,7 @@ internal sealed class BoostPage : UserControl
                 act.Margin = new Thickness(0);
             }
 
-            var left2 = Ui.Stack(title, detail);
-            body.Children.Add(Ui.Margin(Ui.Row(left2, act), 0, 6, 0, 0));
+            body.Children.Add(Ui.Margin(Ui.Row(Ui.Stack(title, detail), act), 0, 6, 0, 0));
         }
 
         return Ui.Card(Ui.Row(body, proceed));

@@ -284,7 +284,7 @@ internal static class RegBackup
                 nint.Zero, out type, buf, ref len);
             if (rc == 0)
                 return new RegValue(name, type,
-                    (long)len == buf.Length ? buf : buf[..(int)len]);
+                    len == buf.Length ? buf : buf[..(int)len]);
             if (rc != ErrorMoreData) throw new IOException($"RegQueryValueEx {name}: {rc}");
         }
         throw new IOException($"RegQueryValueEx {name}: value keeps changing");
