@@ -579,8 +579,7 @@ internal sealed class CleanupView : UserControl
         // Counts of zero are left out, so the headline can be just "Freed …".
         if (r.FilesDeleted > 0) headline.Add(Fmt.Plural(r.FilesDeleted, "file"));
         if (r.FilesSkipped > 0) headline.Add($"{r.FilesSkipped:N0} in use were skipped");
-        TextBlock head = Ui.Text(string.Join(" · ", headline), "Belrivel.CardTitle");
-        body.Children.Add(head);
+        body.Children.Add(Ui.Text(string.Join(" · ", headline), "Belrivel.CardTitle"));
         foreach (string note in r.Notes)
         {
             TextBlock line = Ui.Text(note, "Belrivel.Muted");
@@ -590,8 +589,7 @@ internal sealed class CleanupView : UserControl
 
         // A declined administrator prompt or a cancel makes the result a warning, even when some
         // space was freed.
-        Severity sev = r.ElevationDeclined || r.Cancelled ? Severity.Warning : Severity.Ok;
-        return Ui.SoftCard(body, sev);
+        return Ui.SoftCard(body, r.ElevationDeclined || r.Cancelled ? Severity.Warning : Severity.Ok);
     }
 
     private sealed class RowState
