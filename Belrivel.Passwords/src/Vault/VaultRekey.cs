@@ -13,7 +13,7 @@ using Belrivel.Passwords.Vault.Items;
 namespace Belrivel.Passwords.Vault;
 
 /// <summary>
-/// Changes the vault key (#31). The file list stays in encrypted
+/// Changes the vault key. The file list stays in encrypted
 /// files: nothing on disk gives it away. The work is built up under
 /// .rk and old aside under .old, so the old vault is readable at
 /// every instant, and a journal carries it through to whichever
@@ -111,7 +111,7 @@ internal sealed partial class VaultRekey
             try { index = ReadIndex(oldFiles); }
             catch (VaultRekey.SkippedException)
             {
-                // one damaged file must not keep the rest from rotating (#41):
+                // one damaged file must not keep the rest from rotating:
                 // set the whole files folder aside
                 index = null;
                 aside.Add(new Aside(FilesStore, "files_unreadable"));
@@ -311,7 +311,7 @@ internal sealed partial class VaultRekey
     /// <summary>
     /// Free space on the VOLUME of the store. One not found is a
     /// store that vanished mid-change: treated as unlimited so the
-    /// rotation fails for its own reason instead (#66).
+    /// rotation fails for its own reason instead.
     /// </summary>
     long FreeSpace()
     {

@@ -7,8 +7,8 @@ using Belrivel.Passwords.Sync;
 namespace Belrivel.Passwords.Vault;
 
 // The PIN in front of the key (and the migration down from the pre-2.0 machine-local one), and the
-// key file's sharing with the phone: pair, rekey, change PIN, lose phone → reset with recovery
-// (design 3.3-3.5e), plus the this-PC-only mode and its conversions. Kept apart from
+// key file's sharing with the phone: pair, rekey, change PIN, lose phone → reset with recovery,
+// plus the this-PC-only mode and its conversions. Kept apart from
 // VaultSession.cs, whose remaining member is the lifecycle.
 // (The unreadable-copy recovery that once shared this file moved to Manage.cs.)
 public sealed partial class VaultSession
@@ -610,7 +610,7 @@ public sealed partial class VaultSession
         }
     }
 
-    /// <summary>Lost phone, got a new one (design 3.3/3.5b): after <see cref="OpenWithRecovery"/>,
+    /// <summary>Lost phone, got a new one: after <see cref="OpenWithRecovery"/>,
     /// enrol the new phone's share, keeping the PIN's salt and share, and re-seal under a fresh key.
     /// Returns the new recovery code.</summary>
     public string ReplacePhone(string vaultId, ReadOnlySpan<byte> kPhone, string phoneDev, string phoneName)

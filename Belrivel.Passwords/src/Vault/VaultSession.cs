@@ -28,7 +28,7 @@ namespace Belrivel.Passwords.Vault;
 /// </summary>
 public sealed partial class VaultSession
 {
-    /// <summary>6-12 digits (design 3.3).</summary>
+    /// <summary>6-12 digits.</summary>
     public const int MinPin = 6;
     /// <summary>
     /// The PIN rule itself; the this-PC floors below only raise the lower bound, never the upper.
@@ -97,7 +97,7 @@ public sealed partial class VaultSession
     /// </summary>
     private bool _readOnly;  // legacy machine-local key: decrypted, never rewritten
 
-    // The in-memory key material while unlocked (design 3.3/3.5b). The DEK is the vault key itself.
+    // The in-memory key material while unlocked. The DEK is the vault key itself.
     private byte[]? _dek;           // vault key
     /// <summary>
     /// In a this-PC vault this slot holds the device key, so code that needs "the phone share" also
@@ -362,7 +362,7 @@ public sealed partial class VaultSession
         return VaultTagging.Count(lists);
     }
 
-    /// <summary>PIN: 6-12 digits (design 3.3).</summary>
+    /// <summary>PIN: 6-12 digits.</summary>
     public static bool IsValidPin(string? pin) =>
         pin is { } p && p.Length is >= MinPin and <= MaxPin && p.All(c => c is >= '0' and <= '9');
 

@@ -3,13 +3,13 @@ using Belrivel.Passwords.Sync;
 namespace Belrivel.Passwords.Vault;
 
 /// <summary>
-/// Orchestrates phone 2FA over a vault's group: the kill-switch lease (R5) and the request/reply
-/// attempt (R10). A *group* is the vault itself (<see cref="IVaultGroup"/> is a vault) until PC-PC
+/// Orchestrates phone 2FA over a vault's group: the kill-switch lease and the request/reply
+/// attempt. A *group* is the vault itself (<see cref="IVaultGroup"/> is a vault) until PC-PC
 /// pairing lands and passes one that holds more than the vault's phones — a PC joining the group
 /// <i>becomes</i> a group member, and <see cref="IVaultGroup.MembersAsync"/> is already all of
 /// them. It never touches network or UI directly: the relay is an <see cref="IVaultGroup"/> and
 /// "lock now" is an injected action (a timer-driven background timeout needs it the instant the
-/// lease is lost — the R2 gate), so it unit-tests with a fake group.
+/// lease is lost), so it unit-tests with a fake group.
 ///
 /// <para>Existence acquires the lease BEFORE minting key material.</para>
 /// </summary>
@@ -23,11 +23,11 @@ public sealed class VaultTwoFactor
     private readonly TimeSpan _poll;
     private readonly object _gate = new();
 
-    /// Hard sweep TTL over the open (and the quorum budget, R13) — never per-call.
+    /// Hard sweep TTL over the open (and the quorum budget) — never per-call.
     public static readonly TimeSpan PendingTtl = TimeSpan.FromMinutes(2);
 
     // The deferred open: held while the lease acquire is in flight. Consumed exactly once — and
-    // only when the older lock hands over (R8). A second request while pending reports held.
+    // only when the older lock hands over. A second request while pending reports held.
     private Func<string>? _pendingOpen;
     private Action? _pendingDispose;
     private long _pendingAt;
@@ -53,7 +53,7 @@ public sealed class VaultTwoFactor
         // lease use the same time source.
         Lease = new VaultLease(group, _now, _log);
 
-        // Every lock — a background timeout's, the user's own, or R13's — ends the session over the
+        // Every lock — a background timeout's, the user's own, or any other — ends the session over the
         // ground the lease was held on. Released off the thread that locked: a timeout runs on a
         // continuation the lease's own wait is `await`ing, and awaiting that wait here would
         // deadlock it. Best-effort, fire and forget.
@@ -65,7 +65,7 @@ public sealed class VaultTwoFactor
         // A null id means there is no lease to release, for example after a second lock or one
         // that never held a lease.
         string? id = Lease.TakeForRelease();
-        // A failed release leaves the lease to decay at most one TTL (R2/R5), another device
+        // A failed release leaves the lease to decay at most one TTL, another device
         // re-pulling the vault drops our own row, and this instance is unconditionally dead now —
         // so a follower loses nothing. No queue, no retry.
         if (id != null) _ = Task.Run(() => Lease.ReleaseIdAsync(id, CancellationToken.None));
@@ -79,7 +79,7 @@ public sealed class VaultTwoFactor
 
     /// <summary>True while this vault's <see cref="Group"/> holds a phone — i.e. the relay open stood.
     /// The vault itself always does; a candidate PC never witnessed does not. This gates the relay
-    /// attempt (R10 lists only members, and every attempt fans out 2×PBKDF2), not the group.</summary>
+    /// attempt (only members are listed, and every attempt fans out 2×PBKDF2), not the group.</summary>
     public bool GroupReady => _group.IsPaired;
 
     /// <returns>The request handle; throws when no 2FA is set up.</returns>
@@ -139,7 +139,7 @@ public sealed class VaultTwoFactor
             () => { dek.Dispose(); kp.Dispose(); }, ct);
     }
 
-    // The three funnels (R11). Every one is an open and acquires its lease like one.
+    // The three funnels. Every one is an open and acquires its lease like one.
 
     /// <summary>(a) This PC — PIN + recovery set — on a phone's plain group. The lease acquire no
     /// longer manufactures the fork this recipe could only cure by overwriting.</summary>
@@ -183,7 +183,7 @@ public sealed class VaultTwoFactor
     }
 
     /// <summary>Owner-confirmed relay swap: one <c>items</c> push under a fresh epoch (the CAS is
-    /// the gate). Prompt or non-TTY callers must never invoke this — that is F4.</summary>
+    /// the gate). Prompt or non-TTY callers must never invoke this.</summary>
     public string ReplacePhone(VaultPhoneRequest req, PhoneReply reply)
     {
         if (reply.Kind != PhoneReplyKind.Granted || reply.KPhone == null || req.Op != "enrol")
@@ -223,9 +223,9 @@ public sealed class VaultTwoFactor
     // ---------- lease + deferred open ----------
 
     // Every existence state (i)/(ii)/(iii) acquires the lease BEFORE the RelayWins round trip that
-    // would otherwise manufacture the fork (R11). A pending open is held <= PendingTtl and a second
+    // would otherwise manufacture the fork. A pending open is held <= PendingTtl and a second
     // request reports held; the busy lock's own tick consumes it — there is no consent prompt
-    // (R12: the only prompt is R8's archive reminder, posted where the lease is detected lost).
+    // (the only prompt is the archive reminder, posted where the lease is detected lost).
     private async Task<OpenResult> AcquireThenAsync(Func<string> open, Action dispose, CancellationToken ct)
     {
         // Any earlier parked open is dropped and its secrets disposed before this acquire starts,
@@ -268,15 +268,15 @@ public sealed class VaultTwoFactor
         }
 
         // Free, or our own left-behind lease — this device holds (or now owns) the lease before
-        // any witness exists anywhere (R11).
+        // any witness exists anywhere.
         return RunOpen(open, dispose);
     }
 
     private OpenResult RunOpen(Func<string> open, Action dispose)
     {
-        // The blob-then-lease invariant (R1): the lease is held before this point, so a failed
+        // The blob-then-lease invariant: the lease is held before this point, so a failed
         // open releases the lease on the way out and never strands a witnessless
-        // lease.local on disk — the next unlock then sees free, not our own (C2).
+        // lease.local on disk — the next unlock then sees free, not our own.
         try
         {
             string? path = open();
@@ -292,11 +292,11 @@ public sealed class VaultTwoFactor
         finally { dispose(); }
     }
 
-    /// <summary>The catch-up funnel's consume (R8): the pending open is current (first plaintext
+    /// <summary>The catch-up funnel's consume: the pending open is current (first plaintext
     /// for review, that review taken), so revoke the OLDER lock — revoke is first-come-first-served
     /// and the bounded wait IS the pairing sit's transport (a revoke landing after its TTL changes
     /// nothing) — then acquire and open. Failure or timeout discards the pending open and the
-    /// eviction plays out normally, loud lock included (R8).</summary>
+    /// eviction plays out normally, loud lock included.</summary>
     public async Task<OpenResult> LockThereAndOpenAsync(CancellationToken ct,
         TimeSpan? max = null)
     {
@@ -371,8 +371,8 @@ public sealed class VaultTwoFactor
     public bool HasPending { get { lock (_gate) return _pendingOpen != null; } }
 
     /// <summary>The housekeeping tick: refresh via the lease; a definitive loss locks the session
-    /// immediately (R2/B2). No-op while locked/read-only — the next unlock acquires/defers under
-    /// the R11 funnels, so a lease still ours resumes and others route through the busy lock.
+    /// immediately. No-op while locked/read-only — the next unlock acquires/defers under
+    /// the funnels, so a lease still ours resumes and others route through the busy lock.
     /// Returns the reason when it locked, else null.</summary>
     public async Task<string?> TickAsync(CancellationToken ct)
     {
