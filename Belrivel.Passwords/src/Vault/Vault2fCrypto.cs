@@ -37,21 +37,21 @@ public static class Vault2fCrypto
 
     public static byte[] Hkdf(ReadOnlySpan<byte> ikm, ReadOnlySpan<byte> salt, string info, int len)
     {
-        var out_ = new byte[len];
+        var okm = new byte[len];
         System.Security.Cryptography.HKDF.DeriveKey(
             System.Security.Cryptography.HashAlgorithmName.SHA256,
-            ikm, out_, salt, System.Text.Encoding.UTF8.GetBytes(info));
-        return out_;
+            ikm, okm, salt, System.Text.Encoding.UTF8.GetBytes(info));
+        return okm;
     }
 
     public static byte[] KPin(string pin, ReadOnlySpan<byte> pinSalt, int iterations)
     {
-        var tmp = System.Text.Encoding.UTF8.GetBytes(pin);
+        var pinBytes = System.Text.Encoding.UTF8.GetBytes(pin);
         try
         {
-            return Rfc2898DeriveBytes.Pbkdf2(tmp, pinSalt, iterations, HashAlgorithmName.SHA256, 32);
+            return Rfc2898DeriveBytes.Pbkdf2(pinBytes, pinSalt, iterations, HashAlgorithmName.SHA256, 32);
         }
-        finally { CryptographicOperations.ZeroMemory(tmp); }
+        finally { CryptographicOperations.ZeroMemory(pinBytes); }
     }
 
     /// <summary>

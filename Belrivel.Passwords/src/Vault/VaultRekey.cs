@@ -327,12 +327,12 @@ internal sealed partial class VaultRekey
     {
         string path = Abs(IndexRel);
         if (!File.Exists(path)) return null;
-        byte[]? ram = null;
+        byte[]? plain = null;
         try
         {
-            ram = SealedFile.Open(oldFilesKey, File.ReadAllBytes(path),
+            plain = SealedFile.Open(oldFilesKey, File.ReadAllBytes(path),
                                   VaultCryptoCore.Aad(FilesStore, "index"));
-            var idx = VaultFilesStore.ParseIndex(ram);
+            var idx = VaultFilesStore.ParseIndex(plain);
             // a record whose file is gone is dead weight: it must not
             // hold the listing aside (and the rest with it)
             idx.RemoveAll(f => !File.Exists(Abs("files/" + f.Id + ".bin")));
@@ -341,7 +341,7 @@ internal sealed partial class VaultRekey
         catch (Exception ex) when (ex is VaultException or IOException
                                      or UnauthorizedAccessException or JsonException)
         { throw new VaultRekey.SkippedException("files_unreadable", ex); }
-        finally { if (ram is not null) CryptographicOperations.ZeroMemory(ram); }
+        finally { if (plain is not null) CryptographicOperations.ZeroMemory(plain); }
     }
 
     /// <summary>
@@ -515,13 +515,13 @@ internal sealed partial class VaultRekey
     {
         var arr = new JsonArray();
         foreach (string t in targets) arr.Add(t);
-        var ax = new JsonArray();
+        var asides = new JsonArray();
         foreach (var a in aside)
-            ax.Add(new JsonObject { ["rel"] = a.Rel, ["why"] = a.Why });
+            asides.Add(new JsonObject { ["rel"] = a.Rel, ["why"] = a.Why });
         var doc = new JsonObject {
             ["v"] = 1, ["phase"] = phase, ["legacy"] = legacy,
             ["files"] = arr,
-            ["aside"] = ax,
+            ["aside"] = asides,
             ["stamp"] = stamp,
         };
         Directory.CreateDirectory(_dir);
@@ -571,12 +571,12 @@ internal sealed partial class VaultRekey
         }
         foreach (string t in targets)
         {
-            string files = Abs(t) + Suffix;
-            if (!File.Exists(files)) continue;
+            string work = Abs(t) + Suffix;
+            if (!File.Exists(work)) continue;
             Step("swap:" + t);
             // a target that cannot be replaced propagates and is
             // retried at the next open
-            DurableFile.Move(files, Abs(t));
+            DurableFile.Move(work, Abs(t));
         }
         foreach (var a in aside)
         {

@@ -6,7 +6,7 @@ using System.Windows.Threading;
 using Belrivel.Passwords.Sync;
 using AppLog = Belrivel.Core.Log;
 using AppPaths = Belrivel.Core.AppPaths;
-using AppWindowHost = Belrivel.Passwords.UI.VaultViewerWindow;
+using VaultViewerWindow = Belrivel.Passwords.UI.VaultViewerWindow;
 
 namespace Belrivel.Passwords.Vault;
 
@@ -91,8 +91,8 @@ public static class VaultService
             // none outlives the old key.
             var d = Application.Current?.Dispatcher;
             if (d is null) return;
-            if (d.CheckAccess()) AppWindowHost.CloseAll();
-            else d.Invoke(AppWindowHost.CloseAll);
+            if (d.CheckAccess()) VaultViewerWindow.CloseAll();
+            else d.Invoke(VaultViewerWindow.CloseAll);
         };
         Microsoft.Win32.SystemEvents.SessionSwitch += OnSessionSwitch;
         Microsoft.Win32.SystemEvents.PowerModeChanged += OnPower;

@@ -197,22 +197,22 @@ public sealed partial class VaultSession
     {
         var fails = f.Fails;
         long remaining = RemainingMs(f.Attempt, now, mono, boot, out var dirty);
-        var dropped = false;
+        var mirrorMissing = false;
         if (f.IsLocal)
         {
-            if (_attempts.Get(f.VaultId) is { } dev)
+            if (_attempts.Get(f.VaultId) is { } mirror)
             {
                 // The larger fail count and the longer wait win, so rolling back just one of the
                 // two copies gains nothing.
-                fails = Math.Max(fails, dev.Fails);
-                var above = RemainingMs(dev, now, mono, boot, out var state);
-                if (above > remaining) remaining = above;
-                dirty |= state;
+                fails = Math.Max(fails, mirror.Fails);
+                var mirrorRemaining = RemainingMs(mirror, now, mono, boot, out var mirrorStale);
+                if (mirrorRemaining > remaining) remaining = mirrorRemaining;
+                dirty |= mirrorStale;
             }
             else
             {
                 // No mirror value: treated as locked, not as consent to an immediate retry.
-                dropped = true;
+                mirrorMissing = true;
                 fails = Math.Max(fails, FreeTries);
                 remaining = Math.Max(remaining, FirstWaitMs);
             }
@@ -220,7 +220,7 @@ public sealed partial class VaultSession
         if (remaining <= 0) return (null, fails);
         // Rewritten only when stale or missing; if that write fails the lockout is still returned,
         // flagged as unsaved.
-        if ((dirty || dropped) && !PersistAttempt(f.VaultId, Stamp(fails, remaining, now, mono, boot)))
+        if ((dirty || mirrorMissing) && !PersistAttempt(f.VaultId, Stamp(fails, remaining, now, mono, boot)))
             return (new PinAttempt(PinResult.LockedOut, 0, now + remaining, true), fails);
         return (new PinAttempt(PinResult.LockedOut, 0, now + remaining, false), fails);
     }
@@ -425,7 +425,7 @@ public sealed partial class VaultSession
         // before any state changes.
         if (vaultId.Length != 22 || kPhone.Length != 32 || phoneDev.Length != 22) throw new VaultException("bad_enrolment");
         string code;
-        var pendingCodeKept = false;
+        var rekeyPending = false;
         // Outside _gate, so handlers that save through Write can still take it.
         RaiseBeforeRekey();  // a sync a file save may have queued must not cross the rotation
         lock (_gate)
@@ -464,7 +464,7 @@ public sealed partial class VaultSession
                 // so the vault is not opened on the new key.
                 if (rotated == null)
                 {
-                    pendingCodeKept = true;     // key installed but the rekey is still pending:
+                    rekeyPending = true;     // key installed but the rekey is still pending:
                     // Marks it open so the Lock() after the block fires AfterLock and Changed.
                     _unlocked = true;           // relock below rather than open on it
                 }
@@ -479,7 +479,7 @@ public sealed partial class VaultSession
         }
         _log("vault enrolled (pin + phone)");
         // Outside _gate because Lock raises events.
-        if (pendingCodeKept) Lock();   // nothing was read — relock on whatever the later confirm-and-open finds
+        if (rekeyPending) Lock();   // nothing was read — relock on whatever the later confirm-and-open finds
         RaiseChanged();
         return code;
     }
@@ -617,7 +617,7 @@ public sealed partial class VaultSession
     {
         if (vaultId.Length != 22 || kPhone.Length != 32 || phoneDev.Length != 22) throw new VaultException("bad_enrolment");
         string code;
-        var pendingCodeKept = false;
+        var rekeyPending = false;
         RaiseBeforeRekey();
         lock (_gate)
         {
@@ -628,7 +628,7 @@ public sealed partial class VaultSession
             // Copied: CloseAll below wipes the held arrays.
             var dek = _dek.ToArray();
             var kPinPhone = _kPinPending.ToArray();
-            byte[]? forRestore = null;
+            byte[]? openDek = null;
             try
             {
                 CloseAll();
@@ -638,7 +638,7 @@ public sealed partial class VaultSession
                         dek, rotate: true, legacy: false, vaultId, null, kPhone, phoneDev, phoneName,
                         (oldFile.PinSalt, oldFile.Iter, kPinPhone));
                     code = codeOut;
-                    forRestore = forOpen;
+                    openDek = forOpen;
                 }
                 catch (Exception e) when (e is VaultException or IOException or UnauthorizedAccessException)
                 {
@@ -649,18 +649,18 @@ public sealed partial class VaultSession
                 }
                 // Rekey pending: nothing is opened on the new key; relocked after the gate is
                 // released.
-                if (forRestore == null) { pendingCodeKept = true; _unlocked = true; }
-                else OpenEnrolled(forRestore, kPhone.ToArray(), null);   // plain pairing again, with the new phone
+                if (openDek == null) { rekeyPending = true; _unlocked = true; }
+                else OpenEnrolled(openDek, kPhone.ToArray(), null);   // plain pairing again, with the new phone
             }
             finally
             {
                 CryptographicOperations.ZeroMemory(dek);
                 CryptographicOperations.ZeroMemory(kPinPhone);
-                if (forRestore != null) CryptographicOperations.ZeroMemory(forRestore);
+                if (openDek != null) CryptographicOperations.ZeroMemory(openDek);
             }
         }
         _log("vault: new phone enrolled after recovery");
-        if (pendingCodeKept) Lock();   // nothing was read — relock on whatever the later confirm-and-open finds
+        if (rekeyPending) Lock();   // nothing was read — relock on whatever the later confirm-and-open finds
         RaiseChanged();
         return code;
     }
@@ -674,7 +674,7 @@ public sealed partial class VaultSession
         if (!IsValidPin(newPin)) throw new VaultException("bad_pin");
         if (kPhone.Length != 32) throw new VaultException("wrong_phone");
         string code;
-        var pendingCodeKept = false;
+        var rekeyPending = false;
         RaiseBeforeRekey();
         lock (_gate)
         {
@@ -682,20 +682,20 @@ public sealed partial class VaultSession
             // new.
             var file = RequireKeyFile();
             CloseAll();
-            byte[]? forRestore = null;
+            byte[]? openDek = null;
             try
             {
                 var (codeOut, forOpen) = InstallKeyFile(dek.Bytes, rotate: true, legacy: false,
                     file.VaultId, newPin, kPhone, file.PhoneDev, file.PhoneName, default);
                 code = codeOut;
-                forRestore = forOpen;
-                if (forRestore == null) { pendingCodeKept = true; _unlocked = true; }
-                else OpenEnrolled(forRestore, kPhone.ToArray(), null);
+                openDek = forOpen;
+                if (openDek == null) { rekeyPending = true; _unlocked = true; }
+                else OpenEnrolled(openDek, kPhone.ToArray(), null);
             }
-            finally { if (forRestore != null) CryptographicOperations.ZeroMemory(forRestore); }
+            finally { if (openDek != null) CryptographicOperations.ZeroMemory(openDek); }
         }
         _log("vault: PIN reset with phone + recovery code");
-        if (pendingCodeKept) Lock();   // nothing was read — relock on whatever the later confirm-and-open finds
+        if (rekeyPending) Lock();   // nothing was read — relock on whatever the later confirm-and-open finds
         RaiseChanged();
         return code;
     }
@@ -795,7 +795,7 @@ public sealed partial class VaultSession
                                  bool requireRotation = false, bool setAside = false)
     {
         string code;
-        var pendingCodeKept = false;
+        var rekeyPending = false;
         RaiseBeforeRekey();  // settle queued saves before the rekey
         lock (_gate)
         {
@@ -804,7 +804,7 @@ public sealed partial class VaultSession
             var file = RequireKeyFile();
             var dek = _dek.ToArray();
             var kPhone = _kPhone.ToArray();
-            byte[]? forRestore = null;
+            byte[]? openDek = null;
             try
             {
                 CloseAll();
@@ -815,7 +815,7 @@ public sealed partial class VaultSession
                                 requireRotation, setAside,
                                 local: file.IsLocal ? new LocalBind(file.DevBind, file.DevKey, file.PinKey) : null);
                     code = codeOut;
-                    forRestore = forOpen;
+                    openDek = forOpen;
                 }
                 catch (Exception e) when (e is VaultException or IOException or UnauthorizedAccessException)
                 {
@@ -823,18 +823,18 @@ public sealed partial class VaultSession
                     OpenEnrolled(dek, kPhone.ToArray(), null);  // roll back: the vault and its old key are intact
                     throw;
                 }
-                if (forRestore == null) { pendingCodeKept = true; _unlocked = true; }
-                else OpenEnrolled(forRestore, kPhone.ToArray(), null);
+                if (openDek == null) { rekeyPending = true; _unlocked = true; }
+                else OpenEnrolled(openDek, kPhone.ToArray(), null);
             }
             finally
             {
                 CryptographicOperations.ZeroMemory(dek);
                 CryptographicOperations.ZeroMemory(kPhone);
-                if (forRestore != null) CryptographicOperations.ZeroMemory(forRestore);
+                if (openDek != null) CryptographicOperations.ZeroMemory(openDek);
             }
         }
         _log(logLine);
-        if (pendingCodeKept) Lock();   // nothing was read — relock on whatever the later confirm-and-open finds
+        if (rekeyPending) Lock();   // nothing was read — relock on whatever the later confirm-and-open finds
         RaiseChanged();
         return code;
     }
@@ -848,7 +848,7 @@ public sealed partial class VaultSession
         // MinLocalPin is checked first; the no-TPM floor waits until the binding is known.
         if (pin.Length < MinLocalPin) throw new VaultException("pin_short");
         string code;
-        var pendingCodeKept = false;
+        var rekeyPending = false;
         RaiseBeforeRekey();
         lock (_gate)
         {
@@ -885,7 +885,7 @@ public sealed partial class VaultSession
                 local = null;
                 if (fresh == null)
                 {
-                    pendingCodeKept = true;
+                    rekeyPending = true;
                     _unlocked = true;
                 }
                 else OpenEnrolled(fresh, kDev.ToArray(), null);
@@ -902,7 +902,7 @@ public sealed partial class VaultSession
         // "pending" when the rekey did not finish and the key file mode is not yet readable as
         // local.
         _log($"vault set up: this PC only ({(IsLocalMode ? "ok" : "pending")})");
-        if (pendingCodeKept) Lock();   // nothing was read — relock on whatever the later confirm-and-open finds
+        if (rekeyPending) Lock();   // nothing was read — relock on whatever the later confirm-and-open finds
         RaiseChanged();
         return code;
     }
@@ -1011,25 +1011,25 @@ public sealed partial class VaultSession
                                   LocalBind bind, string logLine)
     {
         string code;
-        var pendingCodeKept = false;
+        var rekeyPending = false;
         RaiseBeforeRekey();
         lock (_gate)
         {
             CloseAll();
-            byte[]? forRestore = null;
+            byte[]? openDek = null;
             try
             {
                 var (codeOut, forOpen) = InstallKeyFile(dek, rotate: true, legacy: false,
                     f.VaultId, newPin, kDev, "", "", keepPin, local: bind);
                 code = codeOut;
-                forRestore = forOpen;
-                if (forRestore == null) { pendingCodeKept = true; _unlocked = true; }
-                else OpenEnrolled(forRestore, kDev.ToArray(), null);  // a local install keeps no phone share
+                openDek = forOpen;
+                if (openDek == null) { rekeyPending = true; _unlocked = true; }
+                else OpenEnrolled(openDek, kDev.ToArray(), null);  // a local install keeps no phone share
             }
-            finally { if (forRestore != null) CryptographicOperations.ZeroMemory(forRestore); }
+            finally { if (openDek != null) CryptographicOperations.ZeroMemory(openDek); }
         }
         _log(logLine);
-        if (pendingCodeKept) Lock();   // nothing was read — relock on whatever the later confirm-and-open finds
+        if (rekeyPending) Lock();   // nothing was read — relock on whatever the later confirm-and-open finds
         RaiseChanged();
         return code;
     }
@@ -1109,7 +1109,7 @@ public sealed partial class VaultSession
         byte[]? kDev = null;
         LocalBind? local = null;
         string code;
-        var pendingCodeKept = false;
+        var rekeyPending = false;
         try
         {
             kDev = RandomNumberGenerator.GetBytes(32);
@@ -1126,13 +1126,13 @@ public sealed partial class VaultSession
                 var kPhone = _kPhone?.ToArray();
                 var kPinPending = _kPinPending?.ToArray();
                 var kPinCopy = kPin.Bytes.ToArray();
-                byte[]? forRestore = null;
+                byte[]? openDek = null;
                 try
                 {
                     CloseAll();
                     try
                     {
-                        (code, forRestore) = InstallKeyFile(dek, rotate: true, legacy: false, vaultId, newPin, kDev, "", "",
+                        (code, openDek) = InstallKeyFile(dek, rotate: true, legacy: false, vaultId, newPin, kDev, "", "",
                             newPin != null ? null : (file.PinSalt, file.Iter, kPinCopy), local: local);
                     }
                     catch (Exception e) when (e is VaultException or IOException or UnauthorizedAccessException)
@@ -1144,8 +1144,8 @@ public sealed partial class VaultSession
                     }
                     // The key file names the binding now; the finally must not delete it.
                     local = null;  // the key file now points at it
-                    if (forRestore == null) { pendingCodeKept = true; _unlocked = true; }
-                    else OpenEnrolled(forRestore, kDev.ToArray(), null);
+                    if (openDek == null) { rekeyPending = true; _unlocked = true; }
+                    else OpenEnrolled(openDek, kDev.ToArray(), null);
                 }
                 finally
                 {
@@ -1153,7 +1153,7 @@ public sealed partial class VaultSession
                     CryptographicOperations.ZeroMemory(kPinCopy);
                     if (kPhone != null) CryptographicOperations.ZeroMemory(kPhone);
                     if (kPinPending != null) CryptographicOperations.ZeroMemory(kPinPending);
-                    if (forRestore != null) CryptographicOperations.ZeroMemory(forRestore);
+                    if (openDek != null) CryptographicOperations.ZeroMemory(openDek);
                 }
             }
         }
@@ -1163,7 +1163,7 @@ public sealed partial class VaultSession
             if (kDev != null) CryptographicOperations.ZeroMemory(kDev);
         }
         _log("vault: converted to this PC only (phone and sync no longer used for it)");
-        if (pendingCodeKept) Lock();   // nothing was read — relock on whatever the later confirm-and-open finds
+        if (rekeyPending) Lock();   // nothing was read — relock on whatever the later confirm-and-open finds
         RaiseChanged();
         return code;
     }
@@ -1185,7 +1185,7 @@ public sealed partial class VaultSession
         if (!PinMatches(file, kPin.Bytes)) throw new VaultException("wrong_pin");
 
         string code;
-        var pendingCodeKept = false;
+        var rekeyPending = false;
         RaiseBeforeRekey();
         lock (_gate)
         {
@@ -1194,13 +1194,13 @@ public sealed partial class VaultSession
             var dek = _dek.ToArray();
             var kDev = _kPhone.ToArray();
             var kPinCopy = kPin.Bytes.ToArray();
-            byte[]? forRestore = null;
+            byte[]? openDek = null;
             try
             {
                 CloseAll();
                 try
                 {
-                    (code, forRestore) = InstallKeyFile(dek, rotate: true, legacy: false, vaultId, null, kPhone,
+                    (code, openDek) = InstallKeyFile(dek, rotate: true, legacy: false, vaultId, null, kPhone,
                         phoneDev, phoneName, (file.PinSalt, file.Iter, kPinCopy));
                 }
                 catch (Exception e) when (e is VaultException or IOException or UnauthorizedAccessException)
@@ -1208,15 +1208,15 @@ public sealed partial class VaultSession
                     OpenEnrolled(dek, kDev.ToArray(), null);  // roll back to the this-PC vault
                     throw;
                 }
-                if (forRestore == null) { pendingCodeKept = true; _unlocked = true; }
-                else OpenEnrolled(forRestore, kPhone.ToArray(), null);
+                if (openDek == null) { rekeyPending = true; _unlocked = true; }
+                else OpenEnrolled(openDek, kPhone.ToArray(), null);
             }
             finally
             {
                 CryptographicOperations.ZeroMemory(dek);
                 CryptographicOperations.ZeroMemory(kDev);
                 CryptographicOperations.ZeroMemory(kPinCopy);
-                if (forRestore != null) CryptographicOperations.ZeroMemory(forRestore);
+                if (openDek != null) CryptographicOperations.ZeroMemory(openDek);
             }
         }
         // Removed only after the phone key file is installed; a failure above leaves them for
@@ -1226,7 +1226,7 @@ public sealed partial class VaultSession
         // consulted.
         _attempts.Remove(file.VaultId);
         _log("vault: this PC only → PIN + phone");
-        if (pendingCodeKept) Lock();   // nothing was read — relock on whatever the later confirm-and-open finds
+        if (rekeyPending) Lock();   // nothing was read — relock on whatever the later confirm-and-open finds
         RaiseChanged();
         return code;
     }

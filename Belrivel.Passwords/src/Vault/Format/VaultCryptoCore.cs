@@ -39,10 +39,10 @@ public static class VaultCryptoCore
         // Fewer than 28 bytes cannot hold the nonce and the tag. Decrypt throws when the key, the
         // data or the AAD does not match.
         if (box.Length < IvLen + TagLen) throw new CryptographicException("too short");
-        int cl = box.Length - IvLen - TagLen;
-        var p = new byte[cl];
+        int cipherLen = box.Length - IvLen - TagLen;
+        var p = new byte[cipherLen];
         using var gcm = new AesGcm(key, TagLen);
-        gcm.Decrypt(box[..IvLen], box.Slice(IvLen, cl), box[^TagLen..], p, aad);
+        gcm.Decrypt(box[..IvLen], box.Slice(IvLen, cipherLen), box[^TagLen..], p, aad);
         return p;
     }
 
