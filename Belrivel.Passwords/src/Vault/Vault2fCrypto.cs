@@ -33,7 +33,7 @@ public static class Vault2fCrypto
     /// of the same input.
     /// </summary>
     private static readonly byte[] Salt =
-        System.Text.Encoding.UTF8.GetBytes("belrivel-pc-vault-2f-v1");
+        System.Text.Encoding.UTF8.GetBytes(Label);
 
     public static byte[] Hkdf(ReadOnlySpan<byte> ikm, ReadOnlySpan<byte> salt, string info, int len)
     {

@@ -198,7 +198,7 @@ public static class VaultService
         "newer" => "Your Vault was last saved by a newer version of Belrivel. Update Belrivel to open it.",
         "write" or "read" => "A Vault file is in use by another program, or the disk is full. Try again in a moment.",
         "lock_unreadable" => "The Belrivel PIN file could not be read.",
-        "too_many" => $"The vault is full ({5000:N0} items).",
+        "too_many" => $"The vault is full ({VaultStore.MaxItems:N0} items).",
         "locked" => "Your Vault is locked.",
         "not_set_up" => "The Vault is not set up yet.",
         "read_only" => "Your Vault is open read-only. Protect it (\"Protect it now\" on the Vault page) to add or change things.",

@@ -40,11 +40,11 @@ public sealed partial class VaultSession
     private void EnsureRecovered()
     {
         // Checked without the lock first: the common case, no journal, costs no locking.
-        if (_rekeyRunning || !File.Exists(Path.Combine(Dir, "rekey.journal"))) return;
+        if (_rekeyRunning || !File.Exists(Path.Combine(Dir, VaultRekey.JournalName))) return;
         lock (_rekeyGate)
         {
             // Checked again under the lock: another thread may have finished it meanwhile.
-            if (_rekeyRunning || !File.Exists(Path.Combine(Dir, "rekey.journal"))) return;
+            if (_rekeyRunning || !File.Exists(Path.Combine(Dir, VaultRekey.JournalName))) return;
             // Failures are logged, not thrown; ReadKeyFile still refuses while the journal
             // remains.
             try { NewRekey().Recover(WipeLegacy); }
@@ -130,12 +130,12 @@ public sealed partial class VaultSession
     public int ExportPasswordsBackup(string destPath, string passphrase)
     {
         // Checked before the grant is taken, so a short passphrase does not use it up.
-        if (passphrase.Length < 10) throw new VaultException("short_passphrase");
+        if (passphrase.Length < PwBackup.MinPassphrase) throw new VaultException("short_passphrase");
         TakeExportGrant("passwords_backup");
         var items = Read<IReadOnlyList<VaultItem>>(v => v.Live);
         var json = PwBackup.ExportJson(items);
         // 310,000 is the PBKDF iteration count handed to the seal.
-        try { File.WriteAllBytes(destPath, PwBackup.Seal(json, passphrase, 310_000, null, null)); }
+        try { File.WriteAllBytes(destPath, PwBackup.Seal(json, passphrase, PwBackup.Iterations, null, null)); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { throw new VaultException("write", e); }
         finally { Array.Clear(json); }
         return items.Count;
@@ -322,7 +322,7 @@ public sealed partial class VaultSession
             {
                 var name = Path.GetFileName(path);
                 // Older set-aside directories named "unreadable-..." count too.
-                if (name.StartsWith("unreadable-", StringComparison.Ordinal) && Directory.Exists(path))
+                if (name.StartsWith(VaultRekey.AsidePrefix, StringComparison.Ordinal) && Directory.Exists(path))
                     list.Add(path);
                 else if (Regex.IsMatch(name, @"^(vault|notes)\.unreadable-[0-9-]+\.bin$") && File.Exists(path))
                     list.Add(path);
@@ -422,7 +422,7 @@ public sealed partial class VaultSession
     {
         void Hook(string step) => RekeyStepHook?.Invoke("erase:" + step);
 
-        var journal = Path.Combine(Dir, "rekey.journal");
+        var journal = Path.Combine(Dir, VaultRekey.JournalName);
         Hook("journal");
         // The journal goes first so nothing tries to recover a rekey into the files being deleted.
         DeleteIfThere(journal + ".tmp");

@@ -62,10 +62,10 @@ public sealed partial class VaultSession
     /// </summary>
     private const long MaxWaitMs = 15 * 60_000;
     /// <summary>Idle time after which <see cref="LockIfIdle"/> locks the vault. Default is 5 minutes.</summary>
-    public long IdleTimeoutMs { get; set; } = 300_000;
+    public long IdleTimeoutMs { get; set; } = DefaultIdleMs;
 
     /// <summary>PBKDF2 iterations for a <b>new</b> PIN wrap (upgrades, setup, erase+setup). Tests lower it.</summary>
-    internal int NewPinIterations { get; set; } = 600_000;
+    internal int NewPinIterations { get; set; } = Vault2fCrypto.Iterations;
     /// <summary>
     /// Held across a whole attempt, so two attempts cannot both read the same counter and each get
     /// a "free" try.
@@ -195,7 +195,7 @@ public sealed partial class VaultSession
             if (EnsureErased(force: false)) return false;  // an erase nobody finished: still no vault
             EnsureRecovered();                              // never show the wrong state for a moment
             // ".old" counts: between a rekey's two renames only the previous key file may exist.
-            return File.Exists(KeyFilePath) || File.Exists(KeyFilePath + ".old");
+            return File.Exists(KeyFilePath) || File.Exists(KeyFilePath + VaultRekey.OldSuffix);
         }
     }
     /// <summary>An old-format vault (key held by the pre-2.0 PC identity): the whole key is in memory,
@@ -269,7 +269,7 @@ public sealed partial class VaultSession
                 if (f != null) return f.IsLocal ? VaultKeyMode.Local : VaultKeyMode.Phone;
                 // No key file but the previous one is there: a rekey was interrupted between its
                 // two renames and is being finished, so the mode is not known yet.
-                return !ErasePending && File.Exists(KeyFilePath + ".old") ? VaultKeyMode.Unknown : VaultKeyMode.None;
+                return !ErasePending && File.Exists(KeyFilePath + VaultRekey.OldSuffix) ? VaultKeyMode.Unknown : VaultKeyMode.None;
             }
             catch (VaultException) { return VaultKeyMode.Unknown; }
         }
@@ -382,7 +382,7 @@ public sealed partial class VaultSession
         EnsureRecovered();
         // Someone else's unfinished journal means the key file on disk may be mid-swap; refusing
         // avoids unlocking against a half-written one.
-        if (!_rekeyRunning && File.Exists(Path.Combine(Dir, "rekey.journal")))
+        if (!_rekeyRunning && File.Exists(Path.Combine(Dir, VaultRekey.JournalName)))
             throw new VaultException("rekey_unfinished");
         return VaultKeyFile.Read(KeyFilePath);
     }
