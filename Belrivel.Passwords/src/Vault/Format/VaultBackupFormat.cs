@@ -221,10 +221,9 @@ public static class VaultBackupFormat
         // The context prefix keeps this wrapped key from being accepted under another use of the
         // same key.
         byte[] kind = VaultCryptoCore.Aad("backup", "dek");
-        byte[] head = header;
-        var aad = new byte[kind.Length + head.Length];
+        var aad = new byte[kind.Length + header.Length];
         new ReadOnlySpan<byte>(kind).CopyTo(aad.AsSpan());
-        new ReadOnlySpan<byte>(head).CopyTo(aad.AsSpan(kind.Length));
+        new ReadOnlySpan<byte>(header).CopyTo(aad.AsSpan(kind.Length));
         return aad;
     }
 
