@@ -27,7 +27,7 @@ public sealed class NewerVersionException : VaultBackupException
 
 public sealed class DamagedBackupException : VaultBackupException
 {
-    public DamagedBackupException(string message = "The backup file is damaged or incomplete", Exception? inner = null)
+    public DamagedBackupException(string message = VaultBackupFormat.DamagedText, Exception? inner = null)
         : base(message, inner) { }
 }
 
@@ -62,7 +62,7 @@ public sealed class BackupReader : IDisposable
     /// <summary>
     /// Indexed by record type 1 to 5; slot 0 stays unused because type 0 marks the end record.
     /// </summary>
-    private readonly int[] _counts = new int[6];
+    private readonly int[] _counts = new int[VaultBackupFormat.RecordTypes + 1];
     /// <summary>
     /// Scratch space for the 2-byte meta length and the 4-byte integers; it is zeroed on Dispose.
     /// </summary>
@@ -80,8 +80,8 @@ public sealed class BackupReader : IDisposable
             if (!m.SequenceEqual(VaultBackupFormat.ArchiveMagic))
                 throw new DamagedBackupException();
             int ver = ReadU8();
-            if (ver > 1) throw new NewerVersionException(ver);
-            if (ver != 1) throw new DamagedBackupException();
+            if (ver > VaultBackupFormat.ArchiveVersion) throw new NewerVersionException(ver);
+            if (ver != VaultBackupFormat.ArchiveVersion) throw new DamagedBackupException();
             return 0;
         });
     }
@@ -119,10 +119,10 @@ public sealed class BackupReader : IDisposable
         // it does not leave the item to be finished again.
         if (_cur is { } prev) { _cur = null; prev.Finish(); }
         int b = _body.ReadByte();
-        if (b < 0) throw new DamagedBackupException("The backup file ends too early (it is incomplete)");
-        if (b == 0) { ReadEnd(); return null; }
+        if (b < 0) throw new DamagedBackupException(VaultBackupFormat.TruncatedText);
+        if (b == VaultBackupFormat.TEnd) { ReadEnd(); return null; }
         // The body of an unknown type cannot be skipped, so any type above 5 stops the whole read.
-        if (b > 5) throw new DamagedBackupException($"Unknown record type {b}");
+        if (b > VaultBackupFormat.RecordTypes) throw new DamagedBackupException($"Unknown record type {b}");
         ReadExactly(_small.AsSpan(0, 2));
         // The meta length is an unsigned 16-bit value, so meta is never longer than 65535 bytes.
         var meta = new byte[BinaryPrimitives.ReadUInt16BigEndian(_small)];
@@ -138,7 +138,7 @@ public sealed class BackupReader : IDisposable
     {
         // The end record holds five big-endian 32-bit counts, one for each type from 1 to 5; any
         // difference means that items were dropped.
-        for (int t = 1; t <= 5; t++)
+        for (int t = 1; t <= VaultBackupFormat.RecordTypes; t++)
             if (ReadI32() != _counts[t]) throw new DamagedBackupException("Items are missing from the backup file");
         // The file must end right after the end record.
         if (_body.ReadByte() != -1) throw new DamagedBackupException("Unexpected data after the end of the backup");
@@ -160,7 +160,7 @@ public sealed class BackupReader : IDisposable
         }
         catch (UnusableRecordException) { throw; }
         catch (VaultBackupException e) { _fault = e; throw; }
-        catch (EndOfStreamException e) { throw Remember(new DamagedBackupException("The backup file ends too early (it is incomplete)", e)); }
+        catch (EndOfStreamException e) { throw Remember(new DamagedBackupException(VaultBackupFormat.TruncatedText, e)); }
         catch (Exception e) when (e is IOException or System.Security.Cryptography.CryptographicException)
         { throw Remember(new DamagedBackupException(inner: e)); }
     }
@@ -268,7 +268,7 @@ public sealed class BackupEntry
     }
 
     /// <summary>Reads the whole of the record into a byte array; not suitable for really big items.</summary>
-    public byte[]? ReadAll(int max = 128 * 1024 * 1024)
+    public byte[]? ReadAll(int max = VaultBackupFormat.MaxInlineBytes)
     {
         // When the stored size is already over the limit, the body is still read through, so the
         // reader stays at the start of the next item.
@@ -336,7 +336,7 @@ public sealed class BackupEntry
             // After the end of data the state is no longer Open, so the loop returns 0 or throws
             // on the next pass.
             if (l == 0) { EndOfData(); continue; }
-            if (l < 0 || l > 1024 * 1024)
+            if (l < 0 || l > VaultBackupFormat.SegmentMax)
                 throw new DamagedBackupException("A record in the backup is damaged");
             _segLeft = l;
         }
@@ -347,13 +347,13 @@ public sealed class BackupEntry
         // Flag 1 means that the item was read in full when the backup was made; 0 marks it
         // unusable even when the hash matches.
         int flags = _r.ReadU8();
-        Span<byte> check = stackalloc byte[32];
+        Span<byte> check = stackalloc byte[VaultBackupFormat.ShaLen];
         _r.ReadExactly(check);
-        if (flags is not (0 or 1))
+        if (flags is not (VaultBackupFormat.StatusUnusable or VaultBackupFormat.StatusOk))
             throw new DamagedBackupException("A record in the backup is damaged");
         // FixedTimeEquals takes the same time wherever the bytes differ. The byte count is
         // compared only when a size was stored (Size is not negative).
-        bool ok = flags == 1 && System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(check, _sha.GetHashAndReset())
+        bool ok = flags == VaultBackupFormat.StatusOk && System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(check, _sha.GetHashAndReset())
              && (Meta.Size < 0 || BytesRead == Meta.Size);
         _state = ok ? Usable : Unusable;
         _sha.Dispose();

@@ -386,7 +386,7 @@ public static class VaultBackupFormat
             // was matched exactly. A negative size skips the size check.
             bool ok = read && !overshot && (declared < 0 || dataLen == declared);
             // 1 and 0 are StatusOk and StatusUnusable.
-            _o.WriteByte(ok ? (byte)1 : (byte)0);
+            _o.WriteByte(ok ? (byte)StatusOk : (byte)StatusUnusable);
             // The checksum is written for unusable records too, over whatever bytes were stored.
             _o.Write(sha.GetHashAndReset());
             }
