@@ -407,8 +407,7 @@ internal sealed partial class VaultRekey
             catch (VaultException) { return "vault_unreadable"; }
             try
             {
-                byte[] sealed_ = VaultCipher.Seal(newDek, plain);
-                WriteDurable(dst, sealed_);
+                WriteDurable(dst, VaultCipher.Seal(newDek, plain));
                 // checked before it may serve as the committed state
                 byte[] check = VaultCipher.Open(newDek, File.ReadAllBytes(dst));
                 bool same = check.AsSpan().SequenceEqual(plain);
