@@ -6,7 +6,7 @@ using System.Windows.Threading;
 using Belrivel.Passwords.Sync;
 using AppLog = Belrivel.Core.Log;
 using AppPaths = Belrivel.Core.AppPaths;
-using AppWindowHost = Belrivel.Passwords.UI.VaultViewerWindow;
+using VaultViewerWindow = Belrivel.Passwords.UI.VaultViewerWindow;
 
 namespace Belrivel.Passwords.Vault;
 
@@ -91,8 +91,8 @@ public static class VaultService
             // none outlives the old key.
             var d = Application.Current?.Dispatcher;
             if (d is null) return;
-            if (d.CheckAccess()) AppWindowHost.CloseAll();
-            else d.Invoke(AppWindowHost.CloseAll);
+            if (d.CheckAccess()) VaultViewerWindow.CloseAll();
+            else d.Invoke(VaultViewerWindow.CloseAll);
         };
         Microsoft.Win32.SystemEvents.SessionSwitch += OnSessionSwitch;
         Microsoft.Win32.SystemEvents.PowerModeChanged += OnPower;
@@ -198,7 +198,7 @@ public static class VaultService
         "newer" => "Your Vault was last saved by a newer version of Belrivel. Update Belrivel to open it.",
         "write" or "read" => "A Vault file is in use by another program, or the disk is full. Try again in a moment.",
         "lock_unreadable" => "The Belrivel PIN file could not be read.",
-        "too_many" => $"The vault is full ({5000:N0} items).",
+        "too_many" => $"The vault is full ({VaultStore.MaxItems:N0} items).",
         "locked" => "Your Vault is locked.",
         "not_set_up" => "The Vault is not set up yet.",
         "read_only" => "Your Vault is open read-only. Protect it (\"Protect it now\" on the Vault page) to add or change things.",

@@ -221,10 +221,9 @@ public static class VaultBackupFormat
         // The context prefix keeps this wrapped key from being accepted under another use of the
         // same key.
         byte[] kind = VaultCryptoCore.Aad("backup", "dek");
-        byte[] head = header;
-        var aad = new byte[kind.Length + head.Length];
+        var aad = new byte[kind.Length + header.Length];
         new ReadOnlySpan<byte>(kind).CopyTo(aad.AsSpan());
-        new ReadOnlySpan<byte>(head).CopyTo(aad.AsSpan(kind.Length));
+        new ReadOnlySpan<byte>(header).CopyTo(aad.AsSpan(kind.Length));
         return aad;
     }
 
@@ -387,7 +386,7 @@ public static class VaultBackupFormat
             // was matched exactly. A negative size skips the size check.
             bool ok = read && !overshot && (declared < 0 || dataLen == declared);
             // 1 and 0 are StatusOk and StatusUnusable.
-            _o.WriteByte(ok ? (byte)1 : (byte)0);
+            _o.WriteByte(ok ? (byte)StatusOk : (byte)StatusUnusable);
             // The checksum is written for unusable records too, over whatever bytes were stored.
             _o.Write(sha.GetHashAndReset());
             }
