@@ -1,6 +1,6 @@
 // Stands in for the Belrivel sync relay (SyncRelay.DefaultUrl; the client reads the setting
 // passwords.sync_url). Written from the clients in Belrivel.Passwords: SyncRelay.cs (signed
-// requests, stale/replay), SyncClient.2.cs (devices, groups, invites, records with ack, snapshots),
+// requests, stale/replay), SyncClient.Core.cs (devices, groups, invites, records with ack, snapshots),
 // SyncMailbox.cs and SyncTransport.cs (pairing mailboxes), VaultLease.cs (the vault lease) and
 // VaultPhoneRequest.cs (the phone's answers in a mailbox). Everything is kept in memory.
 using System.Security.Cryptography;

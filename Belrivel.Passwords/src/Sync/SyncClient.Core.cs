@@ -13,7 +13,7 @@ namespace Belrivel.Passwords.Sync;
 /// device record under a foreign id) are kept aside under their id and passed
 /// on in snapshots rather than dropped.
 /// </summary>
-public sealed class SyncClient
+public sealed partial class SyncClient
 {
     public const int MaxSendRecs = 100;
     public const int MaxBodyChars = 900_000;
