@@ -43,7 +43,7 @@ public sealed record SyncDeviceKey(string DevId, byte[] DevKey, byte[] DevPub)
 /// The signed-request layer over the sync relay (docs/sync.md §5). Every member call is a
 /// device-signed request; this class owns the HTTP transport, the clock-offset loop and the replay
 /// retry — the protocol's own primitives (blob building, sealing, merging) stay in
-/// <see cref="SyncGroup"/> and the vault layer (milestone 3b).
+/// <see cref="SyncGroup"/> and the vault layer.
 /// <para>Replay handling is uniform (docs/sync.md §12.5): on <c>replay</c> FIRST reload the current
 /// blob/slot — the lost request may have LANDED (response lost in transit), and blindly re-signing
 /// an overwrite then destroys a peer's newer write — and retry once with a fresh ts/nonce; a second
