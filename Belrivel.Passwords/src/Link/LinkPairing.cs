@@ -17,22 +17,22 @@ public static class LinkPairing
     // ---------------- 二维码 v2 ----------------
 
     /// <summary>二维码标签：中继码、配对秘密、PC 公钥哈希与 URL 编码的名字。</summary>
-    public static string QrLink(string relayCode, ReadOnlySpan<byte> ls, string pcPubB64u, string pcName)
+    public static string QrLink(string relayCode, ReadOnlySpan<byte> secret, string pcPubB64u, string pcName)
     {
         CheckCode(relayCode);
-        if (ls.Length != 16)
+        if (secret.Length != 16)
         {
             throw new ArgumentException("pairing secret must be 16 bytes");
         }
-        return $"{Scheme}?v=2&c={relayCode}&k={LinkCrypto.B64u(ls)}&h={LinkCrypto.B64u(LinkCryptoV2.PubHash(pcPubB64u))}&n={Uri.EscapeDataString(pcName)}";
+        return $"{Scheme}?v=2&c={relayCode}&k={LinkCrypto.B64u(secret)}&h={LinkCrypto.B64u(LinkCryptoV2.PubHash(pcPubB64u))}&n={Uri.EscapeDataString(pcName)}";
     }
 
     /// <summary>手填串 = 中继码（20 bit） + 配对秘密（16 字节） + 标签（4 字节），共 180 bit
     /// → 36 个 base32 字符，每 4 字符前插一道横线。</summary>
-    public static string TypedCode(string relayCode, ReadOnlySpan<byte> ls, ReadOnlySpan<byte> tag)
+    public static string TypedCode(string relayCode, ReadOnlySpan<byte> secret, ReadOnlySpan<byte> tag)
     {
         CheckCode(relayCode);
-        if (ls.Length != 16 || tag.Length != 4)
+        if (secret.Length != 16 || tag.Length != 4)
         {
             throw new ArgumentException("bad pairing secret / tag");
         }
@@ -49,7 +49,7 @@ public static class LinkPairing
         // Secret occupies bytes 0..15 and the tag bytes 16..19; Parse splits the payload at the
         // same offset.
         var payload = new byte[20];
-        ls.CopyTo(payload);
+        secret.CopyTo(payload);
         tag.CopyTo(payload.AsSpan(16));
         for (var i = 0; i < 160; i++)
         {

@@ -24,11 +24,11 @@ public static class LinkReceive
         // thrown.
         LinkDropException? v2Err = null;
         // ① 这部手机已在 keys → v2。
-        if (book.Keys.TryGetValue(phoneId, out var y))
+        if (book.Keys.TryGetValue(phoneId, out var phoneKey))
         {
             try
             {
-                return (LinkCryptoV2.Open(pcPriv, pcId, phoneId, y, epk, iv, ct, nowMs), LinkPath.V2);
+                return (LinkCryptoV2.Open(pcPriv, pcId, phoneId, phoneKey, epk, iv, ct, nowMs), LinkPath.V2);
             }
             catch (LinkDropException e)
             {

@@ -433,22 +433,22 @@ public static class LinkService
 
             LinkMessage msg;
             LinkPath path;
-            LinkPending? btime;
+            LinkPending? openedWith;
             try
             {
                 LinkPhoneBook book;
-                LinkPending? sent;
+                LinkPending? pending;
                 lock (Gate)
                 {
                     if (_book == null) throw new LinkDropException("unverified");
                     // Opens against a clone taken under the lock so the slow decrypt runs unlocked
                     // and cannot see a half-changed book.
                     book = _book.Clone();
-                    sent = _pending;
+                    pending = _pending;
                 }
-                (msg, path) = LinkReceive.Open(book, sent, DateTime.UtcNow, id.Key, id.PcId, phoneId,
+                (msg, path) = LinkReceive.Open(book, pending, DateTime.UtcNow, id.Key, id.PcId, phoneId,
                     S(m["epk"]), iv, ct64);
-                btime = sent;
+                openedWith = pending;
             }
             catch (LinkDropException e)
             {
@@ -470,7 +470,7 @@ public static class LinkService
                     // Stores the key only if the pending pairing is the same object the message
                     // was opened with; a pairing restarted meanwhile must not receive an earlier
                     // code's key.
-                    if (_book != null && _pending != null && ReferenceEquals(_pending, btime))
+                    if (_book != null && _pending != null && ReferenceEquals(_pending, openedWith))
                     {
                         _book.Keys[phoneId] = [.. _pending.Klink];
                         _book.Legacy.Remove(phoneId);
