@@ -407,7 +407,7 @@ public sealed partial class SyncClient
                 deleted += r.Deleted;
                 conflicts += r.Conflicts;
                 skipped += r.Skipped;
-                bool peerRecord;
+                bool joinCaughtUp;
                 // The join ends on another member's device record, or once JoinWaitMs (10 minutes)
                 // have passed since JoinAt, whichever comes first.
                 lock (_gate)
@@ -415,9 +415,9 @@ public sealed partial class SyncClient
                     // group's list is then as complete as it gets without
                     // anyone else doing anything. A member that has gone
                     // without ever writing is not waited for.
-                    peerRecord = _s.JoinPending
+                    joinCaughtUp = _s.JoinPending
                         && (r.PeerRecord || NowMs - _s.JoinAt > JoinWaitMs);
-                if (peerRecord)
+                if (joinCaughtUp)
                     FinishJoin();
                 expired |= expiredNow;
 

@@ -93,9 +93,9 @@ public static class SyncMerge
                 continue; // idempotent re-pull: never a conflict
             }
             // Strictly greater: if remote and local compare equal, the local copy is kept.
-            bool rw = Compare(rem, cur) > 0;
-            VaultItem keep = rw ? rem : cur;
-            VaultItem lose = rw ? cur : rem;
+            bool remoteWins = Compare(rem, cur) > 0;
+            VaultItem keep = remoteWins ? rem : cur;
+            VaultItem lose = remoteWins ? cur : rem;
             // a tombstone or empty password must never enter history as a recoverable password
             if (!keep.Deleted && !lose.Deleted && lose.Password.Length > 0 && lose.Password != keep.Password
                 && !keep.History.Any(h => h.Password == lose.Password))
@@ -111,7 +111,7 @@ public static class SyncMerge
                 r.Conflicts++;
                 r.ToPush.Add(rem.Id);
             }
-            else if (!rw)
+            else if (!remoteWins)
             {
                 // The local copy beat the server's, so the server still needs it.
                 r.ToPush.Add(rem.Id);

@@ -67,7 +67,7 @@ public static class SyncPairing
         // The scheme match ignores case. Parameter keys below are matched exactly.
         if (t.StartsWith(Scheme + "?", StringComparison.OrdinalIgnoreCase))
         {
-            string? q = null, v = null;
+            string? secretText = null, v = null;
             foreach (string part in t[(Scheme.Length + 1)..].Split('&'))
             {
                 int eq = part.IndexOf('=');
@@ -89,7 +89,7 @@ public static class SyncPairing
                 }
                 if (k == "ps")
                 {
-                    q = val;
+                    secretText = val;
                 }
                 else if (k == "v")
                 {
@@ -102,13 +102,13 @@ public static class SyncPairing
             }
             // Only version 1 is accepted, and only with a secret present. A device name alone is
             // not enough.
-            if (v != "1" || q is null)
+            if (v != "1" || secretText is null)
             {
                 return null;
             }
             try
             {
-                byte[] ps = Belrivel.Passwords.Link.LinkCrypto.B64uDecode(q);
+                byte[] ps = Belrivel.Passwords.Link.LinkCrypto.B64uDecode(secretText);
                 return ps.Length == 16 ? ps : null;
             }
             catch (FormatException)

@@ -176,9 +176,9 @@ public sealed class SyncState
             s.JoinPending = SyncRelay.Bool(o, "joinPending");
             s.JoinAt = SyncRelay.Long(o, "joinAt", 0);
             s.JoinDeferred = SyncRelay.Bool(o, "joinDeferred");
-            if (o["joinOwn"] is JsonArray jo)
+            if (o["joinOwn"] is JsonArray joinOwn)
             {
-                foreach (var t in jo)
+                foreach (var t in joinOwn)
                 {
                     if (t is JsonValue v && v.TryGetValue<string>(out var d))
                     {
@@ -186,9 +186,9 @@ public sealed class SyncState
                     }
                 }
             }
-            if (o["opaque"] is JsonObject oo)
+            if (o["opaque"] is JsonObject opaque)
             {
-                foreach (var kv in oo)
+                foreach (var kv in opaque)
                 {
                     if (kv.Value is JsonValue v && v.TryGetValue<string>(out var j))
                     {
@@ -196,9 +196,9 @@ public sealed class SyncState
                     }
                 }
             }
-            if (o["peers"] is JsonArray pp)
+            if (o["peers"] is JsonArray peers)
             {
-                foreach (var t in pp.OfType<JsonObject>())
+                foreach (var t in peers.OfType<JsonObject>())
                 {
                     var info = new SyncDeviceInfo(
                         SyncRelay.Str(t, "devId") ?? "", SyncRelay.Str(t, "name") ?? "",
@@ -214,9 +214,9 @@ public sealed class SyncState
                     }
                 }
             }
-            if (o["devices"] is JsonArray da)
+            if (o["devices"] is JsonArray devices)
             {
-                foreach (var t in da.OfType<JsonObject>())
+                foreach (var t in devices.OfType<JsonObject>())
                 {
                     // Only the id, platform, join and seen times, and self flag are stored for
                     // devices; name, premium and record time come back empty and are filled from
@@ -304,31 +304,31 @@ public sealed class SyncState
         };
         // Opaque entries are written back unchanged so state this version cannot read survives a
         // save.
-        var op = new JsonObject();
+        var opaque = new JsonObject();
         foreach (var kv in Opaque)
         {
-            op[kv.Key] = kv.Value;
+            opaque[kv.Key] = kv.Value;
         }
-        o["opaque"] = op;
-        var pa = new JsonArray();
+        o["opaque"] = opaque;
+        var peers = new JsonArray();
         foreach (var (info, iid, blob) in Peers.Values)
         {
-            pa.Add(new JsonObject
+            peers.Add(new JsonObject
             {
                 ["devId"] = info.DevId, ["name"] = info.Name, ["platform"] = info.Platform, ["premium"] = info.Premium,
                 ["updated"] = info.Updated, ["iid"] = iid, ["blob"] = blob,
             });
         }
-        o["peers"] = pa;
-        var da = new JsonArray();
+        o["peers"] = peers;
+        var devices = new JsonArray();
         foreach (var d in Devices)
         {
-            da.Add(new JsonObject
+            devices.Add(new JsonObject
             {
                 ["devId"] = d.DevId, ["platform"] = d.Platform, ["joined"] = d.Joined, ["seen"] = d.Seen, ["self"] = d.Self,
             });
         }
-        o["devices"] = da;
+        o["devices"] = devices;
         // The plaintext JSON buffer holds keys and is wiped even if the write throws.
         var bytes = Encoding.UTF8.GetBytes(o.ToJsonString());
         try

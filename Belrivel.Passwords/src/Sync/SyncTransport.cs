@@ -434,8 +434,8 @@ public sealed class SyncJoin : IDisposable
                 {
                     case "abort": return SyncJoinResult.Aborted;
                     case "grant":
-                        var g = SyncJoinCrypto.Unwrap(_eph, _peerEpk, _ps, _transcript, SyncRelay.Str(o, "wrap") ?? "");
-                        await _client.JoinGroupAsync(_me, g, ct).ConfigureAwait(false);
+                        var grant = SyncJoinCrypto.Unwrap(_eph, _peerEpk, _ps, _transcript, SyncRelay.Str(o, "wrap") ?? "");
+                        await _client.JoinGroupAsync(_me, grant, ct).ConfigureAwait(false);
                         // The sync is retried up to 15 times, 4 seconds apart, while the join is
                         // still pending; the result is Joined either way.
                         for (var i = 0; i < 15; i++)
