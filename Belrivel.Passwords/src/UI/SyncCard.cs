@@ -156,10 +156,10 @@ internal sealed class SyncCard : Border
             paired ? "Belrivel.Safe" : "Belrivel.TextMuted");
         // Every state except Unreadable lets the paired or not-paired views draw; Unreadable gets
         // its own message.
-        var vaultkeyed = state != VaultState.Unreadable;
+        var vaultReadable = state != VaultState.Unreadable;
 
         // Cheap key of what this draw shows; redraw only when it changes.
-        var key = $"{_mode}|{paired}|{vaultkeyed}|{state}|{Client.Notice}|{Client.Devices.Count}|" +
+        var key = $"{_mode}|{paired}|{vaultReadable}|{state}|{Client.Notice}|{Client.Devices.Count}|" +
                   string.Join(",", Client.Devices.Select(d => d.DevId + d.Name + d.Seen));
         // In Idle with an unchanged key, only the status text is updated, which keeps buttons and
         // focus in place. Other modes always rebuild, because their content, such as the QR,
@@ -191,7 +191,7 @@ internal sealed class SyncCard : Border
                 BuildJoinCode();
                 break;
             default:
-                if (!vaultkeyed)
+                if (!vaultReadable)
                 {
                     _body.Children.Add(VUi.Txt("Sync needs your Vault, and it cannot be read right now (see above).", "Belrivel.Body"));
                     if (paired) BuildPairedActions();

@@ -284,9 +284,9 @@ internal sealed class VaultCard : Border
         {
             // The key exists but this PC cannot use it. Never offer to erase
             // it: the files stay untouched.
-            TextBlock t1 = VUi.Colored(VUi.Txt(VaultService.Describe("key2_unreadable"), "Belrivel.Body"), "Belrivel.Warning");
-            t1.FontWeight = FontWeights.SemiBold;
-            _body.Children.Add(t1);
+            TextBlock warning = VUi.Colored(VUi.Txt(VaultService.Describe("key2_unreadable"), "Belrivel.Body"), "Belrivel.Warning");
+            warning.FontWeight = FontWeights.SemiBold;
+            _body.Children.Add(warning);
             _body.Children.Add(VUi.Txt("Belrivel never changes or deletes a file it cannot read. Open Belrivel with the Windows account that set up the Vault, or restart the PC and try again.", "Belrivel.Muted"));
             return;
         }

@@ -379,9 +379,9 @@ internal sealed class VaultNotesTab : VaultTab
         if (_currentId is null) return;
         var notes = VaultService.Session.Notes;
         if (notes is null) return;
-        var now = _notes.FirstOrDefault(x => x.Id == _currentId)?.DisplayTitle
+        var title = _notes.FirstOrDefault(x => x.Id == _currentId)?.DisplayTitle
                   ?? _title.Text.Trim();                  // a brand-new note has no list row yet
-        var tags = VTags.Edit(this, now, TagsOf(_currentId));
+        var tags = VTags.Edit(this, title, TagsOf(_currentId));
         if (tags is null) return;
         try
         {

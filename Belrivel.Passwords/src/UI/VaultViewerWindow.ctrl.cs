@@ -344,11 +344,11 @@ internal sealed partial class VaultViewerWindow
     private void OnMediaOpened()
     {
         _message.Visibility = Visibility.Collapsed;
-        var ms = _media.NaturalDuration.HasTimeSpan ? _media.NaturalDuration.TimeSpan.TotalSeconds : 0;
+        var seconds = _media.NaturalDuration.HasTimeSpan ? _media.NaturalDuration.TimeSpan.TotalSeconds : 0;
         // The maximum is at least 0.1, so the slider always has a valid range when the length is
         // unknown. Seeking is disabled in that case.
-        _seek.Maximum = Math.Max(0.1, ms);
-        _seek.IsEnabled = ms > 0;
+        _seek.Maximum = Math.Max(0.1, seconds);
+        _seek.IsEnabled = seconds > 0;
         if (!_media.HasVideo)
         {
             // An audio-only file: show the name rather than a black pane.
@@ -592,8 +592,8 @@ internal sealed partial class VaultViewerWindow
         {
             return;
         }
-        var panel = VTags.Edit(this, f.Name, f.Tags);
-        if (panel is null)
+        var tags = VTags.Edit(this, f.Name, f.Tags);
+        if (tags is null)
         {
             return;
         }
@@ -601,11 +601,11 @@ internal sealed partial class VaultViewerWindow
         {
             // The local copy is updated only after the store accepts the change, so a failed save
             // leaves the old tags showing.
-            VaultService.Session.Files?.SetTags(f.Id, panel);
+            VaultService.Session.Files?.SetTags(f.Id, tags);
             // VaultFile is a record. The index is read again after the dialog, which is modal to
             // this window, so _index has not changed.
-            _items[_index] = f with { Tags = panel };
-            _tagRow.Content = VTags.Chips(panel, false, 6);
+            _items[_index] = f with { Tags = tags };
+            _tagRow.Content = VTags.Chips(tags, false, 6);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
             or VaultException or ArgumentException)
