@@ -397,8 +397,7 @@ public sealed partial class SyncClient
             for (int round = 0; round < 3; round++)
             {
                 // The count sent keeps growing across rounds.
-                int sentNow = sent + await SendOutboxAsync(me, keys, groupId, ct).ConfigureAwait(false);
-                sent = sentNow;
+                sent += await SendOutboxAsync(me, keys, groupId, ct).ConfigureAwait(false);
 
                 var (r, resync, expiredNow) = await ReceiveAllAsync(me, keys, groupId, ct).ConfigureAwait(false);
                 recv += r.Received;

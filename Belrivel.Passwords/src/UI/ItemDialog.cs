@@ -34,7 +34,7 @@ internal sealed class ItemDialog : VaultWindow
     public ItemDialog(VaultItem? item, string[]? tags) : base(item is null ? "Add a login" : "Edit login", true, 520)
     {
         _item = item;
-        _tags = item?.Tags ?? (IReadOnlyList<string>?)tags ?? Array.Empty<string>();
+        _tags = item?.Tags ?? tags ?? Array.Empty<string>();
         Body.Children.Add(VUi.Txt(item is null ? "Add a login" : item.DisplayTitle, "Belrivel.CardTitle"));
 
         _title = VUi.Box("Title");

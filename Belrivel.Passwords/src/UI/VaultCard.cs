@@ -380,8 +380,7 @@ internal sealed class VaultCard : Border
         border.Child = panel;
         // Returned as a Border so callers can reach Child and add buttons to its last WrapPanel,
         // as the PhonePending banner does.
-        Border outer = border;
-        return outer;
+        return border;
     }
 
     private void BuildUnlocked(VaultSession session)
