@@ -20,7 +20,7 @@ public static class LinkPairing
     public static string QrLink(string relayCode, ReadOnlySpan<byte> secret, string pcPubB64u, string pcName)
     {
         CheckCode(relayCode);
-        if (secret.Length != 16)
+        if (secret.Length != LinkCryptoV2.SecretBytes)
         {
             throw new ArgumentException("pairing secret must be 16 bytes");
         }
@@ -32,7 +32,7 @@ public static class LinkPairing
     public static string TypedCode(string relayCode, ReadOnlySpan<byte> secret, ReadOnlySpan<byte> tag)
     {
         CheckCode(relayCode);
-        if (secret.Length != 16 || tag.Length != 4)
+        if (secret.Length != LinkCryptoV2.SecretBytes || tag.Length != LinkCryptoV2.TagBytes)
         {
             throw new ArgumentException("bad pairing secret / tag");
         }
@@ -126,7 +126,7 @@ public static class LinkPairing
                 var pubHash = LinkCrypto.B64uDecode(h);
                 // A 32-byte hash is required, so a QR payload always carries PubHash and never a
                 // Tag.
-                if (secret.Length != 16 || pubHash.Length != 32)
+                if (secret.Length != LinkCryptoV2.SecretBytes || pubHash.Length != 32)
                 {
                     return null;
                 }

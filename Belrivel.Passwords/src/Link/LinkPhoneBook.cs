@@ -92,7 +92,7 @@ public sealed class LinkPhoneBook
                     if (entry.Value is JsonValue v && v.TryGetValue<string>(out var s))
                     {
                         var bytes = LinkCrypto.B64uDecode(s);
-                        if (bytes.Length == 32)
+                        if (bytes.Length == LinkCryptoV2.KeyBytes)
                         {
                             book.Keys[entry.Key] = bytes;
                         }

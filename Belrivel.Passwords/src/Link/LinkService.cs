@@ -544,7 +544,7 @@ public static class LinkService
 
         // The pairing secret exists only in the QR and typed codes; the local copy is zeroed once
         // the link key is derived.
-        var kPair = RandomNumberGenerator.GetBytes(16);
+        var kPair = RandomNumberGenerator.GetBytes(LinkCryptoV2.SecretBytes);
         try
         {
             var klink = LinkCryptoV2.PairKey(kPair, id.PcId, id.PubB64);

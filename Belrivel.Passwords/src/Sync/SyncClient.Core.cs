@@ -715,7 +715,7 @@ public sealed partial class SyncClient
     {
         // Names longer than 64 characters are cut to 64 before sending and before being compared
         // with the last one sent, so a long name does not count as changed on every pass.
-        var name = _o.DeviceName.Length > 64 ? _o.DeviceName[..64] : _o.DeviceName;
+        var name = _o.DeviceName.Length > SyncDeviceInfo.MaxName ? _o.DeviceName[..SyncDeviceInfo.MaxName] : _o.DeviceName;
         var premium = _o.LocalPremium();
         string devId;
         long now;

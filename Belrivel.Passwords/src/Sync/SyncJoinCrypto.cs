@@ -36,7 +36,7 @@ public static class SyncJoinCrypto
     /// </summary>
     public static string Tag(ReadOnlySpan<byte> ps, ReadOnlySpan<byte> message)
     {
-        var key = Derive(ps, "auth", 32);
+        var key = Derive(ps, "auth", KeyLen);
         try
         {
             return LinkCrypto.B64u(HMACSHA256.HashData(key, message));

@@ -521,7 +521,7 @@ internal sealed class VaultCard : Border
             text.FontWeight = FontWeights.Normal;
         }
         content.Children.Add(text);
-        Button button = new() { Content = content, MinHeight = 44, Padding = new Thickness(14, 6, 14, 6), Margin = new Thickness(0, 0, 4, 0), BorderThickness = new Thickness(0) };
+        Button button = new() { Content = content, MinHeight = VUi.Target, Padding = new Thickness(14, 6, 14, 6), Margin = new Thickness(0, 0, 4, 0), BorderThickness = new Thickness(0) };
         button.SetResourceReference(StyleProperty, "Belrivel.ButtonBase");
         button.SetResourceReference(Border.BackgroundProperty, selected ? "Belrivel.NavSelected" : "Belrivel.Nav");
         VUi.Name(button, label + (selected ? ", selected tab" : " tab"));

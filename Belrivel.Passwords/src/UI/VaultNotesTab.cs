@@ -216,7 +216,7 @@ internal sealed class VaultNotesTab : VaultTab
         }
         if (VTags.Chips(tags, false, 4) is { } row) text.Children.Add(row);
         var inner = new Border { Child = text, CornerRadius = new Wpf.CornerRadius(8),
-            Padding = new Wpf.Thickness(10, 6, 10, 6), MinHeight = 44 };
+            Padding = new Wpf.Thickness(10, 6, 10, 6), MinHeight = VUi.Target };
         inner.SetResourceReference(Border.BackgroundProperty, selected ? "Belrivel.NavSelected" : "Belrivel.SurfaceVariant");
 
         var btn = new Button { Content = inner, Padding = new Wpf.Thickness(0) };
