@@ -1235,7 +1235,7 @@ internal sealed class Vault2fDialog : VaultWindow
     }
 
     /// <summary>What a printer that does not print on paper does with the page; null for a paper printer.</summary>
-    internal static string? IsVirtualPrinter(System.Printing.PrintQueue? q)
+    internal static string? VirtualPrinterKind(System.Printing.PrintQueue? q)
     {
         if (q is null) return null;
         string name = ""; string driver = ""; string port = "";
@@ -1271,7 +1271,7 @@ internal sealed class Vault2fDialog : VaultWindow
         {
             var dlg = new System.Windows.Controls.PrintDialog();
             if (dlg.ShowDialog() != true) return;
-            string? virtualKind = IsVirtualPrinter(dlg.PrintQueue);
+            string? virtualKind = VirtualPrinterKind(dlg.PrintQueue);
             // Virtual printers are printed to only after the user says Yes.
             if (virtualKind != null && VUi.Msg(this, $"\"{dlg.PrintQueue.FullName}\" does not print on paper: it {virtualKind}. Your recovery code would then be stored on this PC (or wherever that file goes), where anyone who gets the file and your PIN, or this PC, can open your Vault.\n\nPrint to it anyway?", "Recovery code", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
             // The sheet is at least 300 wide; on a page 816 wide it is 696, leaving room for the
