@@ -284,9 +284,9 @@ internal sealed class VaultCard : Border
         {
             // The key exists but this PC cannot use it. Never offer to erase
             // it: the files stay untouched.
-            TextBlock t1 = VUi.Colored(VUi.Txt(VaultService.Describe("key2_unreadable"), "Belrivel.Body"), "Belrivel.Warning");
-            t1.FontWeight = FontWeights.SemiBold;
-            _body.Children.Add(t1);
+            TextBlock warning = VUi.Colored(VUi.Txt(VaultService.Describe("key2_unreadable"), "Belrivel.Body"), "Belrivel.Warning");
+            warning.FontWeight = FontWeights.SemiBold;
+            _body.Children.Add(warning);
             _body.Children.Add(VUi.Txt("Belrivel never changes or deletes a file it cannot read. Open Belrivel with the Windows account that set up the Vault, or restart the PC and try again.", "Belrivel.Muted"));
             return;
         }
@@ -380,8 +380,7 @@ internal sealed class VaultCard : Border
         border.Child = panel;
         // Returned as a Border so callers can reach Child and add buttons to its last WrapPanel,
         // as the PhonePending banner does.
-        Border outer = border;
-        return outer;
+        return border;
     }
 
     private void BuildUnlocked(VaultSession session)
@@ -522,7 +521,7 @@ internal sealed class VaultCard : Border
             text.FontWeight = FontWeights.Normal;
         }
         content.Children.Add(text);
-        Button button = new() { Content = content, MinHeight = 44, Padding = new Thickness(14, 6, 14, 6), Margin = new Thickness(0, 0, 4, 0), BorderThickness = new Thickness(0) };
+        Button button = new() { Content = content, MinHeight = VUi.Target, Padding = new Thickness(14, 6, 14, 6), Margin = new Thickness(0, 0, 4, 0), BorderThickness = new Thickness(0) };
         button.SetResourceReference(StyleProperty, "Belrivel.ButtonBase");
         button.SetResourceReference(Border.BackgroundProperty, selected ? "Belrivel.NavSelected" : "Belrivel.Nav");
         VUi.Name(button, label + (selected ? ", selected tab" : " tab"));

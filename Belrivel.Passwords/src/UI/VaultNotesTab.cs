@@ -216,7 +216,7 @@ internal sealed class VaultNotesTab : VaultTab
         }
         if (VTags.Chips(tags, false, 4) is { } row) text.Children.Add(row);
         var inner = new Border { Child = text, CornerRadius = new Wpf.CornerRadius(8),
-            Padding = new Wpf.Thickness(10, 6, 10, 6), MinHeight = 44 };
+            Padding = new Wpf.Thickness(10, 6, 10, 6), MinHeight = VUi.Target };
         inner.SetResourceReference(Border.BackgroundProperty, selected ? "Belrivel.NavSelected" : "Belrivel.SurfaceVariant");
 
         var btn = new Button { Content = inner, Padding = new Wpf.Thickness(0) };
@@ -379,9 +379,9 @@ internal sealed class VaultNotesTab : VaultTab
         if (_currentId is null) return;
         var notes = VaultService.Session.Notes;
         if (notes is null) return;
-        var now = _notes.FirstOrDefault(x => x.Id == _currentId)?.DisplayTitle
+        var title = _notes.FirstOrDefault(x => x.Id == _currentId)?.DisplayTitle
                   ?? _title.Text.Trim();                  // a brand-new note has no list row yet
-        var tags = VTags.Edit(this, now, TagsOf(_currentId));
+        var tags = VTags.Edit(this, title, TagsOf(_currentId));
         if (tags is null) return;
         try
         {

@@ -13,7 +13,7 @@ namespace Belrivel.Passwords.Sync;
 /// device record under a foreign id) are kept aside under their id and passed
 /// on in snapshots rather than dropped.
 /// </summary>
-public sealed class SyncClient
+public sealed partial class SyncClient
 {
     public const int MaxSendRecs = 100;
     public const int MaxBodyChars = 900_000;
@@ -397,8 +397,7 @@ public sealed class SyncClient
             for (int round = 0; round < 3; round++)
             {
                 // The count sent keeps growing across rounds.
-                int sentNow = sent + await SendOutboxAsync(me, keys, groupId, ct).ConfigureAwait(false);
-                sent = sentNow;
+                sent += await SendOutboxAsync(me, keys, groupId, ct).ConfigureAwait(false);
 
                 var (r, resync, expiredNow) = await ReceiveAllAsync(me, keys, groupId, ct).ConfigureAwait(false);
                 recv += r.Received;
@@ -407,7 +406,7 @@ public sealed class SyncClient
                 deleted += r.Deleted;
                 conflicts += r.Conflicts;
                 skipped += r.Skipped;
-                bool peerRecord;
+                bool joinCaughtUp;
                 // The join ends on another member's device record, or once JoinWaitMs (10 minutes)
                 // have passed since JoinAt, whichever comes first.
                 lock (_gate)
@@ -415,9 +414,9 @@ public sealed class SyncClient
                     // group's list is then as complete as it gets without
                     // anyone else doing anything. A member that has gone
                     // without ever writing is not waited for.
-                    peerRecord = _s.JoinPending
+                    joinCaughtUp = _s.JoinPending
                         && (r.PeerRecord || NowMs - _s.JoinAt > JoinWaitMs);
-                if (peerRecord)
+                if (joinCaughtUp)
                     FinishJoin();
                 expired |= expiredNow;
 
@@ -716,7 +715,7 @@ public sealed class SyncClient
     {
         // Names longer than 64 characters are cut to 64 before sending and before being compared
         // with the last one sent, so a long name does not count as changed on every pass.
-        var name = _o.DeviceName.Length > 64 ? _o.DeviceName[..64] : _o.DeviceName;
+        var name = _o.DeviceName.Length > SyncDeviceInfo.MaxName ? _o.DeviceName[..SyncDeviceInfo.MaxName] : _o.DeviceName;
         var premium = _o.LocalPremium();
         string devId;
         long now;
