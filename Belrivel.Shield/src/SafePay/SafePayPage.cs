@@ -57,11 +57,7 @@ internal sealed class SafePayPage : Grid
             _check.Children.Add(Ui.Column(
                 Ui.CardTitle("Could not check for remote-access apps"),
                 Ui.Muted("Safe Pay could not see which apps are running. Close AnyDesk, TeamViewer, RustDesk or similar apps yourself before banking.")));
-            if (_check.Parent is Border failedBorder)
-            {
-                failedBorder.SetResourceReference(Border.BackgroundProperty, "Belrivel.DangerSoft");
-                failedBorder.SetResourceReference(Border.BorderBrushProperty, "Belrivel.Danger");
-            }
+            Recolour(clearRoom: false);
             return;
         }
 
@@ -85,7 +81,11 @@ internal sealed class SafePayPage : Grid
         row.Children.Add(icon);
         row.Children.Add(text);
         _check.Children.Add(row);
+        Recolour(clearRoom);
+    }
 
+    private void Recolour(bool clearRoom)
+    {
         // The card background and border can only be recoloured after Ui.Card has wrapped _check
         // in a Border; the pattern match skips recolouring otherwise.
         if (_check.Parent is Border border)
