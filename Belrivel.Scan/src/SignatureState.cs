@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Serialization;
+using Microsoft.Win32.SafeHandles;
 using Belrivel.Core;
 
 namespace Belrivel.Scan;
@@ -92,6 +93,9 @@ public static class Authenticode
     private static SigInfo Verify(string path)
     {
         var raw = WinVerify(path);
+        // No signature in the file itself: most of Windows' own files are signed through a
+        // security catalog instead, so the file is looked up there before it counts as Unsigned.
+        if ((uint)raw == 0x800B0100) raw = WinVerifyCatalog(path) ?? raw;
 
         SigState state;
         // Cast to uint so the HRESULT cases can be written as the unsigned hex the API documents;
@@ -136,6 +140,7 @@ public static class Authenticode
     private const uint WTD_UI_NONE = 2;
     private const uint WTD_REVOKE_NONE = 0;
     private const uint WTD_CHOICE_FILE = 1;
+    private const uint WTD_CHOICE_CATALOG = 2;
     private const uint WTD_STATEACTION_VERIFY = 1;
     private const uint WTD_STATEACTION_CLOSE = 2;
     private const uint WTD_REVOCATION_CHECK_NONE = 0x00000010;
@@ -158,6 +163,49 @@ public static class Authenticode
     }
 
     [StructLayout(LayoutKind.Sequential)]
+    private struct WINTRUST_CATALOG_INFO
+    {
+        public uint cbStruct;
+        public uint dwCatalogVersion;
+        public IntPtr pcwszCatalogFilePath;
+        public IntPtr pcwszMemberTag;
+        public IntPtr pcwszMemberFilePath;
+        public IntPtr hMemberFile;
+        public IntPtr pbCalculatedFileHash;
+        public uint cbCalculatedFileHash;
+        public IntPtr pcCatalogContext;
+        public IntPtr hCatAdmin;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct CATALOG_INFO
+    {
+        public uint cbStruct;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string wszCatalogFile;
+    }
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    private static extern bool CryptCATAdminAcquireContext2(out IntPtr phCatAdmin, IntPtr pgSubsystem,
+        string pwszHashAlgorithm, IntPtr pStrongHashPolicy, uint dwFlags);
+
+    [DllImport("wintrust.dll", ExactSpelling = true)]
+    private static extern bool CryptCATAdminCalcHashFromFileHandle2(IntPtr hCatAdmin, SafeFileHandle hFile,
+        ref uint pcbHash, byte[]? pbHash, uint dwFlags);
+
+    [DllImport("wintrust.dll", ExactSpelling = true)]
+    private static extern IntPtr CryptCATAdminEnumCatalogFromHash(IntPtr hCatAdmin, byte[] pbHash, uint cbHash,
+        uint dwFlags, IntPtr phPrevCatInfo);
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    private static extern bool CryptCATCatalogInfoFromContext(IntPtr hCatInfo, ref CATALOG_INFO psCatInfo, uint dwFlags);
+
+    [DllImport("wintrust.dll", ExactSpelling = true)]
+    private static extern bool CryptCATAdminReleaseCatalogContext(IntPtr hCatAdmin, IntPtr hCatInfo, uint dwFlags);
+
+    [DllImport("wintrust.dll", ExactSpelling = true)]
+    private static extern bool CryptCATAdminReleaseContext(IntPtr hCatAdmin, uint dwFlags);
+
+    [StructLayout(LayoutKind.Sequential)]
     private struct WINTRUST_DATA
     {
         public uint cbStruct;
@@ -175,7 +223,9 @@ public static class Authenticode
         public IntPtr pSignatureSettings;
     }
 
-    private static int WinVerify(string path)
+    // With a catalog block the file is verified as a member of that catalog, else by its own
+    // embedded signature.
+    private static int WinVerify(string path, IntPtr catalog = default)
     {
         // The path is copied to unmanaged memory because WINTRUST_FILE_INFO carries it as a raw
         // pointer.
@@ -195,8 +245,8 @@ public static class Authenticode
                 cbStruct = (uint)Marshal.SizeOf<WINTRUST_DATA>(),
                 dwUIChoice = WTD_UI_NONE,
                 fdwRevocationChecks = WTD_REVOKE_NONE,
-                dwUnionChoice = WTD_CHOICE_FILE,
-                pFile = ptrFile,
+                dwUnionChoice = catalog == IntPtr.Zero ? WTD_CHOICE_FILE : WTD_CHOICE_CATALOG,
+                pFile = catalog == IntPtr.Zero ? ptrFile : catalog,
                 dwStateAction = WTD_STATEACTION_VERIFY,
                 dwProvFlags = WTD_REVOCATION_CHECK_NONE | WTD_CACHE_ONLY_URL_RETRIEVAL | WTD_DISABLE_MD2_MD4,
             };
@@ -230,5 +280,64 @@ public static class Authenticode
             Marshal.FreeCoTaskMem(ptrFile);
             Marshal.FreeCoTaskMem(ptrPath);
         }
+    }
+
+    // Finds a system catalog that lists the file's hash and verifies the file through it; null when
+    // no catalog lists it. Newer catalogs list SHA256 hashes, older ones SHA1.
+    private static int? WinVerifyCatalog(string path)
+    {
+        foreach (var algorithm in new[] { "SHA256", "SHA1" })
+        {
+            if (!CryptCATAdminAcquireContext2(out var admin, IntPtr.Zero, algorithm, IntPtr.Zero, 0)) continue;
+            IntPtr catInfo = IntPtr.Zero, ptrHash = IntPtr.Zero, ptrCatalog = IntPtr.Zero, ptrTag = IntPtr.Zero,
+                ptrPath = IntPtr.Zero, ptrInfo = IntPtr.Zero;
+            try
+            {
+                using var file = File.OpenHandle(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                uint size = 0;
+                CryptCATAdminCalcHashFromFileHandle2(admin, file, ref size, null, 0);
+                var hash = new byte[size];
+                if (size == 0 || !CryptCATAdminCalcHashFromFileHandle2(admin, file, ref size, hash, 0)) continue;
+                catInfo = CryptCATAdminEnumCatalogFromHash(admin, hash, size, 0, IntPtr.Zero);
+                var cat = new CATALOG_INFO { cbStruct = (uint)Marshal.SizeOf<CATALOG_INFO>() };
+                if (catInfo == IntPtr.Zero || !CryptCATCatalogInfoFromContext(catInfo, ref cat, 0)) continue;
+
+                ptrHash = Marshal.AllocCoTaskMem(hash.Length);
+                Marshal.Copy(hash, 0, ptrHash, hash.Length);
+                ptrCatalog = Marshal.StringToCoTaskMemUni(cat.wszCatalogFile);
+                // The catalog names its members by their hash in upper-case hex.
+                ptrTag = Marshal.StringToCoTaskMemUni(Convert.ToHexString(hash));
+                ptrPath = Marshal.StringToCoTaskMemUni(path);
+                ptrInfo = Marshal.AllocCoTaskMem(Marshal.SizeOf<WINTRUST_CATALOG_INFO>());
+                Marshal.StructureToPtr(new WINTRUST_CATALOG_INFO
+                {
+                    cbStruct = (uint)Marshal.SizeOf<WINTRUST_CATALOG_INFO>(),
+                    pcwszCatalogFilePath = ptrCatalog,
+                    pcwszMemberTag = ptrTag,
+                    pcwszMemberFilePath = ptrPath,
+                    hMemberFile = file.DangerousGetHandle(),
+                    pbCalculatedFileHash = ptrHash,
+                    cbCalculatedFileHash = size,
+                    hCatAdmin = admin,
+                }, ptrInfo, false);
+                return WinVerify(path, ptrInfo);
+            }
+            catch (Exception ex)
+            {
+                Log.Write("scan.sig", path + ": " + ex.Message);
+                return unchecked((int)0x80004005);       // E_FAIL
+            }
+            finally
+            {
+                Marshal.FreeCoTaskMem(ptrInfo);
+                Marshal.FreeCoTaskMem(ptrPath);
+                Marshal.FreeCoTaskMem(ptrTag);
+                Marshal.FreeCoTaskMem(ptrCatalog);
+                Marshal.FreeCoTaskMem(ptrHash);
+                if (catInfo != IntPtr.Zero) CryptCATAdminReleaseCatalogContext(admin, catInfo, 0);
+                CryptCATAdminReleaseContext(admin, 0);
+            }
+        }
+        return null;
     }
 }
